@@ -1,0 +1,11 @@
+namespace GallaVio.Core;
+
+/// <summary>
+/// Strength settings for AI opponents.
+/// </summary>
+public enum Difficulty
+{
+    Casual,
+    Pro,
+    Ace
+}

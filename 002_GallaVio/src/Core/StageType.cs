@@ -1,0 +1,9 @@
+namespace GallaVio.Core;
+
+/// <summary>
+/// Available stage settings.
+/// </summary>
+public enum StageType
+{
+    Beach,
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace GallaVio.Core;
+
+public readonly record struct UpdateSnapshot(
+    UpdateStatus Status,
+    string AvailableVersion,
+    string Notes,
+    float Progress,
+    string ErrorMessage,
+    bool ShouldQuitForUpdate);

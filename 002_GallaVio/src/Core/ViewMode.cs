@@ -1,0 +1,11 @@
+namespace GallaVio.Core;
+
+/// <summary>
+/// Camera framing options.
+/// </summary>
+public enum ViewMode
+{
+    DynamicChase,
+    FullCourt,
+    BroadcastSide
+}
