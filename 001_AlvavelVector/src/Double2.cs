@@ -338,70 +338,70 @@ namespace Alvavel.Vector
             return $"({X.ToString(format, formatProvider)}{sep}{Y.ToString(format, formatProvider)})";
         }
 
-        public Double2 XX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X); }
+        public Double2 XX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X); }
         public Double2 XY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y); [MethodImpl(MethodImplOptions.AggressiveInlining)] set { X = value.X; Y = value.Y; } }
         /// <summary>
         /// Writing YX stores the incoming X into Y and the incoming Y into X.
         /// </summary>
         public Double2 YX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X); [MethodImpl(MethodImplOptions.AggressiveInlining)] set { Y = value.X; X = value.Y; } }
-        public Double2 YY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y); }
-        public Double3 XXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, X); }
-        public Double3 XXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, Y); }
-        public Double3 XYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, X); }
-        public Double3 XYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, Y); }
-        public Double3 YXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, X); }
-        public Double3 YXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, Y); }
-        public Double3 YYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, X); }
-        public Double3 YYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, Y); }
-        public Double4 XXXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, X, X); }
-        public Double4 XXXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, X, Y); }
-        public Double4 XXYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, Y, X); }
-        public Double4 XXYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, Y, Y); }
-        public Double4 XYXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, X, X); }
-        public Double4 XYXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, X, Y); }
-        public Double4 XYYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, Y, X); }
-        public Double4 XYYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, Y, Y); }
-        public Double4 YXXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, X, X); }
-        public Double4 YXXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, X, Y); }
-        public Double4 YXYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, Y, X); }
-        public Double4 YXYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, Y, Y); }
-        public Double4 YYXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, X, X); }
-        public Double4 YYXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, X, Y); }
-        public Double4 YYYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, Y, X); }
-        public Double4 YYYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, Y, Y); }
+        public Double2 YY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y); }
+        public Double3 XXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, X); }
+        public Double3 XXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, Y); }
+        public Double3 XYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, X); }
+        public Double3 XYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, Y); }
+        public Double3 YXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, X); }
+        public Double3 YXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, Y); }
+        public Double3 YYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, X); }
+        public Double3 YYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, Y); }
+        public Double4 XXXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, X, X); }
+        public Double4 XXXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, X, Y); }
+        public Double4 XXYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, Y, X); }
+        public Double4 XXYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, Y, Y); }
+        public Double4 XYXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, X, X); }
+        public Double4 XYXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, X, Y); }
+        public Double4 XYYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, Y, X); }
+        public Double4 XYYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, Y, Y); }
+        public Double4 YXXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, X, X); }
+        public Double4 YXXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, X, Y); }
+        public Double4 YXYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, Y, X); }
+        public Double4 YXYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, Y, Y); }
+        public Double4 YYXX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, X, X); }
+        public Double4 YYXY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, X, Y); }
+        public Double4 YYYX { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, Y, X); }
+        public Double4 YYYY { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, Y, Y); }
 
         /// <summary>
         /// R and G are the same storage as X and Y, so writing R changes X.
         /// </summary>
         public double R { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => X; [MethodImpl(MethodImplOptions.AggressiveInlining)] set => X = value; }
         public double G { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => Y; [MethodImpl(MethodImplOptions.AggressiveInlining)] set => Y = value; }
-        public Double2 RR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X); }
+        public Double2 RR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X); }
         public Double2 RG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y); [MethodImpl(MethodImplOptions.AggressiveInlining)] set { X = value.X; Y = value.Y; } }
         public Double2 GR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X); [MethodImpl(MethodImplOptions.AggressiveInlining)] set { Y = value.X; X = value.Y; } }
-        public Double2 GG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y); }
-        public Double3 RRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, X); }
-        public Double3 RRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, Y); }
-        public Double3 RGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, X); }
-        public Double3 RGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, Y); }
-        public Double3 GRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, X); }
-        public Double3 GRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, Y); }
-        public Double3 GGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, X); }
-        public Double3 GGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, Y); }
-        public Double4 RRRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, X, X); }
-        public Double4 RRRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, X, Y); }
-        public Double4 RRGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, Y, X); }
-        public Double4 RRGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, X, Y, Y); }
-        public Double4 RGRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, X, X); }
-        public Double4 RGRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, X, Y); }
-        public Double4 RGGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, Y, X); }
-        public Double4 RGGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(X, Y, Y, Y); }
-        public Double4 GRRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, X, X); }
-        public Double4 GRRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, X, Y); }
-        public Double4 GRGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, Y, X); }
-        public Double4 GRGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, X, Y, Y); }
-        public Double4 GGRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, X, X); }
-        public Double4 GGRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, X, Y); }
-        public Double4 GGGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, Y, X); }
-        public Double4 GGGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] readonly get => new(Y, Y, Y, Y); }
+        public Double2 GG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y); }
+        public Double3 RRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, X); }
+        public Double3 RRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, Y); }
+        public Double3 RGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, X); }
+        public Double3 RGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, Y); }
+        public Double3 GRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, X); }
+        public Double3 GRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, Y); }
+        public Double3 GGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, X); }
+        public Double3 GGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, Y); }
+        public Double4 RRRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, X, X); }
+        public Double4 RRRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, X, Y); }
+        public Double4 RRGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, Y, X); }
+        public Double4 RRGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, X, Y, Y); }
+        public Double4 RGRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, X, X); }
+        public Double4 RGRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, X, Y); }
+        public Double4 RGGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, Y, X); }
+        public Double4 RGGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(X, Y, Y, Y); }
+        public Double4 GRRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, X, X); }
+        public Double4 GRRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, X, Y); }
+        public Double4 GRGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, Y, X); }
+        public Double4 GRGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, X, Y, Y); }
+        public Double4 GGRR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, X, X); }
+        public Double4 GGRG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, X, Y); }
+        public Double4 GGGR { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, Y, X); }
+        public Double4 GGGG { [MethodImpl(MethodImplOptions.AggressiveInlining)] get => new(Y, Y, Y, Y); }
     }
 }
