@@ -4,7 +4,6 @@ using Alvavel.PaperUI;
 using Alvavel.Quill;
 using Alvavel.Vector;
 using GallaVio.Core;
-using GallaVio.Rendering.Systems;
 using GallaVio.Simulation;
 using Color32 = Alvavel.Vector.Color32;
 using PUnit = Alvavel.PaperUI.LayoutEngine.UnitValue;
@@ -179,9 +178,9 @@ public sealed class InGameHudView
         {
             // The serve prompt and timing bar appear only when the current server is human. The
             // prompt shows during preparation and the bar shows once serving begins.
-            if (match.GetCurrentServer().IsHuman && s.Phase is MatchPhase.ServePreparation or MatchPhase.Serving)
+            if (match.GetCurrentServer().IsHuman && s.Phase is MatchPhase.ServeReady or MatchPhase.ServeTossed)
             {
-                if (s.Phase == MatchPhase.ServePreparation)
+                if (s.Phase == MatchPhase.ServeReady)
                 {
                     string hitLbl = controls.Hit.FormatLabel();
                     string jumpLbl = controls.Jump.FormatLabel();

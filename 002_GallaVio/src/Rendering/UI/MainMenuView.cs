@@ -134,7 +134,7 @@ public sealed class MainMenuView
 						Mode = (GameMode)idx
 					};
 				},
-				height: 36f, rounded: true);
+				height: 36f);
 
 			// Difficulty + points selector rows ------------------------------
 			using (p.Column("ConfigRows", 0, 133)
@@ -171,11 +171,11 @@ public sealed class MainMenuView
 			};
 			PaperStyle.PrimaryButton(host, "PlayBtn", startLabel,
 				() => res.StartMatch = true, height: 46f, fontSize: 16.5f,
-				glyph: PaperStyle.DrawPlayIcon);
+				drawIcon: PaperStyle.DrawPlayIcon);
 
 			PaperStyle.SecondaryButton(host, "OnlineBtn", "Online Multiplayer",
 				() => res.OpenOnlineLobby = true, height: 40f, fontSize: 15f,
-				glyph: PaperStyle.DrawGlobeIcon);
+				drawIcon: PaperStyle.DrawGlobeIcon);
 
 			// Footer secondary row --------------------------------------------
 			using (p.Row("FooterBtns", 0, 173)
@@ -205,7 +205,7 @@ public sealed class MainMenuView
 			case UpdateStatus.Available:
 				PaperStyle.SecondaryButton(host, "UpdateBtn",
 					"Update v" + updateInfo.AvailableVersion + " Ready · Install",
-					() => res.TriggerUpdate = true, height: 34f, fontSize: 13.5f, gold: true);
+					() => res.TriggerUpdate = true, height: 34f, fontSize: 13.5f);
 				break;
 			case UpdateStatus.Downloading:
 			{
@@ -215,13 +215,13 @@ public sealed class MainMenuView
 				// Clicking during download does nothing; the button only reports progress.
 				PaperStyle.SecondaryButton(host, "UpdateBtn",
 					$"Downloading update · {pct}%",
-					() => { }, height: 34f, fontSize: 13.5f, gold: true);
+					() => { }, height: 34f, fontSize: 13.5f);
 				break;
 			}
 			case UpdateStatus.Applying:
 				PaperStyle.SecondaryButton(host, "UpdateBtn",
 					"Restarting to apply update...",
-					() => { }, height: 34f, fontSize: 13.5f, gold: true);
+					() => { }, height: 34f, fontSize: 13.5f);
 				break;
 			case UpdateStatus.Failed:
 			{

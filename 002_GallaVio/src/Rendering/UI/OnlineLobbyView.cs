@@ -308,7 +308,7 @@ public sealed class OnlineLobbyView
                             {
                                 res.HostStartMatch = true;
                                 audio.Play(SoundEvent.MatchWin, 0.85f);
-                            }, height: 38f, fontSize: 15f, painter: PaperStyle.DrawPlayIcon);
+                            }, height: 38f, fontSize: 15f, drawIcon: PaperStyle.DrawPlayIcon);
                         }
                     }
                     else if (net.IsActive)
@@ -375,7 +375,7 @@ public sealed class OnlineLobbyView
         // A slot without a human is shown as a bot, and in a session it is the only kind a player
         // may switch into.
         bool isEmptyOpen = net.IsActive && !slot.IsHumanOccupied;
-        Color teamTint = slot.Team == TeamId.Home ? PaperStyle.Cyan : PaperStyle.Coral;
+        Color teamTint = slot.Team == Team.Home ? PaperStyle.Cyan : PaperStyle.Coral;
 
         var bodyColor = isYourSlot ? PaperStyle.WithAlpha(teamTint, 0.11f) : PaperStyle.CardBg;
         // The border shows ownership at a glance: the team tint for your slot, translucent gold

@@ -99,7 +99,7 @@ public static class OverlaysView
                     // Switching tabs drops any pending capture, so returning to Controls never
                     // shows a row stuck on "Press...".
                     _rebindingAction = null; // Cancel capture on tab switch
-                }, 36, enabled: allowUiClicks);
+                }, 36, allowClick: allowUiClicks);
 
                 if (_settingsTab == 0)
                 {

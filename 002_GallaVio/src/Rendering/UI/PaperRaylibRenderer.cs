@@ -5,6 +5,7 @@ using Alvavel.Quill;
 using Alvavel.Vector;
 using Rl = Raylib_cs.Raylib;
 using Color = Raylib_cs.Color;
+using DrawCall = Alvavel.Quill.DrawCall;
 using Raylib_cs;
 
 namespace GallaVio.Rendering.UI;

@@ -101,7 +101,7 @@ public sealed class ProfileShopView
                         var bought = profile.TryBuyOrEquipSkin(s.Id);
                         // A true result plays the toggle sound and a false one plays the reject
                         // sound, so the sound tracks exactly what the profile call returned.
-                        audio.Play(bought ? SoundEvent.UiToggle : SoundEvent.UiReject, 0.65f);
+                        audio.Play(bought ? SoundEvent.UiClick : SoundEvent.UiHover, 0.65f);
                     });
             }
         }
@@ -120,7 +120,7 @@ public sealed class ProfileShopView
                     onClick: () =>
                     {
                         var bought = profile.TryBuyOrEquipHat(h.Id);
-                        audio.Play(bought ? SoundEvent.UiToggle : SoundEvent.UiReject, 0.65f);
+                        audio.Play(bought ? SoundEvent.UiClick : SoundEvent.UiHover, 0.65f);
                     });
             }
         }
@@ -140,7 +140,7 @@ public sealed class ProfileShopView
                     onClick: () =>
                     {
                         var bought = profile.TryBuyOrEquipBall(b.Id);
-                        audio.Play(bought ? SoundEvent.UiToggle : SoundEvent.UiReject, 0.65f);
+                        audio.Play(bought ? SoundEvent.UiClick : SoundEvent.UiHover, 0.65f);
                     });
             }
         }
