@@ -12,11 +12,13 @@ internal sealed class FlowLayout
 {
     private static readonly Rect NoClip = new(-1e7f, -1e7f, 2e7f, 2e7f);
     private readonly Func<Element, Float2> _measureText;
+    private readonly Dictionary<Element, Float2> _measured = new();
 
     public FlowLayout(Func<Element, Float2> measureText) => _measureText = measureText;
 
     public void Run(Element root, float width, float height)
     {
+        _measured.Clear();
         root.ClipRect = NoClip;
         Place(root, new Rect(0f, 0f, width, height));
     }
@@ -24,6 +26,11 @@ internal sealed class FlowLayout
     /// <summary>Size of the element around its content (padding included), fixed pixels kept.</summary>
     public Float2 Measure(Element e)
     {
+        if (_measured.TryGetValue(e, out Float2 known))
+            return known;
+        if (e.Width.Type == UnitType.Pixels && e.Height.Type == UnitType.Pixels)
+            return _measured[e] = new Float2(e.Width.Value, e.Height.Value);
+
         float w = 0f, h = 0f;
         if (e.Text != null || e.TextField != null)
         {
@@ -86,7 +93,7 @@ internal sealed class FlowLayout
         h += e.PadTop + e.PadBottom;
         if (e.Width.Type == UnitType.Pixels) w = e.Width.Value;
         if (e.Height.Type == UnitType.Pixels) h = e.Height.Value;
-        return new Float2(w, h);
+        return _measured[e] = new Float2(w, h);
     }
 
     // Inside a parent that is being measured a percentage has nothing to refer to, so it counts as 0.

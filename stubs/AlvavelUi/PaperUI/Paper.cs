@@ -48,8 +48,15 @@ public sealed partial class Paper
 
     public void SetClipboardHandler(IClipboardHandler handler) => _clipboard = handler;
 
-    /// <summary>Fonts used, in the order added, by text that names no font of its own.</summary>
-    public void AddFallbackFont(FontFile font) => _fallbackFonts.Add(font);
+    /// <summary>
+    /// Fonts tried, in the order added, for characters the requested font lacks; the first also
+    /// serves text that names no font.
+    /// </summary>
+    public void AddFallbackFont(FontFile font)
+    {
+        _fallbackFonts.Add(font);
+        Canvas.Text.FontEngine.AddFallbackFont(font);
+    }
 
     public void SetResolution(int width, int height)
     {
