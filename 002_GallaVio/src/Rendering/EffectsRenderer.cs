@@ -333,7 +333,7 @@ public sealed class EffectsRenderer
         bool drawAim =
             humanAimXZ.HasValue && !match.AttractMode &&
             (match.State.Phase == MatchPhase.ServeReady ||
-             match.State.Phase == MatchPhase.ServeHitting ||
+             match.State.Phase == MatchPhase.ServeTossed ||
              match.State.Phase == MatchPhase.Rally);
         if (drawAim)
         {
@@ -458,8 +458,8 @@ public sealed class EffectsRenderer
         // A's, so the player sees the final chance to play the ball over.
         if (!landing.InBounds)
             telegraph = new Color(175, 182, 195, 190);   // muted slate for OUT
-        else if (landing.LandingSide == Side.TeamA)
-            telegraph = state.TouchesOnSide == 2 && state.LastTouchTeam == Side.TeamA
+        else if (landing.LandingSide == Team.Home)
+            telegraph = state.TouchesOnSide == 2 && state.LastTouchTeam == Team.Home
                 ? new Color(255, 214, 52, 240)
                 : new Color(56, 232, 255, 235);
         else
