@@ -37,7 +37,7 @@ internal static class Program
         // screen for online play. Those instances also skip fullscreen.
         int wWidth = instanceNum is 1 or 2 ? 940 : 1440;
         int wHeight = instanceNum is 1 or 2 ? 760 : 840;
-        string windowTitle = instanceNum > 0 ? $"{GameConfig.Title} [Instance {instanceNum} · {profile.Username}]" : GameConfig.Title;
+        string windowTitle = instanceNum > 0 ? $"{GameConfig.WindowTitle} [Instance {instanceNum} · {profile.Username}]" : GameConfig.WindowTitle;
         Raylib.InitWindow(wWidth, wHeight, windowTitle);
         ApplyWindowIcon();
         // Raylib's default exit key is turned off so Escape can act as back or pause instead of

@@ -23,6 +23,7 @@ public enum AeroHatId
     AeroVisor,
     TwinAntennae,
     GoldenCrown,
+    None,
 }
 
 /// <summary>

@@ -62,10 +62,10 @@ public sealed class PlayerProfile
         new CosmeticSkinDef(AeroSkinId.EmeraldMint, "Emerald Mint", 0, new Raylib_cs.Color(36, 228, 156, 255), new Raylib_cs.Color(10, 94, 66, 255)),
         new CosmeticSkinDef(AeroSkinId.SunsetCoral, "Sunset Coral", 120, new Raylib_cs.Color(255, 92, 118, 255), new Raylib_cs.Color(120, 18, 42, 255)),
         new CosmeticSkinDef(AeroSkinId.CyberViolet, "Cyber Violet", 160, new Raylib_cs.Color(156, 98, 255, 255), new Raylib_cs.Color(52, 18, 128, 255)),
-        new CosmeticSkinDef(AeroSkinId.BubblegumPink, "Bubblegum Pink", 200, new Raylib_cs.Color(255, 116, 212, 255), new Raylib_cs.Color(118, 20, 88, 255)),
-        new CosmeticSkinDef(AeroSkinId.CobaltLagoon, "Cobalt Lagoon", 220, new Raylib_cs.Color(36, 118, 255, 255), new Raylib_cs.Color(10, 32, 110, 255)),
         new CosmeticSkinDef(AeroSkinId.GoldenSun, "Golden Sun", 280, new Raylib_cs.Color(255, 196, 38, 255), new Raylib_cs.Color(122, 68, 8, 255)),
-        new CosmeticSkinDef(AeroSkinId.CrystalFrost, "Crystal Frost", 320, new Raylib_cs.Color(210, 244, 255, 255), new Raylib_cs.Color(28, 92, 148, 255))
+        new CosmeticSkinDef(AeroSkinId.CrystalFrost, "Crystal Frost", 320, new Raylib_cs.Color(210, 244, 255, 255), new Raylib_cs.Color(28, 92, 148, 255)),
+        new CosmeticSkinDef(AeroSkinId.BubblegumPink, "Bubblegum Pink", 200, new Raylib_cs.Color(255, 116, 212, 255), new Raylib_cs.Color(118, 20, 88, 255)),
+        new CosmeticSkinDef(AeroSkinId.CobaltLagoon, "Cobalt Lagoon", 220, new Raylib_cs.Color(36, 118, 255, 255), new Raylib_cs.Color(10, 32, 110, 255))
     };
 
     public static readonly CosmeticHatDef[] Hats = new[]

@@ -96,7 +96,7 @@ public sealed class AiController
                 if (p.IsHuman) continue;
 
                 // Dynamic reaction based on hit kind
-                float kindPenalty = (state.LastHitKind is HitKind.HardSpike or HitKind.PerfectSpike) ? 0.1f : 0f;
+                float kindPenalty = (state.LastHitKind is HitKind.Spike or HitKind.PerfectSpike) ? 0.1f : 0f;
                 float teamPenalty = (p.Team == Team.Home) ? -0.05f : 0f;
                 // Floor of 0.04 s. For example, an Ace Home bot gets 0.13 - 0.05 = 0.08 s, and
                 // 0.18 s after a hard or perfect spike.
@@ -110,12 +110,12 @@ public sealed class AiController
                 );
 
                 // Cache a stable attack target
-                var opponents = new List<Player>(2);
+                var rivals = new List<Player>(2);
                 foreach (var op in allPlayers)
                 {
-                    if (op.Team != p.Team) opponents.Add(op);
+                    if (op.Team != p.Team) rivals.Add(op);
                 }
-                _cachedAimTarget[p.Id] = ChooseAttackTarget(p.Team, opponents, errorRadius);
+                _cachedAimTarget[p.Id] = ChooseAttackTarget(p.Team, rivals, errorRadius);
             }
         }
 
@@ -170,7 +170,7 @@ public sealed class AiController
         bool iAlreadyTouchedIt = state.LastTouchPlayerId == player.Id && 
                                  state.LastTouchTeam == player.Team && 
                                  state.TouchesOnSide > 0 &&
-                                 state.LastHitKind is not (HitKind.Block or HitKind.Dive);
+                                 state.LastHitKind is not (HitKind.Block or HitKind.DiveSave);
 
         // Partner overriding coordination
         bool partnerOverride = friend != null && iAlreadyTouchedIt;
@@ -205,7 +205,7 @@ public sealed class AiController
                 bool friendTellMeToGo = player.Team == Team.Home && 
                                         friend.IsHuman && 
                                         state.PartnerCommandTimer > 0f && 
-                                        (state.ActivePartnerCommand == TeammateCallout.AreYouGetting || state.ActivePartnerCommand == TeammateCallout.OnMe) &&
+                                        (state.ActivePartnerCommand == TeammateCallout.SetMe || state.ActivePartnerCommand == TeammateCallout.QuickSet) &&
                                         state.LastTouchTeam == Team.Home &&
                                         state.TouchesOnSide == 1;
 

@@ -43,15 +43,15 @@ namespace GallaVio.Simulation
             float magnusX = -sideInput * (isJump ? 22.0f : 14.0f);
             var serveMagnus = new Vector3(server.SideSign * curveMagnitude, magnusX, 0f);
 
-            var hitKind = isJump ? HitKind.JumpServe : HitKind.StandServe;
-            ball.Launch(serveVel, serveMagnus, spinIntensity: (isJump ? 1.15f : 0.45f) + chargeBonus);
+            var hitKind = isJump ? HitKind.JumpServe : HitKind.Serve;
+            ball.Launch(serveVel, serveMagnus, powerGlow: (isJump ? 1.15f : 0.45f) + chargeBonus);
 
             server.HitCooldownTimer = 0.24f;
             // Both the live charge and the buffered charge are cleared after use. Without this,
             // the next shot would inherit the bonus.
             server.ShotCharge = 0f;
             server.BufferedShotCharge = 0f;
-            server.TriggerPose(isJump ? PlayerAnimPose.JumpToss : PlayerAnimPose.ServeStand, 0.35f);
+            server.TriggerPose(isJump ? PlayerAnimPose.Spike : PlayerAnimPose.Bump, 0.35f);
 
             // Launch speed is multiplied by 4.6 for the km/h readout. Every shot uses the same
             // factor.
@@ -67,7 +67,7 @@ namespace GallaVio.Simulation
             {
                 return new ShotResult(hitKind, SoundEvent.PerfectSpike, 1.0f, callout, 0.038f, 0.35f, speedKmh);
             }
-            return new ShotResult(hitKind, isJump ? SoundEvent.Spike : SoundEvent.Serve, 0.85f, callout, 0f, 0f, speedKmh);
+            return new ShotResult(hitKind, isJump ? SoundEvent.Spike : SoundEvent.Bump, 0.85f, callout, 0f, 0f, speedKmh);
         }
 
         public static ShotResult ExecuteBump(Player p, Player? teammate, Ball ball, MatchState state, in PlayerInput input)
@@ -237,7 +237,7 @@ namespace GallaVio.Simulation
             float magnusX = -sideInput * 24.0f;
             var spikeMagnus = new Vector3(p.SideSign * curveMagnitude, magnusX, 0f);
 
-            ball.Launch(spikeVel, spikeMagnus, spinIntensity: (isBetterPocket ? 1.5f : (jumpedAtPeak ? 1.0f : 0.65f)) + chargeBonus);
+            ball.Launch(spikeVel, spikeMagnus, powerGlow: (isBetterPocket ? 1.5f : (jumpedAtPeak ? 1.0f : 0.65f)) + chargeBonus);
 
             p.ShotCharge = 0f;
             p.BufferedShotCharge = 0f;

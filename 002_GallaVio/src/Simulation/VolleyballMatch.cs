@@ -67,14 +67,14 @@ namespace GallaVio.Simulation
                 Players.Add(new Player(2, "REN", Team.Away, 0, false) { SkinId = AeroSkinId.SunsetCoral, HatId = AeroHatId.AeroVisor, LobbySlotIndex = 2 });
                 Players.Add(new Player(3, "HINA", Team.Away, 1, false) { SkinId = AeroSkinId.CyberViolet, HatId = AeroHatId.TwinAntennae, LobbySlotIndex = 3 });
             }
-            else if (settings.Mode == GameMode.OnePlayer)
+            else if (settings.Mode == GameMode.Duel1v1)
             {
                 Players.Add(new Player(0, humanName, Team.Home, 0, true) { SkinId = humanSkin, HatId = humanHat, LobbySlotIndex = 0 });
                 Players.Add(new Player(1, customOpponentName ?? "CPU", Team.Away, 0, false) { SkinId = AeroSkinId.SunsetCoral, HatId = AeroHatId.AeroVisor, LobbySlotIndex = 2 });
             }
-            else if (settings.Mode == GameMode.TwoPlayers || settings.Mode == GameMode.Tournament)
+            else if (settings.Mode == GameMode.Team2v2 || settings.Mode == GameMode.Tournament)
             {
-                AeroSkinId oppSkin = settings.Difficulty == Difficulty.Ace ? AeroSkinId.CobaltLagoon : AeroSkinId.PeachBlossom;
+                AeroSkinId oppSkin = settings.Difficulty == Difficulty.Ace ? AeroSkinId.CobaltLagoon : AeroSkinId.BubblegumPink;
                 AeroSkinId partSkin = settings.Difficulty == Difficulty.Ace ? AeroSkinId.SunsetCoral : AeroSkinId.CyberViolet;
                 AeroHatId oppHat = settings.Difficulty == Difficulty.Ace ? AeroHatId.AeroVisor : AeroHatId.WaterDroplet;
                 
@@ -115,13 +115,13 @@ namespace GallaVio.Simulation
 
             // Slots 0 and 1 are home and 2 and 3 are away. One-on-one uses slots 0 and 2. Player
             // Ids are given out in order starting at 0, so they aren't the same as slot indices.
-            int[] 参与 = settings.Mode == GameMode.OnePlayer ? new[] { 0, 2 } : new[] { 0, 1, 2, 3 };
+            int[] 参与 = settings.Mode == GameMode.Duel1v1 ? new[] { 0, 2 } : new[] { 0, 1, 2, 3 };
             int created = 0;
             foreach (int slotIdx in 参与)
             {
                 ref readonly var info = ref slots[slotIdx];
                 Team team = slotIdx < 2 ? Team.Home : Team.Away;
-                int teamSlot = settings.Mode == GameMode.OnePlayer ? 0 : (slotIdx % 2);
+                int teamSlot = settings.Mode == GameMode.Duel1v1 ? 0 : (slotIdx % 2);
                 string name = info.IsHumanOccupied ? Networking.NetProtocol.SanitizeName(info.Username) : $"BOT-{slotIdx + 1}";
                 var player = new Player(created, name, team, teamSlot, info.IsHumanOccupied) { SkinId = info.SkinId, HatId = info.HatId, LobbySlotIndex = slotIdx };
                 // If no human slot matches localPeerId, LocalPlayerId stays 0.
@@ -450,7 +450,7 @@ namespace GallaVio.Simulation
             // The same player can't touch the ball twice in a row unless their last touch was a
             // serve. In one-on-one play (no teammate) a player may touch twice in a row.
             bool isRepeatedToss = (teammate != null && State.LastTouchTeam == p.Team && State.LastTouchPlayerId == p.Id &&
-                                   State.LastHitKind != HitKind.Serve && State.LastHitKind != HitKind.ServeFloater);
+                                   State.LastHitKind != HitKind.Serve && State.LastHitKind != HitKind.JumpServe);
             if (isRepeatedToss) return;
 
             var handContact = p.Position + new Vector3(0f, 1.15f, 0f);
@@ -461,7 +461,7 @@ namespace GallaVio.Simulation
             // after the serve.
             bool isServeReceive = (isOppSideSpike && State.IsServeRally && State.RallyHits == 1);
             bool isOpponentRepeatFault = (isOppSideSpike && !isServeReceive && State.LastHitKind != HitKind.Serve &&
-                                          State.LastHitKind != HitKind.ServeFloater);
+                                          State.LastHitKind != HitKind.JumpServe);
 
             // Checks run in order block, dive, set, hit, so a jumping player near the net blocks
             // before any other contact is tried. A block only happens against a ball already
@@ -737,7 +737,7 @@ namespace GallaVio.Simulation
                     State.Winner = winner;
                     title = winner == Team.Home ? "VICTORY!" : "DEFEAT";
                     sub = $"Final Score {State.HomeScore} - {State.AwayScore}";
-                    if (!AttractMode) EmitEvent(winner == Team.Home ? SoundEvent.Victory : SoundEvent.PointLoss, Ball.Position, 1.0f);
+                    if (!AttractMode) EmitEvent(winner == Team.Home ? SoundEvent.MatchWin : SoundEvent.PointLose, Ball.Position, 1.0f);
                     matchWon = true;
                 }
             }
@@ -751,7 +751,7 @@ namespace GallaVio.Simulation
                 if (!AttractMode)
                 {
                     EmitEvent(SoundEvent.Whistle, Ball.Position, 0.65f);
-                    EmitEvent(winner == Team.Home ? SoundEvent.PointWin : SoundEvent.PointLoss, Ball.Position, 0.85f);
+                    EmitEvent(winner == Team.Home ? SoundEvent.PointWin : SoundEvent.PointLose, Ball.Position, 0.85f);
                 }
             }
 
