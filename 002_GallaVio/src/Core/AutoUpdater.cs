@@ -148,6 +148,9 @@ public sealed class AutoUpdater
                 _status = UpdateStatus.Applying;
                 _progress = 1f;
             }
+            // The swap copies the staged file's mode too: outside Windows it must stay executable.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(tempExe, File.GetUnixFileMode(currentExe));
             LaunchSwapScript(Environment.ProcessId, tempExe, currentExe);
             lock (_gate)
                 _shouldQuit = true;
