@@ -11,9 +11,9 @@ namespace GallaVio.Rendering.Stages;
 ///
 /// Every prop stands outside the ball's walls (|x| = 12, |z| = 17), on the side strips of the
 /// island, because the ends beyond z ±17 are the chase and full-court cameras' corridor and the
-/// +x side between z -1 and 8 is the broadcast camera's. Palms whose crowns come within reach of
-/// the menu orbit (radius 16.5, height 6.6 and up) stay under 5.6 high; the taller ones lean out
-/// past it.
+/// +x side between z -1 and 8 is the broadcast camera's. Palms lean out to sea so their fronds
+/// (about 2.1 across) end outside the walls. Palms whose crowns come within reach of the menu
+/// orbit (radius 16.5, height 6.6 and up) stay under 5.6 high; the taller ones lean out past it.
 /// </summary>
 public sealed class BeachScene : IStageScene
 {
@@ -22,21 +22,22 @@ public sealed class BeachScene : IStageScene
 
     private static readonly Palm[] Palms =
     {
-        new(-13.4f, -1.0f, 5.4f, 0.9f, 0.3f),
-        new(-13.0f, 6.2f, 5.0f, 0.8f, 1.7f),
-        new(-13.2f, -8.6f, 5.6f, 1.0f, 2.9f),
-        new(-13.0f, 13.5f, 6.2f, 1.4f, 4.1f),
-        new(-12.8f, -14.5f, 6.0f, 1.4f, 5.3f),
+        new(-13.9f, -1.0f, 5.3f, 1.0f, 0.3f),
+        new(-13.9f, 6.4f, 5.0f, 1.0f, 1.7f),
+        new(-13.9f, -8.8f, 5.5f, 1.0f, 2.9f),
+        new(-13.6f, 14.0f, 6.2f, 1.4f, 4.1f),
+        new(-13.5f, -14.2f, 6.0f, 1.4f, 5.3f),
         new(14.5f, -9.0f, 5.4f, 1.0f, 0.9f),
-        new(13.2f, -14.0f, 6.4f, 1.5f, 2.2f),
-        new(13.0f, 14.0f, 6.0f, 1.4f, 3.6f),
+        new(13.6f, -14.0f, 6.4f, 1.5f, 2.2f),
+        new(13.6f, 14.0f, 6.0f, 1.4f, 3.6f),
     };
 
+    /// <summary>Each canopy tilts away from the court, so its edge stays outside the wall.</summary>
     private static readonly Umbrella[] Umbrellas =
     {
-        new(-13.6f, 2.8f, new Color(64, 214, 238, 255), 0.6f),
-        new(-13.4f, -5.0f, new Color(255, 122, 98, 255), 2.4f),
-        new(13.6f, -5.0f, new Color(156, 228, 84, 255), 4.0f),
+        new(-13.6f, 2.8f, new Color(64, 214, 238, 255), 2.7f),
+        new(-13.4f, -5.0f, new Color(255, 122, 98, 255), 3.5f),
+        new(13.6f, -5.0f, new Color(156, 228, 84, 255), 5.9f),
     };
 
     private static readonly Color Timber = new(236, 222, 204, 255);
