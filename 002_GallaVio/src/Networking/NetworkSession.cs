@@ -68,7 +68,7 @@ namespace GallaVio.Networking
             IsConnected = true;
             MatchStarted = false;
             JoinCode = GenerateRandomJoinCode();
-            LobbySettings = initialSettings.Mode is GameMode.Duel1v1 or GameMode.Squads2v2
+            LobbySettings = initialSettings.Mode is GameMode.Duel1v1 or GameMode.Team2v2
                 ? initialSettings
                 : initialSettings with { Mode = GameMode.Duel1v1 };
 
@@ -285,6 +285,96 @@ namespace GallaVio.Networking
             }
         }
 
+        /// <summary>
+        /// One frame of an online match. The host runs the fixed steps with every lobby slot's input
+        /// and sends snapshots; a client sends its input and moves the visuals between snapshots.
+        /// </summary>
+        public void StepOnlineMatch(float frameDt, ref float accumulator, VolleyballMatch match, ref PlayerInput latchedInput, Action<MatchEvent> onEvent)
+        {
+            const double SnapshotInterval = 1.0 / 30.0;
+            const double InputSendInterval = 1.0 / 30.0;
+            double now = _clock.Elapsed.TotalSeconds;
+
+            if (IsHost)
+            {
+                accumulator += frameDt;
+                Span<PlayerInput> slotInputs = stackalloc PlayerInput[4];
+                while (accumulator >= GameConfig.FixedDt)
+                {
+                    for (int i = 0; i < 4; i++)
+                    {
+                        slotInputs[i] = default;
+                        if (!Slots[i].IsHumanOccupied) continue;
+                        if (Slots[i].PeerId == LocalPeerId)
+                        {
+                            slotInputs[i] = latchedInput;
+                        }
+                        else if (_peers.TryGetValue(Slots[i].PeerId, out var peer))
+                        {
+                            // Held fields from the latest input; presses only from the latched edges,
+                            // so a press that came in one packet acts once.
+                            PlayerInput input = peer.LatestInput;
+                            input.JumpPressed = peer.LatchedEdges.JumpPressed;
+                            input.HitPressed = peer.LatchedEdges.HitPressed;
+                            input.SetPressed = peer.LatchedEdges.SetPressed;
+                            input.DivePressed = peer.LatchedEdges.DivePressed;
+                            input.CalloutPressed = peer.LatchedEdges.CalloutPressed;
+                            slotInputs[i] = input;
+                        }
+                    }
+
+                    match.StepOnlineHost(GameConfig.FixedDt, slotInputs);
+                    accumulator -= GameConfig.FixedDt;
+
+                    // One-shot presses are used by one step only, as in a local match.
+                    ClearPresses(ref latchedInput);
+                    foreach (var peer in _peers.Values) peer.LatchedEdges = default;
+
+                    foreach (var evt in match.Events)
+                    {
+                        onEvent(evt);
+                        _pendingSnapshotEvents.Add(evt);
+                    }
+                    match.ClearEvents();
+                }
+
+                // The last snapshot goes out at once: the host stops stepping when the match is over.
+                bool finished = match.State.Phase == MatchPhase.MatchFinished;
+                if (now - _lastSnapshotSendTime >= SnapshotInterval || finished)
+                {
+                    _lastSnapshotSendTime = now;
+                    byte[] snapshot = NetProtocol.WriteWorldSnapshot(++_snapshotSeq, match, _pendingSnapshotEvents);
+                    // A snapshot carries up to eight events; the rest wait for the next one.
+                    _pendingSnapshotEvents.RemoveRange(0, Math.Min(8, _pendingSnapshotEvents.Count));
+                    BroadcastToAllClients(snapshot, alsoSendViaRelay: finished);
+                }
+            }
+            else
+            {
+                if (now - _lastInputSendTime >= InputSendInterval)
+                {
+                    _lastInputSendTime = now;
+                    SendToHost(NetProtocol.WriteClientInput(LocalPeerId, ++_clientInputSeq, Stopwatch.GetTimestamp(), latchedInput));
+                    ClearPresses(ref latchedInput);
+                }
+
+                match.StepOnlineClientVisuals(frameDt);
+
+                // Events arrive with the snapshots that PollNetwork applied.
+                foreach (var evt in match.Events) onEvent(evt);
+                match.ClearEvents();
+            }
+        }
+
+        private static void ClearPresses(ref PlayerInput input)
+        {
+            input.JumpPressed = false;
+            input.HitPressed = false;
+            input.SetPressed = false;
+            input.DivePressed = false;
+            input.CalloutPressed = TeammateCallout.None;
+        }
+
         private void HandleIncomingPacket(byte[] data, IPEndPoint? remoteUdpEp, bool fromDirectUdp, double now, VolleyballMatch match)
         {
             using var ms = new MemoryStream(data);
@@ -422,7 +512,7 @@ namespace GallaVio.Networking
                             latched.HitPressed = peer.LatchedEdges.HitPressed || input.HitPressed;
                             latched.SetPressed = peer.LatchedEdges.SetPressed || input.SetPressed;
                             latched.DivePressed = peer.LatchedEdges.DivePressed || input.DivePressed;
-                            latched.CalloutPressed = input.CalloutPressed != CalloutType.None ? input.CalloutPressed : peer.LatchedEdges.CalloutPressed;
+                            latched.CalloutPressed = input.CalloutPressed != TeammateCallout.None ? input.CalloutPressed : peer.LatchedEdges.CalloutPressed;
                             peer.LatchedEdges = latched;
                         }
                     }
@@ -640,10 +730,11 @@ namespace GallaVio.Networking
             // MQTT Worldwide Relay
             _relay?.Publish(pkt);
 
-            // Fast Direct LAN Broadcast & Loopback
+            // Fast Direct LAN Broadcast & Loopback; VOLLI_LAN_BROADCAST replaces the broadcast address
             int derivedPort = GetDeterministicPortForCode(JoinCode);
             SendRawUdp(pkt, new IPEndPoint(IPAddress.Loopback, derivedPort));
-            SendRawUdp(pkt, new IPEndPoint(IPAddress.Broadcast, derivedPort));
+            var broadcast = IPAddress.TryParse(Environment.GetEnvironmentVariable("VOLLI_LAN_BROADCAST"), out var lanBroadcast) ? lanBroadcast : IPAddress.Broadcast;
+            SendRawUdp(pkt, new IPEndPoint(broadcast, derivedPort));
 
             if (_hostPublicEp != null) SendRawUdp(pkt, _hostPublicEp);
             if (_hostLanEp != null) SendRawUdp(pkt, _hostLanEp);
@@ -788,7 +879,7 @@ namespace GallaVio.Networking
                     PeerId = 0,
                     Username = "AI BOT",
                     SkinId = i == 0 ? AeroSkinId.SkyAqua : i == 1 ? AeroSkinId.EmeraldMint : i == 2 ? AeroSkinId.SunsetCoral : AeroSkinId.GoldenSun,
-                    HatId = i % 2 == 0 ? AeroHatId.None : AeroHatId.ChefToque
+                    HatId = i % 2 == 0 ? AeroHatId.None : AeroHatId.AeroVisor
                 };
             }
         }

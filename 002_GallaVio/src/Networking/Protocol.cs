@@ -77,6 +77,31 @@ public static class NetProtocol
         return ms.ToArray();
     }
 
+    public static byte[] WriteLobbyState(string joinCode, MatchSettings settings, LobbySlotInfo[] slots, bool matchStarted)
+    {
+        using MemoryStream ms = new MemoryStream(256);
+        using BinaryWriter bw = new BinaryWriter(ms);
+        bw.Write(MagicHeader);
+        bw.Write((byte)4); // CMD = Lobby State broadcast
+        bw.Write(joinCode ?? string.Empty);
+        bw.Write((byte)settings.Mode);
+        bw.Write((byte)settings.Difficulty);
+        bw.Write(settings.PointsToWin);
+        bw.Write(matchStarted);
+        bw.Write((byte)slots.Length);
+        foreach (LobbySlotInfo slot in slots)
+        {
+            bw.Write((byte)slot.SlotIndex);
+            bw.Write(slot.IsHumanOccupied);
+            bw.Write(slot.PeerId);
+            bw.Write(slot.Username ?? string.Empty);
+            bw.Write((byte)slot.SkinId);
+            bw.Write((byte)slot.HatId);
+            bw.Write((short)slot.PingMs);
+        }
+        return ms.ToArray();
+    }
+
     public static byte[] WriteSlotRequest(int peerId, int requestedSlotIndex, string username, AeroSkinId skin, AeroHatId hat)
     {
         using MemoryStream ms = new MemoryStream(64);
@@ -88,6 +113,28 @@ public static class NetProtocol
         bw.Write(SanitizeName(username));
         bw.Write((byte)skin);
         bw.Write((byte)hat);
+        return ms.ToArray();
+    }
+
+    public static byte[] WriteStartMatch(MatchSettings settings, LobbySlotInfo[] slots)
+    {
+        using MemoryStream ms = new MemoryStream(192);
+        using BinaryWriter bw = new BinaryWriter(ms);
+        bw.Write(MagicHeader);
+        bw.Write((byte)6); // CMD = Start Match
+        bw.Write((byte)settings.Mode);
+        bw.Write((byte)settings.Difficulty);
+        bw.Write(settings.PointsToWin);
+        bw.Write((byte)slots.Length);
+        foreach (LobbySlotInfo slot in slots)
+        {
+            bw.Write((byte)slot.SlotIndex);
+            bw.Write(slot.IsHumanOccupied);
+            bw.Write(slot.PeerId);
+            bw.Write(slot.Username ?? string.Empty);
+            bw.Write((byte)slot.SkinId);
+            bw.Write((byte)slot.HatId);
+        }
         return ms.ToArray();
     }
 
