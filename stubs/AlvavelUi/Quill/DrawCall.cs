@@ -1,4 +1,4 @@
-// Stand-in for the maker's Alvavel.Quill library (not available): written from the callers in this repo.
+// Stand-in replacing the maker's Alvavel.Quill library, which can't be had (see README.md): written from the game's calls.
 using Alvavel.Vector;
 
 namespace Alvavel.Quill;
