@@ -456,7 +456,7 @@ public sealed partial class GeometryData
             Detach(face);
         }
 
-        foreach (var (from, to) in map)
+        foreach (var from in map.Keys)
         {
             foreach (var edge in from.NeighborEdges())
             {
