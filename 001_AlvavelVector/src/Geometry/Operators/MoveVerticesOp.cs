@@ -1,4 +1,4 @@
-using static Alvavel.Vector.Geometry.EditingCommon;
+using static Alvavel.Vector.Geometry.Operators.EditingCommon;
 
 namespace Alvavel.Vector.Geometry.Operators;
 
