@@ -445,6 +445,107 @@ public class OperatorTests
         Assert.Equal(2, mesh.Vertices.Count(v => Float3.Distance(v.Point, F(1, 0, 0)) < 1e-4f));
     }
 
+    // ---- Rules under the operators: Polygon2D ----
+
+    private static readonly Float2[] LShape = [new(0, 0), new(2, 0), new(2, 1), new(1, 1), new(1, 2), new(0, 2)];
+
+    private static float TriangleAreas(List<Float2> points, List<int> tris, out int positive)
+    {
+        float sum = 0;
+        positive = 0;
+        for (int i = 0; i < tris.Count; i += 3)
+        {
+            float a = Polygon2D.SignedArea([points[tris[i]], points[tris[i + 1]], points[tris[i + 2]]]);
+            sum += a;
+            if (a > 0) positive++;
+        }
+        return sum;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TriangulateCoversAConcaveRingInItsWinding(bool clockwise)
+    {
+        var ring = LShape.ToList();
+        if (clockwise) ring.Reverse();
+        var tris = Polygon2D.Triangulate(ring);
+        Assert.Equal(12, tris.Count);
+        Assert.Equal(clockwise ? -3 : 3, Polygon2D.SignedArea(ring), 5);
+        Assert.Equal(Polygon2D.SignedArea(ring), TriangleAreas(ring, tris, out int positive), 4);
+        Assert.Equal(clockwise ? 0 : 4, positive);
+    }
+
+    [Fact]
+    public void TriangulateCopesWithCollinearAndRepeatedPoints()
+    {
+        var ring = new List<Float2> { new(0, 0), new(1, 0), new(2, 0), new(2, 2), new(2, 2.0000001f), new(0, 2), new(0, 1) };
+        var tris = Polygon2D.Triangulate(ring);
+        Assert.Equal(15, tris.Count);
+        Assert.Equal(4, TriangleAreas(ring, tris, out _), 4);
+        Assert.Empty(Polygon2D.Triangulate([new(0, 0), new(1, 0)]));
+    }
+
+    [Fact]
+    public void CrossingAndContainmentAreStrict()
+    {
+        Assert.True(Polygon2D.ProperIntersection(new(0, 0), new(2, 2), new(0, 2), new(2, 0), 1e-6f, out float t, out float u));
+        Assert.Equal(0.5f, t, 5);
+        Assert.Equal(0.5f, u, 5);
+        // Touching at an end, running along each other or missing is no crossing.
+        Assert.False(Polygon2D.ProperIntersection(new(0, 0), new(2, 0), new(1, 0), new(1, 2), 1e-6f, out _, out _));
+        Assert.False(Polygon2D.ProperIntersection(new(0, 0), new(2, 0), new(1, 0), new(3, 0), 1e-6f, out _, out _));
+        Assert.False(Polygon2D.ProperIntersection(new(0, 0), new(1, 1), new(2, 0), new(3, -1), 1e-6f, out _, out _));
+        Assert.True(Polygon2D.Contains(LShape, new(0.5f, 1.5f)));
+        Assert.False(Polygon2D.Contains(LShape, new(1.5f, 1.5f)));
+        Assert.True(Polygon2D.Cross(new(0, 0), new(1, 0), new(1, 1)) > 0);
+    }
+
+    // ---- Rules under the operators: PlaneRebuildOp ----
+
+    private static void RebuildFloor(GeometryData mesh, ISet<GeometryData.Edge>? deformable = null) =>
+        PlaneRebuildOp.Run(mesh, Float3.UnitY, Float3.Zero, mesh.Vertices.ToList(), [], 0, deformable);
+
+    [Fact]
+    public void RebuildLeavesASettledPlaneAlone()
+    {
+        var mesh = Mesh([F(0, 0, 0), F(0, 0, 1), F(1, 0, 1), F(1, 0, 0)], [F(1, 0, 0), F(1, 0, 1), F(2, 0, 1), F(2, 0, 0)]);
+        var faces = mesh.Faces.ToList();
+        var rings = faces.Select(f => f.NeighborVertices()).ToList();
+        RebuildFloor(mesh);
+        Assert.Equal(faces, mesh.Faces.ToList());
+        Assert.Equal(rings, faces.Select(f => f.NeighborVertices()).ToList());
+        Assert.Equal(7, mesh.Edges.Count);
+    }
+
+    [Fact]
+    public void RebuildMergesRepeatsAndCancelsBackToBackFaces()
+    {
+        var mesh = Floor();
+        var ring = mesh.Faces[0].NeighborVertices();
+        mesh.AddFace(ring, 3);
+        RebuildFloor(mesh);
+        Assert.Single(mesh.Faces);
+        ring.Reverse();
+        mesh.AddFace(ring);
+        RebuildFloor(mesh);
+        Assert.Empty(mesh.Faces);
+        Assert.Equal(4, mesh.Edges.Count);
+    }
+
+    [Fact]
+    public void RebuildSplitsCrossingsAndResolvesOverlap()
+    {
+        var mesh = Mesh([F(0, 0, 0), F(0, 0, 2), F(2, 0, 2), F(2, 0, 0)], [F(1, 0, 1), F(1, 0, 3), F(3, 0, 3), F(3, 0, 1)]);
+        RebuildFloor(mesh);
+        // Two crossings split four edges; the overlap is covered once, so the area is the union's.
+        Assert.Equal(10, mesh.Vertices.Count);
+        Assert.Equal(7, Area(mesh), 4);
+        Assert.Equal(3, mesh.Faces.Count);
+        Assert.All(mesh.Faces, f => Assert.Equal(1, f.Normal().Y, 4));
+        Assert.All(mesh.Edges, e => Assert.InRange(e.FaceCount, 1, 2));
+    }
+
     // ---- Meshes and measures ----
 
     private static Float3 F(float x, float y, float z) => new(x, y, z);

@@ -155,14 +155,25 @@ internal static class PlaneRebuildOp
 
         List<Float2> Ring2D(GeometryData.Face f) => f.NeighborVerticesEnumerable().Select(P).ToList();
 
+        // Finds one T-join or crossing and splits there. Edges and points are swept in X order, so
+        // only pairs whose extents overlap are compared.
         bool SplitOnce()
         {
             var edges = regionEdges.Where(mesh.Edges.Contains).ToList();
-            var points = edges.SelectMany(e => new[] { e.Vert1, e.Vert2 }).Distinct().ToList();
-            foreach (var e in edges)
-                foreach (var v in points)
+            var low = edges.Select(e => MathF.Min(P(e.Vert1).X, P(e.Vert2).X)).ToArray();
+            var high = edges.Select(e => MathF.Max(P(e.Vert1).X, P(e.Vert2).X)).ToArray();
+            var points = edges.SelectMany(e => new[] { e.Vert1, e.Vert2 }).Distinct().OrderBy(v => P(v).X).ToList();
+            var xs = points.Select(v => P(v).X).ToArray();
+            for (int i = 0; i < edges.Count; i++)
+            {
+                var e = edges[i];
+                int k = 0;
+                for (int step = xs.Length; step > 0; step /= 2)
+                    while (k + step <= xs.Length && xs[k + step - 1] < low[i] - Eps) k += step;
+                for (; k < xs.Length && xs[k] <= high[i] + Eps; k++)
                 {
-                    if (e.ContainsVertex(v) || refused.Contains((e, v)) || !OnInterior(P(v), P(e.Vert1), P(e.Vert2))) continue;
+                    var v = points[k];
+                    if (e.ContainsVertex(v) || !OnInterior(P(v), P(e.Vert1), P(e.Vert2)) || refused.Contains((e, v))) continue;
                     GeometryData.Vertex a = e.Vert1, b = e.Vert2;
                     if (!SplitEdgeOp.Insert(mesh, e, v))
                     {
@@ -172,10 +183,12 @@ internal static class PlaneRebuildOp
                     Replaced(e, a, v, b);
                     return true;
                 }
-            for (int i = 0; i < edges.Count; i++)
-                for (int j = i + 1; j < edges.Count; j++)
+            }
+            var order = Enumerable.Range(0, edges.Count).OrderBy(i => low[i]).ToList();
+            for (int s = 0; s < order.Count; s++)
+                for (int r = s + 1; r < order.Count && low[order[r]] <= high[order[s]]; r++)
                 {
-                    GeometryData.Edge e1 = edges[i], e2 = edges[j];
+                    GeometryData.Edge e1 = edges[order[s]], e2 = edges[order[r]];
                     if (e1.ContainsVertex(e2.Vert1) || e1.ContainsVertex(e2.Vert2)) continue;
                     if (!Polygon2D.ProperIntersection(P(e1.Vert1), P(e1.Vert2), P(e2.Vert1), P(e2.Vert2), Eps, out float t, out _)) continue;
                     GeometryData.Vertex a1 = e1.Vert1, b1 = e1.Vert2, a2 = e2.Vert1, b2 = e2.Vert2;
