@@ -1,7 +1,8 @@
-// Alvavel.Vector example: a few vector operations, a Quaternion rotation, a Plane distance and
-// (once the geometry kernel compiles) a small GeometryData box with its GeometrySnapshot counts.
+// Alvavel.Vector example: a few vector operations, a Quaternion rotation, a Plane distance and a
+// small GeometryData box with its GeometrySnapshot counts.
 using System.Globalization;
 using Alvavel.Vector;
+using Alvavel.Vector.Geometry;
 
 var inv = CultureInfo.InvariantCulture;
 string S(Float3 v) => v.ToString("0.###;-0.###;0", NumberFormatInfo.InvariantInfo);
@@ -33,4 +34,13 @@ var p = new Float3(2, 5, -1);
 Console.WriteLine($"distance(p)      = {floor.GetSignedDistanceToPoint(p).ToString(inv)}");
 Console.WriteLine($"closest(p)       = {S(floor.ClosestPointOnPlane(p))}");
 
-// Geometry: pending until GeometryData lands in the library.
+// A unit box: eight corners, six quads wound counter-clockwise seen from outside.
+var mesh = new GeometryData();
+var c = new List<GeometryData.Vertex>();
+for (int i = 0; i < 8; i++)
+    c.Add(mesh.AddVertex(new Float3(i & 1, (i >> 1) & 1, (i >> 2) & 1)));
+int[][] quads = [[0, 2, 3, 1], [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5]];
+foreach (var q in quads)
+    mesh.AddFace([.. q.Select(i => c[i])]);
+var snapshot = mesh.Capture();
+Console.WriteLine($"box: {snapshot.VertexCount} vertices, {mesh.Edges.Count} edges, {snapshot.FaceCount} faces");
