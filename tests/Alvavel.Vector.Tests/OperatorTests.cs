@@ -421,6 +421,19 @@ public class OperatorTests
         Assert.Equal(12, mesh.Edges.Count);
     }
 
+    [Fact]
+    public void PushPullFlushOntoABiggerFaceJoinsTheSolids()
+    {
+        var mesh = Cube();
+        Box(F(2, -1, -1), F(3, 2, 2), mesh);
+        PushPullOp.PushPull(mesh, [mesh.Faces[1]], 1, false);
+        // The cap cancels against the face it lands on, which keeps the rest as pieces around a
+        // hole joined by hidden edges; the new walls absorb the old sides.
+        AssertSolid(mesh, 1 + 1 + 9, 12);
+        Assert.Equal(2, mesh.Edges.Count(e => e.IsHidden));
+        Assert.Equal(2, mesh.Faces.Count(f => f.Normal().X < -0.999f && f.NeighborVertices().All(v => v.Point.X > 1.5f)));
+    }
+
     // ---- VertexWeldOp ----
 
     [Fact]
