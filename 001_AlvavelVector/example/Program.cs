@@ -18,7 +18,7 @@ Console.WriteLine($"angle(a, b) deg  = {(Float3.AngleBetween(a, b) * 180 / MathF
 Console.WriteLine($"slerp(a, b, 0.5) = {S(Float3.Slerp(a, b, 0.5f))}");
 Console.WriteLine($"a.ZYX swizzle    = {S(a.ZYX)}");
 Console.WriteLine($"Double2 reflect  = {Double2.Reflect(new Double2(1, -1), Double2.UnitY).ToString("0.###", NumberFormatInfo.InvariantInfo)}");
-Console.WriteLine($"(Int2)(2.7,-2.7) = {((Int2)new Float2(2.7f, -2.7f)).ToString(null, NumberFormatInfo.InvariantInfo)}");
+Console.WriteLine($"(Int2)(2.7,-2.7) = {((Int2)new Float2(2.7f, -2.7f)).ToString("G", NumberFormatInfo.InvariantInfo)}");
 
 // A quarter turn about Z carries X onto Y; the shortest arc carries a onto b's direction.
 var quarter = Quaternion.AxisAngle(Float3.UnitZ, MathF.PI / 2);
