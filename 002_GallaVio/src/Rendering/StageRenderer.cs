@@ -63,10 +63,10 @@ public sealed class StageRenderer
         assets.DrawUnitPlane(new Vector3(0f, OceanY, 0f), new Vector2(oceanSize, oceanSize), Color.White,
             oceanSize / 8f, oceanSize / 8f, assets.OceanTex);
 
-        // Mode 4: beach sand with the wet shoreline; mode 3: the court's clearcoat sheen.
+        // Mode 4: beach sand with the wet shoreline, for the dunes and the court alike (the
+        // clearcoat sheen of mode 3 washes the flat court sand out to white).
         lighting.SetMaterialMode(4);
         assets.DrawBeachDunesApron(Color.White);
-        lighting.SetMaterialMode(3);
         assets.DrawBeachCourtSand(Color.White);
 
         lighting.SetMaterialMode(0);
