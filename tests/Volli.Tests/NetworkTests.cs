@@ -112,6 +112,7 @@ public class NetworkTests
         foreach (var p in hostMatch.Players.Where(p => p.IsHuman))
             Assert.True(Vector3.Distance(p.Position, clientMatch.Players.Single(c => c.Id == p.Id).Position) < 0.25f);
         Assert.Equal(hostMatch.State.Phase, clientMatch.State.Phase);
+        Assert.True(Vector3.Distance(hostMatch.Wind.CurrentWind, clientMatch.Wind.CurrentWind) < 0.3f);
         // The client's own start whistle, and the host's, carried by a snapshot.
         Assert.Contains(hostEvents, e => e.Sound == SoundEvent.Whistle);
         Assert.True(clientEvents.Count(e => e.Sound == SoundEvent.Whistle) >= 2);

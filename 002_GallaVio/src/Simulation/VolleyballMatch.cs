@@ -904,8 +904,8 @@ namespace GallaVio.Simulation
             sbyte winnerTeam = br.ReadSByte();
             State.Winner = winnerTeam < 0 ? null : (Team)winnerTeam;
 
-            // 2. Ball
-            Networking.NetProtocol.ReadVec3(br);
+            // 2. Wind (the client doesn't step its own), then the ball
+            Wind.ApplyRemote(Networking.NetProtocol.ReadVec3(br));
             Ball.IsLive = br.ReadBoolean();
             var ballPos = Networking.NetProtocol.ReadVec3(br);
             var ballVel = Networking.NetProtocol.ReadVec3(br);

@@ -60,6 +60,15 @@ namespace GallaVio.Simulation
             UpdateWindVector();
         }
 
+        /// <summary>Takes the host's wind on an online client.</summary>
+        public void ApplyRemote(Vector3 wind)
+        {
+            CurrentWind = wind;
+            WindSpeed = wind.Length();
+            if (WindSpeed > 1e-4f)
+                WindDirection = wind / WindSpeed;
+        }
+
         private void UpdateWindVector()
         {
             // Multi-layered gust (sine harmonics) – independent smooth drift.
