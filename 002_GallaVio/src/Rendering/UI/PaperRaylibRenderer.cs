@@ -495,6 +495,7 @@ void main()
         Raylib_cs.Rlgl.ActiveTextureSlot(0);
         Raylib_cs.Rlgl.DisableTexture();
         Raylib_cs.Rlgl.DisableShader();
+        Raylib_cs.Rlgl.SetBlendMode(Raylib_cs.BlendMode.Alpha);
         Raylib_cs.Rlgl.EnableBackfaceCulling();
         Raylib_cs.Rlgl.EnableDepthMask();
         Raylib_cs.Rlgl.EnableDepthTest();
