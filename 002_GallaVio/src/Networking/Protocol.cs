@@ -91,12 +91,7 @@ public static class NetProtocol
         bw.Write((byte)slots.Length);
         foreach (LobbySlotInfo slot in slots)
         {
-            bw.Write((byte)slot.SlotIndex);
-            bw.Write(slot.IsHumanOccupied);
-            bw.Write(slot.PeerId);
-            bw.Write(slot.Username ?? string.Empty);
-            bw.Write((byte)slot.SkinId);
-            bw.Write((byte)slot.HatId);
+            WriteSlot(bw, slot);
             bw.Write((short)slot.PingMs);
         }
         return ms.ToArray();
@@ -127,15 +122,19 @@ public static class NetProtocol
         bw.Write(settings.PointsToWin);
         bw.Write((byte)slots.Length);
         foreach (LobbySlotInfo slot in slots)
-        {
-            bw.Write((byte)slot.SlotIndex);
-            bw.Write(slot.IsHumanOccupied);
-            bw.Write(slot.PeerId);
-            bw.Write(slot.Username ?? string.Empty);
-            bw.Write((byte)slot.SkinId);
-            bw.Write((byte)slot.HatId);
-        }
+            WriteSlot(bw, slot);
         return ms.ToArray();
+    }
+
+    /// <summary>The slot fields that the lobby state and the start match share, in the readers' order.</summary>
+    private static void WriteSlot(BinaryWriter bw, LobbySlotInfo slot)
+    {
+        bw.Write((byte)slot.SlotIndex);
+        bw.Write(slot.IsHumanOccupied);
+        bw.Write(slot.PeerId);
+        bw.Write(slot.Username ?? string.Empty);
+        bw.Write((byte)slot.SkinId);
+        bw.Write((byte)slot.HatId);
     }
 
     public static byte[] WriteClientInput(int peerId, uint seq, long clientTimestampTicks, in PlayerInput input)
