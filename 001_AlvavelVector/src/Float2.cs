@@ -15,8 +15,6 @@ public struct Float2 : IEquatable<Float2>
         Y = y;
     }
 
-    public static Float2 Zero => new(0, 0);
-
     public static Float2 operator +(Float2 a, Float2 b) => new(a.X + b.X, a.Y + b.Y);
 
     public static Float2 operator -(Float2 a, Float2 b) => new(a.X - b.X, a.Y - b.Y);
