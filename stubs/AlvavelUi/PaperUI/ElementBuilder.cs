@@ -125,9 +125,6 @@ public readonly struct ElementBuilder
     /// <summary>Cuts text that does not fit and ends it with an ellipsis.</summary>
     public ElementBuilder TextTruncate(bool truncate) { Element.Truncate = truncate; return this; }
 
-    /// <summary>Scales the element and its children about its centre (a style value, usually set per state).</summary>
-    public ElementBuilder Scale(float s) { Element.Style.Scale = s; return this; }
-
     /// <summary>Animates a style property towards each new value over <paramref name="duration"/> seconds.</summary>
     public ElementBuilder Transition(GuiProp prop, float duration, Func<float, float>? easing = null)
     {

@@ -51,7 +51,6 @@ public sealed class Canvas
     public uint[] IndexBuffer => _indices;
     public int VertexCount { get; private set; }
     public int IndexCount { get; private set; }
-    public IReadOnlyList<DrawCall> DrawCalls => _calls;
 
     public Canvas(ICanvasRenderer renderer, FontAtlasSettings? settings = null)
     {
@@ -106,20 +105,11 @@ public sealed class Canvas
 
     public void Scale(float sx, float sy) => _state.Transform = _state.Transform.Then(new Transform2D(sx, 0, 0, sy, 0, 0));
 
-    public void ResetTransform() => _state.Transform = Transform2D.Identity;
-
     public void SetFillColor(Color32 color) => _state.FillColor = color;
-
-    public void SetFillColor(Color color) => _state.FillColor = ToColor32(color);
 
     public void SetStrokeColor(Color32 color) => _state.StrokeColor = color;
 
-    public void SetStrokeColor(Color color) => _state.StrokeColor = ToColor32(color);
-
     public void SetStrokeWidth(float width) => _state.StrokeWidth = width;
-
-    /// <summary>Opacity multiplied into everything drawn after it.</summary>
-    public void SetGlobalAlpha(float alpha) => _state.Alpha = Math.Clamp(alpha, 0f, 1f);
 
     /// <summary>Fills with a gradient from c1 at (x1,y1) to c2 at (x2,y2), instead of the fill colour.</summary>
     public void SetLinearBrush(float x1, float y1, float x2, float y2, Color32 c1, Color32 c2)
@@ -163,8 +153,6 @@ public sealed class Canvas
         }
         _state.Scissor = box;
     }
-
-    public void ResetScissor() => _state.Scissor = NoScissor;
 
     // ---- Path ---------------------------------------------------------------------------------
 
@@ -568,8 +556,4 @@ public sealed class Canvas
         float a = c.A / 255f * alpha;
         return new Color32((byte)(c.R * a + 0.5f), (byte)(c.G * a + 0.5f), (byte)(c.B * a + 0.5f), (byte)(a * 255f + 0.5f));
     }
-
-    private static Color32 ToColor32(Color c)
-        => new((byte)(Math.Clamp(c.R, 0f, 1f) * 255f + 0.5f), (byte)(Math.Clamp(c.G, 0f, 1f) * 255f + 0.5f),
-               (byte)(Math.Clamp(c.B, 0f, 1f) * 255f + 0.5f), (byte)(Math.Clamp(c.A, 0f, 1f) * 255f + 0.5f));
 }

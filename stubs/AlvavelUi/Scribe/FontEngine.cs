@@ -47,7 +47,7 @@ public sealed class FontEngine
     public float GetLineHeight(FontFile font, float fontSize) => (font.Ascent - font.Descent) * font.ScaleForSize(fontSize);
 
     /// <summary>Distance from the top of the line to the baseline.</summary>
-    public float GetAscent(FontFile font, float fontSize) => font.Ascent * font.ScaleForSize(fontSize);
+    private float GetAscent(FontFile font, float fontSize) => font.Ascent * font.ScaleForSize(fontSize);
 
     /// <summary>
     /// Walks a single line from the pen at x 0 with the top of the line at y 0 and returns its advance

@@ -7,8 +7,6 @@ namespace Alvavel.Scribe;
 /// <summary>A TrueType/OpenType font loaded from a file and parsed by StbTrueTypeSharp.</summary>
 public sealed class FontFile
 {
-    public string Path { get; }
-
     internal readonly stbtt_fontinfo Info;
     /// <summary>Ascent and descent (negative) in font units.</summary>
     internal readonly int Ascent, Descent;
@@ -16,7 +14,6 @@ public sealed class FontFile
     /// <summary>Loads and parses the font; throws when the file is missing or is not a usable font.</summary>
     public unsafe FontFile(string path)
     {
-        Path = path;
         byte[] data = File.ReadAllBytes(path);
         // stb_truetype does no range checks, so the table directory is checked against the file
         // before it is handed over.

@@ -32,8 +32,6 @@ internal readonly struct PlaneFrame
         return new Float2(Float3.Dot(d, U), Float3.Dot(d, V));
     }
 
-    internal Float3 To3D(Float2 point) => Origin + U * point.X + V * point.Y;
-
     /// <summary>Signed distance from the plane, positive on the side the normal points to.</summary>
     internal float Distance(Float3 point) => Float3.Dot(point - Origin, Normal);
 }
