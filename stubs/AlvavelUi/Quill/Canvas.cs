@@ -15,7 +15,7 @@ public sealed class Canvas
     {
         public Transform2D Transform;
         public Color32 FillColor, StrokeColor;
-        public float StrokeWidth, Alpha;
+        public float StrokeWidth;
         public Brush Brush;
         public Transform2D BrushInverse;
         public object? Texture;
@@ -94,7 +94,6 @@ public sealed class Canvas
             FillColor = new Color32(255, 255, 255, 255),
             StrokeColor = new Color32(0, 0, 0, 255),
             StrokeWidth = 1f,
-            Alpha = 1f,
             BrushInverse = Transform2D.Identity,
             TextureInverse = Transform2D.Identity,
             Scissor = NoScissor,
@@ -251,7 +250,7 @@ public sealed class Canvas
     /// <summary>Fills every closed or open sub-path of the current path with the fill paint.</summary>
     public void Fill()
     {
-        Color32 color = Premultiply(_state.Brush.Type == BrushType.None ? _state.FillColor : new Color32(255, 255, 255, 255), _state.Alpha);
+        Color32 color = Premultiply(_state.Brush.Type == BrushType.None ? _state.FillColor : new Color32(255, 255, 255, 255), 1f);
         var draw = new DrawState(_state.Brush, _state.BrushInverse, _state.Texture, _state.TextureInverse,
             Text.FontEngine.AtlasTexture, _state.Scissor);
         float half = 0.5f / FramebufferScale;
@@ -289,7 +288,7 @@ public sealed class Canvas
     {
         float aa = 1f / FramebufferScale;
         float width = _state.StrokeWidth * TransformScale();
-        float alpha = _state.Alpha;
+        float alpha = 1f;
         if (width < aa)
         {
             // Hairlines are drawn one pixel wide and faded by their true width.
@@ -345,7 +344,7 @@ public sealed class Canvas
         float width = Text.FontEngine.Layout(text, font, fontSize, letterSpacing, _glyphs);
         if (_glyphs.Count == 0)
             return width;
-        Color32 c = Premultiply(color, _state.Alpha);
+        Color32 c = Premultiply(color, 1f);
         var draw = new DrawState(default, Transform2D.Identity, null, Transform2D.Identity,
             Text.FontEngine.AtlasTexture, _state.Scissor);
         EnsureCapacity(_glyphs.Count * 4, _glyphs.Count * 6);
