@@ -222,21 +222,13 @@ namespace Alvavel.Vector
             Double2 rn = Normalize(b);
             double dot = Dot(ln, rn);
 
-            // When the directions are more than 90 degrees apart, rn is negated so the shorter arc
-            // is taken; the direction reached at t = 1 is then that of -b.
-            if (dot < 0.0f)
-            {
-                rn = -rn;
-                dot = -dot;
-            }
-
             const double DOT_THRESHOLD = 0.999999999999999;
             // Near-parallel directions make sinTheta0 tend to zero and the sine weights blow up,
             // so this branch blends the unit directions linearly and renormalizes instead.
             if (dot > DOT_THRESHOLD)
                 return Normalize(ln + t * (rn - ln)) * Maths.Lerp(Length(a), Length(b), t);
 
-            double theta0 = Math.Acos(Maths.Abs(dot));
+            double theta0 = Math.Acos(Maths.Clamp(dot, -1.0, 1.0));
             double sinTheta0 = Math.Sin(theta0);
             // Weight for ln is sin((1 - t)·θ0) / sin θ0. With ln = (1,0), rn = (0,1) and t = 0.5,
             // both weights are sin(π/4) / 1 ≈ 0.7071, giving direction (0.7071, 0.7071).

@@ -337,13 +337,6 @@ public struct Double3 : IEquatable<Double3>, IFormattable
         var na = Normalize(a);
         var nb = Normalize(b);
         var dot = Dot(na, nb);
-        // Flipping nb when the angle is over 90 degrees keeps dot in 0..1. That keeps theta below
-        // within a quarter turn and keeps sinTheta positive.
-        if (dot < 0.0)
-        {
-            nb = -nb;
-            dot = -dot;
-        }
         // As the directions approach parallel, sinTheta tends to zero and the weights below would
         // divide by it. Past this threshold a normalized linear blend of the directions is used
         // instead.
@@ -351,7 +344,7 @@ public struct Double3 : IEquatable<Double3>, IFormattable
             return Normalize(na + t * (nb - na)) * Maths.Lerp(Length(a), Length(b), t);
         // Example: na = (1,0,0), nb = (0,1,0) and t = 0.5 give theta = π/2 and sinTheta = 1. Then
         // wa = wb = sin(π/4) ≈ 0.7071, so the direction is (0.7071, 0.7071, 0).
-        var theta = Math.Acos(Maths.Abs(dot));
+        var theta = Math.Acos(Maths.Clamp(dot, -1.0, 1.0));
         var sinTheta = Math.Sin(theta);
         var wa = Math.Sin((1.0 - t) * theta) / sinTheta;
         var wb = Math.Sin(t * theta) / sinTheta;

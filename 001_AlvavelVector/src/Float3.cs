@@ -342,19 +342,12 @@ public partial struct Float3 : IEquatable<Float3>, IFormattable
         Float3 n2 = Normalize(b);
         float dot = Dot(n1, n2);
 
-        // Adjust the sign of n2
-        if (dot < 0.0f)
-        {
-            n2 = -n2;
-            dot = -dot;
-        }
-
         // Near-parallel directions make sinTheta nearly 0 and the weights below unstable, so this
         // branch interpolates linearly and renormalises.
         if (dot > 0.999999f)
             return Normalize(n1 + t * (n2 - n1)) * Maths.Lerp(Length(a), Length(b), t);
 
-        float theta = MathF.Acos(Maths.Abs(dot));
+        float theta = MathF.Acos(Maths.Clamp(dot, -1f, 1f));
         float sinTheta = MathF.Sin(theta);
         // These are the arc weights. At 90 degrees and t = 0.5 both equal sin(45°), about 0.7071,
         // so the combined direction stays unit length.

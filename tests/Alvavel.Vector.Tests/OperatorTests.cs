@@ -247,6 +247,14 @@ public class OperatorTests
         var rim = mesh.Edges.Where(e => e.FaceCount == 1).ToList();
         Assert.Equal(1, FillLoopOp.FillLoop(mesh, rim, 2));
         AssertSolid(mesh, 1, 6);
+
+        // An L-shaped loop beside a floor face, whose chain the floor turns round so that the
+        // reflex corner (3, 0, 1) leads, is filled facing the floor's way.
+        var floor = Floor();
+        var l = new[] { F(3, 0, 2), F(2, 0, 2), F(2, 0, 0), F(4, 0, 0), F(4, 0, 1), F(3, 0, 1) }.Select(floor.GetOrCreateVertex).ToList();
+        var loop = l.Select((v, i) => floor.AddEdge(v, l[(i + 1) % 6])!).ToList();
+        Assert.Equal(1, FillLoopOp.FillLoop(floor, loop, 0));
+        Assert.All(floor.Faces, f => Assert.Equal(1, f.Normal().Y, 4));
     }
 
     [Fact]

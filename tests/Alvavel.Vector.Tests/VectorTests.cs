@@ -212,6 +212,7 @@ public class VectorTests
         Near(Float3.UnitX, Float3.Slerp(Float3.UnitX, Float3.UnitY, -1f));
         // Unclamped t runs on along the arc: t = 2 over a right angle lands on -X.
         Near(-Float3.UnitX, Float3.SlerpUnclamped(Float3.UnitX, Float3.UnitY, 2f));
+        Near(new Float3(-h, h, 0), Float3.Slerp(Float3.UnitX, new Float3(-h, h, 0), 1f));
         // Parallel inputs take the linear branch.
         Near(new Float3(1.5f, 0, 0), Float3.Slerp(Float3.UnitX, new Float3(2, 0, 0), 0.5f));
         Near(new Float3(0, 0, 3), Float3.SlerpUnclamped(new Float3(0, 0, 1), new Float3(0, 0, 2), 2f));
@@ -225,13 +226,14 @@ public class VectorTests
         Near(Double2.UnitY, Double2.Slerp(Double2.UnitX, Double2.UnitY, 5));
         Near(-Double2.UnitX, Double2.SlerpUnclamped(Double2.UnitX, Double2.UnitY, 2));
         Near(new Double2(1.5, 0), Double2.Slerp(Double2.UnitX, new Double2(2, 0), 0.5));
-        // Over 90 degrees apart the far direction is flipped, so t = 1 reaches the direction of -b.
-        Near(new Double2(h, -h), Double2.Slerp(Double2.UnitX, new Double2(-1, 1), 1) / Math.Sqrt(2));
+        // Over 90 degrees apart the arc still ends on b.
+        Near(new Double2(-h, h), Double2.Slerp(Double2.UnitX, new Double2(-h, h), 1));
 
         Near(new Double3(0, 3 * h, 3 * h), Double3.Slerp(new Double3(0, 2, 0), new Double3(0, 0, 4), 0.5));
         Near(Double3.UnitZ, Double3.Slerp(Double3.UnitY, Double3.UnitZ, 3));
         Near(-Double3.UnitY, Double3.SlerpUnclamped(Double3.UnitY, Double3.UnitZ, 2));
         Near(new Double3(0, 0, 2.5), Double3.Slerp(Double3.UnitZ, new Double3(0, 0, 4), 0.5));
+        Near(new Double3(0, -h, h), Double3.Slerp(Double3.UnitY, new Double3(0, -h, h), 1));
     }
 
     [Fact]

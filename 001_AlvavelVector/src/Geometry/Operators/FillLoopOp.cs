@@ -20,14 +20,14 @@ internal static class FillLoopOp
         {
             var connected = mesh.FindEdge(chain[i], chain[(i + 1) % chain.Count]);
             if (connected?.Loop == null) continue;
-            // The first edge that already has a face decides direction: the chain is reversed so
-            // the new face runs that edge the opposite way.
-            if (connected.Loop.Vert == chain[i]) chain.Reverse();
+            // The first edge that already has a face decides direction: the chain, and with it the
+            // loop normal, is reversed so the new face runs that edge the opposite way.
+            if (connected.Loop.Vert == chain[i]) { chain.Reverse(); continuity = -continuity; }
             break;
         }
-        // The tiny continuity term tilts the corner normal towards the loop normal so collinear
-        // corner points do not give a zero vector.
-        var frame = new PlaneFrame(Float3.Normalize(Float3.Cross(chain[1].Point - chain[0].Point, chain[^1].Point - chain[0].Point) + continuity * 1e-6f), chain[0].Point);
+        // The frame lies on the loop normal, so a reflex or collinear first corner cannot turn it
+        // against the chain's direction.
+        var frame = new PlaneFrame(continuity, chain[0].Point);
         var points = chain.Select(v => frame.To2D(v.Point)).ToList();
         if (Polygon2D.SignedArea(points) < 0) { chain.Reverse(); points.Reverse(); }
         // Loops flat within 0.0002 get one n-gon; others are split into triangles with hidden
