@@ -59,11 +59,12 @@ internal static class Program
         }
 
         using var synth = new SoundSynth { Muted = gfx.Muted };
-        using var lightingShader = new LightingShader();
-        using var postProcess = new PostProcessShader();
-        using var assets = new ProceduralAssets(lightingShader);
-        using var fonts = new UiFonts();
-        using var paperUiHost = new PaperUiHost();
+        // The GL resources are released by hand before CloseWindow, while their context lives.
+        var lightingShader = new LightingShader();
+        var postProcess = new PostProcessShader();
+        var assets = new ProceduralAssets(lightingShader);
+        var fonts = new UiFonts();
+        var paperUiHost = new PaperUiHost();
         using var netSession = new NetworkSession();
 
         var match = new VolleyballMatch();
@@ -170,6 +171,11 @@ internal static class Program
             Raylib.EndDrawing();
         }
 
+        paperUiHost.Dispose();
+        fonts.Dispose();
+        assets.Dispose();
+        postProcess.Dispose();
+        lightingShader.Dispose();
         Raylib.CloseWindow();
     }
 
@@ -616,7 +622,8 @@ internal static class Program
     private static GraphicsSettings ApplyGraphicsChange(GraphicsSettings prev, GraphicsSettings next, SoundSynth audio)
     {
         // Only the settings that changed touch the window. ToggleBorderlessWindowed is a toggle,
-        // so calling it when Fullscreen has not changed would flip the mode wrongly.
+        // so it is called only when the window's mode differs from the new Fullscreen (instances
+        // 1 and 2 start windowed whatever was saved).
         if (prev.FpsLimit != next.FpsLimit)
         {
             Raylib.SetTargetFPS(next.FpsLimit);
@@ -626,7 +633,7 @@ internal static class Program
             if (next.VSync) Raylib.SetWindowState(ConfigFlags.VSyncHint);
             else Raylib.ClearWindowState(ConfigFlags.VSyncHint);
         }
-        if (prev.Fullscreen != next.Fullscreen)
+        if (next.Fullscreen != Raylib.IsWindowState(ConfigFlags.BorderlessWindowMode))
         {
             Raylib.ToggleBorderlessWindowed();
         }

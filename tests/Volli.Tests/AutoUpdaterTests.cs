@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Text.Json;
 using GallaVio.Core;
 using Xunit;
 
@@ -46,8 +48,10 @@ public class AutoUpdaterTests
         }
     }
 
-    [Fact]
-    public void ChecksumMismatchFailsAndLeavesNothingBehind()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ChecksumMismatchOrNoChecksumFailsAndLeavesNothingBehind(bool manifestHasChecksum)
     {
         // The download only runs from an apphost (under `dotnet` it stops at "Dev mode"), so this
         // test runs the updater in this test assembly's own apphost, with a temp folder of its own.
@@ -56,6 +60,16 @@ public class AutoUpdaterTests
         using var server = new UpdateServer.UpdateServer(file, "9.2.0", Interlocked.Increment(ref _nextPort));
         File.AppendAllText(file, " tampered after the manifest was made");
         string temp = Directory.CreateTempSubdirectory().FullName;
+        // The same download, named by a manifest that has no sha256 field.
+        using var bare = new HttpListener();
+        string bareUrl = $"http://127.0.0.1:{Interlocked.Increment(ref _nextPort)}/";
+        bare.Prefixes.Add(bareUrl);
+        bare.Start();
+        _ = Task.Run(() =>
+        {
+            using var response = bare.GetContext().Response;
+            response.OutputStream.Write(JsonSerializer.SerializeToUtf8Bytes(new { version = "9.2.0", url = server.ManifestUrl.Replace("api/version", "download/" + Path.GetFileName(file)) }));
+        });
         try
         {
             var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Volli.Tests"), "update")
@@ -63,7 +77,7 @@ public class AutoUpdaterTests
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
             };
-            start.Environment["VOLLI_UPDATE_URL"] = server.ManifestUrl;
+            start.Environment["VOLLI_UPDATE_URL"] = manifestHasChecksum ? server.ManifestUrl : bareUrl;
             start.Environment["TMPDIR"] = temp;
             using var child = Process.Start(start)!;
             string output = child.StandardOutput.ReadToEnd();

@@ -91,6 +91,9 @@ public class MatchTests
             match.StartNewMatch(new MatchSettings(GameMode.Duel1v1, StageType.Beach, Difficulty.Casual, 5));
             Player server = match.GetCurrentServer(), receiver = match.Players.Single(p => !p.IsHuman);
             Assert.Same(match.HumanPlayer, server);
+            // Without explicit aim, the stick pulled back takes the short depth shorter still.
+            var backStick = new PlayerInput { MoveXZ = new Vector2(0f, server.SideSign) };
+            Assert.Equal(-server.SideSign * 2.0f, ShotSolver.ComputeAimPoint(server, backStick, 4.2f).Y, 3);
             Ball ball = match.Ball;
             bool tossed = false;
 
@@ -123,6 +126,24 @@ public class MatchTests
             return;
         }
         Assert.Fail("no serve scored in four tries");
+    }
+
+    [Fact]
+    public void CasualBot_KeepsItsJumpSetChoiceForTheWholeTouch()
+    {
+        var match = new VolleyballMatch();
+        match.StartNewMatch(new MatchSettings(GameMode.Duel1v1, StageType.Beach, Difficulty.Casual, 5));
+        Player bot = match.Players.Single(p => !p.IsHuman);
+        // A third touch of the bot's side, falling 2 m from the net, right above the bot.
+        var state = match.State;
+        (state.Phase, state.RallyHits, state.LastTouchTeam, state.TouchesOnSide, state.IsServeRally) = (MatchPhase.Rally, 2, bot.Team, 2, false);
+        var spot = new Vector3(0f, 0f, bot.SideSign * 2f);
+        bot.Position = spot + new Vector3(0f, 0f, bot.SideSign * 0.2f);
+        (match.Ball.Position, match.Ball.Velocity) = (spot + new Vector3(0f, 3f, 0f), Vector3.Zero);
+        var landing = new BallLandingPrediction(true, spot, 0.5f, true, bot.Team);
+        var ai = new AiController();
+        var jumps = Enumerable.Range(0, 40).Select(_ => ai.ComputeInput(bot, match.Players, match.Ball, state, match.Settings, landing, Dt).JumpPressed);
+        Assert.Single(jumps.Distinct());
     }
 
     [Fact]

@@ -131,7 +131,10 @@ public class NetworkTests
         using var relay = new MqttRendezvousRelay();
         relay.ConnectInBackground(host.JoinCode);
         const int peerId = 4242;
-        relay.Publish(NetProtocol.WriteHelloJoin(peerId, host.JoinCode, "RELAYED", AeroSkinId.SunsetCoral, AeroHatId.BubbleHalo, "", ""));
+        byte[] hello = NetProtocol.WriteHelloJoin(peerId, host.JoinCode, "RELAYED", AeroSkinId.SunsetCoral, AeroHatId.BubbleHalo, "", "");
+        // A truncated copy ahead of it is dropped, and the session goes on.
+        relay.Publish(hello[..7]);
+        relay.Publish(hello);
 
         bool welcomed = false;
         Assert.True(Pump(() => welcomed, () =>
@@ -146,6 +149,29 @@ public class NetworkTests
         }));
         Assert.True(relay.IsConnected);
         Assert.Contains(host.Slots, s => s.PeerId == peerId && s.Username == "RELAYED" && s.HatId == AeroHatId.BubbleHalo);
+    }
+
+    [Fact]
+    public void ClientInANewLobby_AppliesTheNewHostsSnapshotsFromTheFirst()
+    {
+        var profile = new PlayerProfile();
+        using var client = new NetworkSession();
+        var clientMatch = new VolleyballMatch();
+        var hostMatch = new VolleyballMatch();
+        hostMatch.State.HomeScore = 3;
+        // A first lobby's host is far into its count; a second, new host starts again at 1.
+        foreach (var (code, seq) in new[] { ("SEQFAR", 20000u), ("SEQNEW", 1u) })
+        {
+            client.JoinLobby(code, profile);
+            using var relay = new MqttRendezvousRelay();
+            relay.ConnectInBackground(code);
+            clientMatch.State.HomeScore = 0;
+            Assert.True(Pump(() => clientMatch.State.HomeScore == 3, () =>
+            {
+                if (relay.IsConnected) relay.Publish(NetProtocol.WriteWorldSnapshot(seq, hostMatch, []));
+                client.PollNetwork(profile, clientMatch);
+            }), code);
+        }
     }
 
     [Fact]

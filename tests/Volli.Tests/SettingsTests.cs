@@ -118,6 +118,12 @@ public class SettingsTests
         Assert.Equal(PlayerProfile.Skins[^1].Id, bought.EquippedSkin);
         Assert.Equal(1000 - PlayerProfile.Skins[^1].Cost, bought.AeroCoins);
 
+        // An unreadable profile gives a fresh one and is kept aside, not lost.
+        string path = Path.Combine(GameConfig.DataDirectory, "profile.json");
+        File.WriteAllText(path, "{ \"AeroCoins\": 9");
+        Assert.NotEqual(bought.AeroCoins, PlayerProfile.Load().AeroCoins);
+        Assert.Equal("{ \"AeroCoins\": 9", File.ReadAllText(path + ".bak"));
+
         // Short of the price nothing changes.
         var poor = new PlayerProfile { AeroCoins = 100 };
         Assert.False(poor.TryBuyOrEquipSkin(AeroSkinId.GoldenSun));

@@ -137,7 +137,8 @@ public sealed class AutoUpdater
                         lock (_gate) _progress = Math.Clamp(read / (float)total, 0f, 1f);
                 }
             }
-            if (!string.IsNullOrWhiteSpace(manifest.Sha256) && !string.Equals(ComputeSha256Hex(tempExe), manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            // A manifest without a checksum is refused like a wrong one: nothing unverified is applied.
+            if (string.IsNullOrWhiteSpace(manifest.Sha256) || !string.Equals(ComputeSha256Hex(tempExe), manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 TryDelete(tempExe);
                 SetError("Checksum mismatch");

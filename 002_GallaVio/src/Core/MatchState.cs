@@ -68,6 +68,7 @@ public sealed class MatchState
         CalloutTeam = null;
         LastShotSpeedKmh = 0f;
         ShotSpeedDisplayTimer = 0f;
+        LastDisplayedShotKind = HitKind.None;
         ActivePartnerCommand = TeammateCallout.None;
         PartnerCommandTimer = 0f;
         RequestedSetLaneX = 0f;

@@ -123,7 +123,8 @@ public sealed class PlayerProfile
                 }
             }
         }
-        catch { }
+        // An unreadable profile is copied aside before the fresh one is saved over it.
+        catch { try { File.Copy(ProfilePath, ProfilePath + ".bak", true); } catch { } }
 
         // Instances 1 and 2 get fixed names and different starter looks so two local instances can
         // be told apart; any other instance gets a random name.

@@ -129,6 +129,7 @@ namespace GallaVio.Networking
             _hostPublicEp = null;
             _hostLanEp = null;
             _hostDirectUdpConfirmed = false;
+            _latestReceivedSnapshotSeq = 0;
 
             try { _relay?.Dispose(); } catch { }
             _relay = null;
@@ -243,7 +244,9 @@ namespace GallaVio.Networking
             {
                 while (_relay.IncomingPackets.TryDequeue(out byte[]? pkt))
                 {
-                    if (pkt.Length >= 5) HandleIncomingPacket(pkt, null, fromDirectUdp: false, now, match);
+                    // A truncated or malformed packet is dropped, as on the direct socket.
+                    try { if (pkt.Length >= 5) HandleIncomingPacket(pkt, null, fromDirectUdp: false, now, match); }
+                    catch { }
                 }
             }
 
@@ -424,7 +427,8 @@ namespace GallaVio.Networking
                             AssignedSlot = assignedSlot
                         };
                         _peers[peerId] = peer;
-                        AssignPeerToSlot(peerId, assignedSlot, userName, skin, hat);
+                        // With every slot taken the peer owns none.
+                        if (!AssignPeerToSlot(peerId, assignedSlot, userName, skin, hat)) peer.AssignedSlot = -1;
                         StatusText = $"{userName} joined the lobby!";
                     }
 
@@ -566,8 +570,10 @@ namespace GallaVio.Networking
                         _hostDirectUdpConfirmed = true;
                     }
 
+                    // Only an echo of this client's own stamp times the ping; the host's own punches
+                    // carry no stamp.
                     long elapsedTicks = Stopwatch.GetTimestamp() - stamp;
-                    if (elapsedTicks > 0)
+                    if (stamp != 0 && elapsedTicks > 0)
                     {
                         int measured = (int)(elapsedTicks * 1000.0 / Stopwatch.Frequency);
                         if (measured >= 0 && measured < 2000) ClientPingMs = measured;
@@ -706,15 +712,14 @@ namespace GallaVio.Networking
             {
                 try
                 {
-                    using var stunSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    var pubEp = StunHelper.DiscoverPublicEndpoint(stunSocket, 550);
+                    // Asked from the game socket itself, so the mapping found is the one peers reach.
+                    var pubEp = StunHelper.DiscoverPublicEndpoint(capturedSocket, 550);
                     if (pubEp != null)
                     {
-                        _localPublicEpStr = $"{pubEp.Address}:{localPort}";
+                        _localPublicEpStr = $"{pubEp.Address}:{pubEp.Port}";
                     }
                 }
                 catch { }
-                _ = capturedSocket;
             });
 
             // Start relay in the background!
@@ -742,7 +747,8 @@ namespace GallaVio.Networking
 
         private void SendUdpHolePunchesFromHost()
         {
-            byte[] pkt = NetProtocol.WriteHolePunch(LocalPeerId, JoinCode, Stopwatch.GetTimestamp());
+            // No stamp: the host's clock means nothing to a client's ping.
+            byte[] pkt = NetProtocol.WriteHolePunch(LocalPeerId, JoinCode, 0);
             foreach (var peer in _peers.Values)
             {
                 if (peer.DirectUdpEndpoint != null) SendRawUdp(pkt, peer.DirectUdpEndpoint);

@@ -17,6 +17,8 @@ public sealed class AiController
     private readonly Dictionary<int, float> _reactionTimers = [];
     private readonly Dictionary<int, Vector2> _readOffset = [];
     private readonly Dictionary<int, Vector2> _cachedAimTarget = [];
+    // A Casual bot's roll, once per touch, for the third-touch step-back and jump set
+    private readonly Dictionary<int, bool> _conservativeSetRoll = [];
 
     // Serve state
     private float _serveDelayTimer;
@@ -83,7 +85,6 @@ public sealed class AiController
             Difficulty.Ace => 0.13f,
             _ => 0.24f,
         };
-        bool allowConservativeSets = settings.Difficulty != Difficulty.Casual || _rng.NextDouble() < 0.35;
         bool aceAggressiveness = settings.Difficulty == Difficulty.Ace;
 
         // 1. OBSERVE RALLY CHAIN CHANGES
@@ -116,8 +117,10 @@ public sealed class AiController
                     if (op.Team != p.Team) rivals.Add(op);
                 }
                 _cachedAimTarget[p.Id] = ChooseAttackTarget(p.Team, rivals, errorRadius);
+                _conservativeSetRoll[p.Id] = _rng.NextDouble() < 0.35;
             }
         }
+        bool allowConservativeSets = settings.Difficulty != Difficulty.Casual || _conservativeSetRoll.GetValueOrDefault(player.Id);
 
         // Tick reaction timers
         if (_reactionTimers.TryGetValue(player.Id, out float remaining) && remaining > 0f)

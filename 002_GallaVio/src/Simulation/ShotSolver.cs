@@ -334,13 +334,13 @@ namespace GallaVio.Simulation
             }
 
             float lateralOffset = MathUtil.Clamp(p.Position.X * 0.35f + input.MoveXZ.X * 3.6f, -3.95f, 3.95f);
-            // This equals 2.2 × MoveXZ.Y × SideSign, which is −2.2 × forward input. Full forward
-            // stick therefore shortens the default depth by 2.2 m, and full back stick lengthens
-            // it by 2.2 m.
-            float forwardOffset = -input.MoveXZ.Y * p.SideSign * -2.2f;
+            // This equals 2.2 × forward input. Full forward stick therefore lengthens the default
+            // depth by 2.2 m, and full back stick shortens it by 2.2 m, as the shorter cut and
+            // short-serve depths the callers pick for a back stick expect.
+            float forwardOffset = -input.MoveXZ.Y * p.SideSign * 2.2f;
             // Depth is clamped to 2.0–8.35 before the sign is applied. The point always lands on
             // the opponent's half, since forwardSign is −SideSign. For example, a default of 5.5
-            // with full forward stick gives 3.3.
+            // with full back stick gives 3.3.
             float targetDepthZ = forwardSign * MathUtil.Clamp(defaultDepth + forwardOffset, 2.0f, 8.35f);
 
             return new Vector2(lateralOffset, targetDepthZ);

@@ -985,7 +985,8 @@ namespace GallaVio.Simulation
                 {
                     // The host sent intensity as impact speed divided by 12, clamped to 0.3..1.0.
                     // Multiplying by 12 gives an impact speed of 3.6 to 12 back.
-                    NetCloth.ApplyBallImpact(pos, Ball.Velocity, intensity * 12.0f, hit == HitKind.None);
+                    // The host labels a clip of the top tape "NET CORD!" and sends no hit kind.
+                    NetCloth.ApplyBallImpact(pos, Ball.Velocity, intensity * 12.0f, popup == "NET CORD!");
                 }
                 EmitEvent(sound, pos, intensity, string.IsNullOrEmpty(popup) ? null : popup, hit);
             }

@@ -386,7 +386,8 @@ void main()
         Raylib_cs.Rlgl.DisableBackfaceCulling();
 
         // Depth and culling are turned off because UI triangles are flat and may wind either way.
-        // The matching re-enables at the end of this method assume the usual Raylib defaults.
+        // The end of this method restores Raylib's 2D defaults: culling and depth writes on, depth
+        // test off.
         Raylib_cs.Rlgl.EnableColorBlend();
         Raylib_cs.Rlgl.SetBlendMode(Raylib_cs.BlendMode.AlphaPremultiply);
 
@@ -498,7 +499,7 @@ void main()
         Raylib_cs.Rlgl.SetBlendMode(Raylib_cs.BlendMode.Alpha);
         Raylib_cs.Rlgl.EnableBackfaceCulling();
         Raylib_cs.Rlgl.EnableDepthMask();
-        Raylib_cs.Rlgl.EnableDepthTest();
+        Raylib_cs.Rlgl.DisableDepthTest();
     }
 
     private unsafe void EnsureAndUploadBuffers(Vertex[] vertices, int vertCount, uint[] indices, int idxCount)
