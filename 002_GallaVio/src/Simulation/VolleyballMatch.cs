@@ -7,6 +7,9 @@ namespace GallaVio.Simulation
 {
     public sealed class VolleyballMatch
     {
+        // The popup of a ball clipping the top tape; a client reads the clip back from it.
+        private const string NetCordPopup = "NET CORD!";
+
         public MatchSettings Settings { get; private set; }
         public MatchState State { get; } = new MatchState();
 
@@ -368,7 +371,7 @@ namespace GallaVio.Simulation
             if (res.HitNet)
             {
                 NetCloth.ApplyBallImpact(res.ContactPoint, res.PreImpactVelocity, res.ImpactSpeed, res.ClippedTopTape);
-                string label = res.ClippedTopTape ? "NET CORD!" : null;
+                string label = res.ClippedTopTape ? NetCordPopup : null;
                 EmitEvent(SoundEvent.NetHit, res.ContactPoint, MathUtil.Clamp(res.ImpactSpeed / 12.0f, 0.3f, 1.0f), label);
             }
 
@@ -985,8 +988,8 @@ namespace GallaVio.Simulation
                 {
                     // The host sent intensity as impact speed divided by 12, clamped to 0.3..1.0.
                     // Multiplying by 12 gives an impact speed of 3.6 to 12 back.
-                    // The host labels a clip of the top tape "NET CORD!" and sends no hit kind.
-                    NetCloth.ApplyBallImpact(pos, Ball.Velocity, intensity * 12.0f, popup == "NET CORD!");
+                    // The host labels a clip of the top tape with NetCordPopup and sends no hit kind.
+                    NetCloth.ApplyBallImpact(pos, Ball.Velocity, intensity * 12.0f, popup == NetCordPopup);
                 }
                 EmitEvent(sound, pos, intensity, string.IsNullOrEmpty(popup) ? null : popup, hit);
             }

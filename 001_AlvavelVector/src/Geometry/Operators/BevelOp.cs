@@ -572,10 +572,11 @@ internal static class BevelOp
     // Merges connected vertices lying closer than a small threshold to a vertex added since firstNew
     private static void WeldNew(GeometryData mesh, int firstNew)
     {
-        if (mesh.Vertices.Skip(firstNew).Count() == 0) return;
+        var added = mesh.Vertices.Skip(firstNew).ToList();
+        if (added.Count == 0) return;
 
         const float threshold = 0.0003f;
-        var near = mesh.Vertices.Where(v => v.Edge != null && mesh.Vertices.Skip(firstNew).Any(n => Float3.Distance(v.Point, n.Point) <= threshold)).ToList();
+        var near = mesh.Vertices.Where(v => v.Edge != null && added.Any(n => Float3.Distance(v.Point, n.Point) <= threshold)).ToList();
         MoveVerticesOp.WeldByDistance(mesh, near, threshold);
     }
 
