@@ -5,14 +5,14 @@
 # (under xvfb-run where there is no display). Arguments go on to volli (--data-dir, --instance N).
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build 002_GallaVio/volli.csproj -c Release -v q -nologo
+dotnet build GallaVio/volli.csproj -c Release -v q -nologo
 liberation=/usr/share/fonts/truetype/liberation
 mkdir -p Fonts
 ln -sf "$liberation/LiberationSans-Regular.ttf" Fonts/arial.ttf
 ln -sf "$liberation/LiberationSans-Bold.ttf" Fonts/arialbd.ttf
 ln -sf "$liberation/LiberationMono-Regular.ttf" Fonts/consola.ttf
 ln -sf "$liberation/LiberationMono-Bold.ttf" Fonts/consolab.ttf
-volli=002_GallaVio/bin/Release/net10.0/volli
+volli=GallaVio/bin/Release/net10.0/volli
 if [ -n "${DISPLAY:-}" ]; then
     exec "$volli" "$@"
 fi
