@@ -36,11 +36,11 @@ Console.WriteLine($"closest(p)       = {S(floor.ClosestPointOnPlane(p))}");
 
 // A unit box: eight corners, six quads wound counter-clockwise seen from outside.
 var mesh = new GeometryData();
-var c = new List<GeometryData.Vertex>();
+var corners = new List<GeometryData.Vertex>();
 for (int i = 0; i < 8; i++)
-    c.Add(mesh.AddVertex(new Float3(i & 1, (i >> 1) & 1, (i >> 2) & 1)));
+    corners.Add(mesh.AddVertex(new Float3(i & 1, (i >> 1) & 1, (i >> 2) & 1)));
 int[][] quads = [[0, 2, 3, 1], [4, 5, 7, 6], [0, 1, 5, 4], [2, 6, 7, 3], [0, 4, 6, 2], [1, 3, 7, 5]];
 foreach (var q in quads)
-    mesh.AddFace([.. q.Select(i => c[i])]);
+    mesh.AddFace([.. q.Select(i => corners[i])]);
 var snapshot = mesh.Capture();
 Console.WriteLine($"box: {snapshot.VertexCount} vertices, {mesh.Edges.Count} edges, {snapshot.FaceCount} faces");

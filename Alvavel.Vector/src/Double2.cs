@@ -64,8 +64,8 @@ namespace Alvavel.Vector
             Y = array[1];
         }
 
-        public Double2(Float2 v) : this((double)v.X, (double)v.Y) { }
-        public Double2(Int2 v) : this((double)v.X, (double)v.Y) { }
+        public Double2(Float2 v) : this(v.X, v.Y) { }
+        public Double2(Int2 v) : this(v.X, v.Y) { }
 
         public Double2(IEnumerable<double> values)
         {
@@ -110,7 +110,7 @@ namespace Alvavel.Vector
             return length > double.Epsilon ? v / length : Zero;
         }
 
-        /// <summary> Safe normalize: returns defaultValue instead of NaN when length is near zero </summary>
+        /// <summary> Like Normalize, but returns defaultValue instead of Zero when the length is not above double.Epsilon. </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static Double2 NormalizeSafe(Double2 v, Double2 defaultValue)
         {
@@ -189,11 +189,11 @@ namespace Alvavel.Vector
             double d = Dot(normal, incident);
             // k is the squared cosine of the refraction angle; a negative value means no refracted
             // ray exists.
-            double k = 1f - eta * eta * (1f - d * d);
+            double k = 1.0 - eta * eta * (1.0 - d * d);
             // Total internal reflection gives the zero vector, not NaN from a negative square
             // root.
-            if (k < 0f)
-                return new Double2(0f, 0f);
+            if (k < 0.0)
+                return Zero;
 
             // With eta = 1 and d ≤ 0, k = d², Sqrt(k) = -d, and the normal term cancels, so the
             // incident vector passes through unchanged.
@@ -232,15 +232,12 @@ namespace Alvavel.Vector
             double sinTheta0 = Math.Sin(theta0);
             // Weight for ln is sin((1 - t)·θ0) / sin θ0. With ln = (1,0), rn = (0,1) and t = 0.5,
             // both weights are sin(π/4) / 1 ≈ 0.7071, giving direction (0.7071, 0.7071).
-            double denom = Math.Sin((1.0f - t) * theta0) / sinTheta0;
-
-            double theta = t * theta0;
-            double sinTheta = Math.Sin(theta);
-            double scale = sinTheta / sinTheta0;
+            double lnWeight = Math.Sin((1.0 - t) * theta0) / sinTheta0;
+            double rnWeight = Math.Sin(t * theta0) / sinTheta0;
 
             // Direction and length are blended separately: the unit-direction blend is scaled by
             // Maths.Lerp of the two input lengths.
-            return (denom * ln + scale * rn) * Maths.Lerp(Length(a), Length(b), t);
+            return (lnWeight * ln + rnWeight * rn) * Maths.Lerp(Length(a), Length(b), t);
         }
 
         /// <summary>Moves a point towards another point by up to a maximum distance.</summary>
@@ -297,7 +294,7 @@ namespace Alvavel.Vector
         public static bool operator !=(Double2 left, Double2 right) => !left.Equals(right);
 
         /// <summary> Returns a boolean indicating whether the given Object is equal to this vector instance. </summary>
-        public override readonly bool Equals(object obj) => obj is Double2 && Equals((Double2)obj);
+        public override readonly bool Equals(object obj) => obj is Double2 other && Equals(other);
 
         /// <summary> Returns a boolean indicating whether the given vector is equal to this vector instance. </summary>
         public readonly bool Equals(Double2 other) => X == other.X && Y == other.Y;

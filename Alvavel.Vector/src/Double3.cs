@@ -11,7 +11,6 @@ namespace Alvavel.Vector;
 // A mutable struct with public fields, so copies are independent. Changing a field of a copy, such
 // as one returned from a property, leaves the source unchanged.
 [Serializable]
-#pragma warning disable CS0660, CS0661
 public struct Double3 : IEquatable<Double3>, IFormattable
 {
     /// <summary>
@@ -299,7 +298,7 @@ public struct Double3 : IEquatable<Double3>, IFormattable
         // 2.25·0.5 = -0.125, so the result is (0,0,0). With eta 1 and incident (0,-1,0), k = 1 and
         // the result equals the incident.
         var k = 1.0 - eta * eta * (1.0 - dot * dot);
-        return k < 0.0 ? new Double3(0, 0, 0) : eta * incident - (eta * dot + Maths.Sqrt(k)) * normal;
+        return k < 0.0 ? Zero : eta * incident - (eta * dot + Maths.Sqrt(k)) * normal;
     }
 
     /// <summary>
@@ -311,8 +310,7 @@ public struct Double3 : IEquatable<Double3>, IFormattable
     public static double SignedAngleBetween(Double3 a, Double3 b, Double3 axis)
     {
         var angle = AngleBetween(a, b);
-        var cross = Cross(a, b);
-        var sign = Dot(cross, axis) < 0.0 ? -1.0 : 1.0;
+        var sign = Dot(Cross(a, b), axis) < 0.0 ? -1.0 : 1.0;
         return angle * sign;
     }
 

@@ -116,9 +116,9 @@ public partial struct Float3
     public string ToString(string? format, IFormatProvider? formatProvider)
     {
         // The culture's list separator divides the components. A null or non-CultureInfo provider
-        // falls back to ", ", while the numbers are then formatted with the current culture.
-        var str = formatProvider is CultureInfo info ? info.TextInfo.ListSeparator : ", ";
-        return $"({X.ToString(format, formatProvider)}{str}{Y.ToString(format, formatProvider)}{str}{Z.ToString(format, formatProvider)})";
+        // falls back to ", ", while the numbers are still formatted through that provider.
+        var separator = formatProvider is CultureInfo info ? info.TextInfo.ListSeparator : ", ";
+        return $"({X.ToString(format, formatProvider)}{separator}{Y.ToString(format, formatProvider)}{separator}{Z.ToString(format, formatProvider)})";
     }
 
     #endregion

@@ -311,7 +311,7 @@ public partial struct Float3 : IEquatable<Float3>, IFormattable
         float k = 1.0f - eta * eta * (1.0f - dot * dot);
         // A negative k means no refracted ray exists (total internal reflection), so a zero vector
         // is returned.
-        return k < 0.0f ? new(0.0f, 0.0f, 0.0f) : eta * incident - (eta * dot + Maths.Sqrt(k)) * normal;
+        return k < 0.0f ? Zero : eta * incident - (eta * dot + Maths.Sqrt(k)) * normal;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -488,7 +488,7 @@ namespace Alvavel.Vector {
         public override bool Equals(object obj) {
             // Only a boxed Int2 can match. A null, or another vector type such as Float2 holding
             // the same values, returns false.
-            return obj is Int2 && Equals((Int2)obj);
+            return obj is Int2 other && Equals(other);
         }
 
         /// <summary>
@@ -555,7 +555,7 @@ namespace Alvavel.Vector {
             // components depends on culture. Any other provider, such as a NumberFormatInfo, and a
             // null provider both fall back to a comma followed by a space. Text that is stored or
             // compared should be produced with one fixed provider.
-            string separator = formatProvider is CultureInfo ? ((CultureInfo)formatProvider).TextInfo.ListSeparator : ", ";
+            string separator = formatProvider is CultureInfo culture ? culture.TextInfo.ListSeparator : ", ";
             sb.Append('(');
             // Both components use the same format. A null or empty format acts as "G" for int, and
             // an unknown format throws FormatException from int.ToString. For example, (3, -4)
