@@ -14,7 +14,7 @@ internal static class BevelOp
         public float Profile = 0.5f;
     }
 
-    private const float MinAngle = 0.04f;
+    private const float MinCosine = 0.04f;
 
     // One corner with every edge meeting at it, walked face to face
     private sealed class Fan
@@ -80,12 +80,12 @@ internal static class BevelOp
             var prv = lp.Prev.Edge;
             // Each edge maps to the faces on its sides and the other edge of v in each of those
             // faces. More than two entries means more than two faces meet at that edge.
-            if (!corners.TryGetValue(nxt, out var vit))
-                corners[nxt] = vit = new List<(GeometryData.Face, GeometryData.Edge)>();
-            vit.Add((fa, prv));
-            if (!corners.TryGetValue(prv, out var vot))
-                corners[prv] = vot = new List<(GeometryData.Face, GeometryData.Edge)>();
-            vot.Add((fa, nxt));
+            if (!corners.TryGetValue(nxt, out var nextSides))
+                corners[nxt] = nextSides = new List<(GeometryData.Face, GeometryData.Edge)>();
+            nextSides.Add((fa, prv));
+            if (!corners.TryGetValue(prv, out var prevSides))
+                corners[prv] = prevSides = new List<(GeometryData.Face, GeometryData.Edge)>();
+            prevSides.Add((fa, nxt));
         }
 
         if (corners.Values.Any(l => l.Count > 2))
@@ -293,7 +293,7 @@ internal static class BevelOp
                 continue;
             bool same = true;
             for (int k = 0; k < a.Count && same; k++)
-                same = Float3.Length(a[k].Point - b[b.Count - 1 - k].Point) < 1e-4f;
+                same = Float3.Length(a[k].Point - b[b.Count - 1 - k].Point) < EditingCommon.Eps;
             if (!same)
                 continue;
             var rev = a.AsEnumerable().Reverse().ToList();
@@ -336,7 +336,7 @@ internal static class BevelOp
         // Face data is sampled here, before the faces are removed, so later inheritance can still
         // read it.
         var snapshots = corner.Keys.ToDictionary(f => f, f => FaceSnapshot.Capture(mesh, f));
-        var oldEdges = new List<(GeometryData.Vertex, GeometryData.Vertex, bool, bool, GeometryData.Edge, Dictionary<string, GeometryData.AttributeValue>)>();
+        var oldEdges = new List<(GeometryData.Vertex A, GeometryData.Vertex B, bool Hidden, bool Soft, GeometryData.Edge Edge, Dictionary<string, GeometryData.AttributeValue> Attributes)>();
         var seen = new List<GeometryData.Edge>();
         foreach (var v in datas.Keys)
             foreach (var e in v.NeighborEdges())
@@ -429,17 +429,17 @@ internal static class BevelOp
         {
             if (!sector.Split || sector.U == null)
                 continue;
-            var was = oldEdges.FirstOrDefault(o => ReferenceEquals(o.Item5, sector.U));
+            var was = oldEdges.FirstOrDefault(o => ReferenceEquals(o.Edge, sector.U));
             // If the edge is not found, the default tuple has both flags false, so nothing
             // changes.
-            if (was.Item3 || was.Item4)
+            if (was.Hidden || was.Soft)
             {
                 var made = mesh.FindEdge(sector.VA, sector.VB);
                 if (made != null)
                 {
-                    if (was.Item3)
+                    if (was.Hidden)
                         made.IsHidden = true;
-                    if (was.Item4)
+                    if (was.Soft)
                         made.IsSoft = true;
                 }
             }
@@ -540,7 +540,7 @@ internal static class BevelOp
                 if (i == 0 && k == m - 1)
                     continue;
                 if (Polygon2D.ProperIntersection(flat[i], flat[(i + 1) % m], flat[k], flat[(k + 1) % m],
-                    1e-4f, out _, out _))
+                    EditingCommon.Eps, out _, out _))
                     throw new InvalidOperationException("The bevel width is too large, it reaches other geometry");
             }
 
@@ -563,7 +563,7 @@ internal static class BevelOp
                 if (MathF.Abs(frame.Distance(e.Vert1.Point)) > 2e-4f || MathF.Abs(frame.Distance(e.Vert2.Point)) > 2e-4f)
                     continue;
                 if (Polygon2D.ProperIntersection(flat[i], flat[(i + 1) % m],
-                    frame.To2D(e.Vert1.Point), frame.To2D(e.Vert2.Point), 1e-4f, out _, out _))
+                    frame.To2D(e.Vert1.Point), frame.To2D(e.Vert2.Point), EditingCommon.Eps, out _, out _))
                     throw new InvalidOperationException("The bevel width is too large, it reaches other geometry");
             }
         }
@@ -704,39 +704,39 @@ internal static class BevelOp
             var ub = fan.Order[sec.Unselected[^1]];
             var ta = DirAlong(v, ua);
             var tb = DirAlong(v, ub);
-            float caA = Float3.Dot(ta, ia);
-            float cbB = Float3.Dot(tb, ib);
-            if (caA < MinAngle || cbB < MinAngle)
+            float cosA = Float3.Dot(ta, ia);
+            float cosB = Float3.Dot(tb, ib);
+            if (cosA < MinCosine || cosB < MinCosine)
                 throw new InvalidOperationException("A beveled edge meets another edge at too sharp or too reflex an angle for this width");
             // A sector turning more than π plus a small tolerance is reflex. With two or more
             // unselected edges it becomes a hub.
             sec.Reflex = TurnOf(fan, sec) > MathF.PI + 0.02f;
             // Sliding along the unselected edge by w / cos reaches inward distance w from the
-            // beveled edge. For example, w 0.1 with caA 0.5 gives a slide of 0.2. The MinAngle
+            // beveled edge. For example, w 0.1 with cosA 0.5 gives a slide of 0.2. The MinCosine
             // check above keeps this divisor away from zero.
-            float aA = w / caA;
-            float aB = w / cbB;
+            float slideA = w / cosA;
+            float slideB = w / cosB;
             if (sec.M == 1)
             {
                 // If both slides land at the same distance within a relative 1e-4, the two points
                 // merge into one vertex on the single unselected edge.
-                if (MathF.Abs(aA - aB) <= 1e-4f * MathF.Max(aA, 1e-3f))
+                if (MathF.Abs(slideA - slideB) <= 1e-4f * MathF.Max(slideA, 1e-3f))
                 {
-                    sec.VA = sec.VB = mesh.AddVertex(v.Point + ta * ((aA + aB) * 0.5f));
+                    sec.VA = sec.VB = mesh.AddVertex(v.Point + ta * ((slideA + slideB) * 0.5f));
                 }
                 else
                 {
-                    sec.VA = mesh.AddVertex(v.Point + ta * aA);
-                    sec.VB = mesh.AddVertex(v.Point + tb * aB);
+                    sec.VA = mesh.AddVertex(v.Point + ta * slideA);
+                    sec.VB = mesh.AddVertex(v.Point + tb * slideB);
                     sec.U = ua;
-                    sec.Sa = aA;
-                    sec.Sb = aB;
+                    sec.Sa = slideA;
+                    sec.Sb = slideB;
                 }
                 continue;
             }
 
-            sec.VA = mesh.AddVertex(v.Point + ta * aA);
-            sec.VB = mesh.AddVertex(v.Point + tb * aB);
+            sec.VA = mesh.AddVertex(v.Point + ta * slideA);
+            sec.VB = mesh.AddVertex(v.Point + tb * slideB);
             int across = fan.N - 1 - sec.A;
             // A hub sector gets no anchors, because CornerSequence routes its faces through the
             // original vertex instead.
@@ -745,8 +745,8 @@ internal static class BevelOp
                 // The first anchors take VA and the rest take VB, so each in-between face spans at
                 // most one change. With M 4 on a closed fan, k 0 and 1 give VA and k 2 and 3 give
                 // VB. An open fan splits at the index facing the open side instead.
-                bool fa = k == 0 || k != sec.M - 1 && (sec.Gap ? k < across : k < sec.M / 2.0);
-                sec.Anchor.Add(fa ? sec.VA : sec.VB);
+                bool takesA = k == 0 || k != sec.M - 1 && (sec.Gap ? k < across : k < sec.M / 2.0);
+                sec.Anchor.Add(takesA ? sec.VA : sec.VB);
             }
         }
     }
@@ -1104,11 +1104,11 @@ internal static class BevelOp
         foreach (var (v, data) in datas)
             foreach (var e in data.Fan.Order)
             {
-                float edge = Float3.Length(e.OtherVertex(v).Point - v.Point);
+                float length = Float3.Length(e.OtherVertex(v).Point - v.Point);
                 // A relative width is a fraction of each edge. For example, 0.25 on an edge of
                 // length 2 cuts at 0.5.
-                float cut = relative ? width * edge : width;
-                if (cut >= edge * 0.999f)
+                float cut = relative ? width * length : width;
+                if (cut >= length * 0.999f)
                     throw new InvalidOperationException("The bevel width is too large for the edges around the vertex");
                 cuts[(v, e)] = mesh.AddVertex(v.Point + DirAlong(v, e) * cut);
             }

@@ -9,7 +9,7 @@ internal static class BisectPlaneOp
     // Cuts the mesh along a plane: vertices are classified by signed distance and, with snapToPlane,
     // those close to it are pulled onto the plane. Every edge that straddles the plane gets a vertex,
     // and every face that then spans both sides is split between two of its on-plane vertices.
-    internal static void BisectPlane(GeometryData mesh, Plane plane, float epsilon = 1e-4f, bool snapToPlane = true)
+    internal static void BisectPlane(GeometryData mesh, Plane plane, float epsilon = EditingCommon.Eps, bool snapToPlane = true)
     {
         // Side is -1 below the plane, 1 above and 0 within epsilon of it. Vertices added later by
         // an edge split are recorded here as 0.

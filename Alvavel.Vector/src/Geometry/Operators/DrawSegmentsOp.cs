@@ -10,7 +10,7 @@ internal static class DrawSegmentsOp
     internal static void DrawSegments(GeometryData mesh, IReadOnlyList<(Float3 a, Float3 b)> segments, Float3? planeNormal, Float3 viewDirection, int material)
     {
         // Segments shorter than 1e-4 are dropped before any vertex is created.
-        var usable = segments.Where(s => Float3.Length(s.b - s.a) > 1e-4f).ToList();
+        var usable = segments.Where(s => Float3.Length(s.b - s.a) > EditingCommon.Eps).ToList();
         if (usable.Count == 0) return;
 
         var vertices = new List<GeometryData.Vertex>();
@@ -38,8 +38,8 @@ internal static class DrawSegmentsOp
                 Float3 origin = face.Loop.Vert.Point;
                 // A segment qualifies only when both of its ends lie within 1e-4 of the face's
                 // plane.
-                if (MathF.Abs(Float3.Dot(a - origin, n)) > 1e-4f
-                    || MathF.Abs(Float3.Dot(b - origin, n)) > 1e-4f) continue;
+                if (MathF.Abs(Float3.Dot(a - origin, n)) > EditingCommon.Eps
+                    || MathF.Abs(Float3.Dot(b - origin, n)) > EditingCommon.Eps) continue;
                 EditingCommon.AddPlane(planes, n, origin);
             }
         // A drawn edge that meets another edge at an angle adds the plane through the two of them
@@ -65,8 +65,8 @@ internal static class DrawSegmentsOp
         {
             // Each plane is rebuilt only with the segments that lie in it. Planes with no such
             // segments are skipped.
-            var onPlane = usable.Where(s => MathF.Abs(Float3.Dot(s.a - plane.Origin, plane.Normal)) <= 1e-4f
-                && MathF.Abs(Float3.Dot(s.b - plane.Origin, plane.Normal)) <= 1e-4f).ToList();
+            var onPlane = usable.Where(s => MathF.Abs(Float3.Dot(s.a - plane.Origin, plane.Normal)) <= EditingCommon.Eps
+                && MathF.Abs(Float3.Dot(s.b - plane.Origin, plane.Normal)) <= EditingCommon.Eps).ToList();
             if (onPlane.Count == 0) continue;
             PlaneRebuildOp.Run(mesh, plane.Normal, plane.Origin,
                 vertices.Where(mesh.Vertices.Contains), onPlane, material, null);

@@ -40,7 +40,7 @@ internal static class EditingCommon
         var ringVertices = mesh.MergeCoincident(vertices);
         var planes = new List<PlaneKey>();
         foreach (var face in ringVertices.SelectMany(v => v.NeighborFaces()).Distinct())
-            if (face.IsPlanar(Eps)) AddPlane(planes, face.Normal(), face.Loop!.Vert.Point);
+            if (face.IsPlanar(Eps)) AddPlane(planes, face.Normal(), face.Loop.Vert.Point);
         foreach (var plane in planes)
             PlaneRebuildOp.Run(mesh, plane.Normal, plane.Origin, ringVertices.Where(v => mesh.Vertices.Contains(v)), Array.Empty<(Float3 A, Float3 B)>());
         mesh.RemoveUnused();
@@ -69,7 +69,7 @@ internal static class EditingCommon
             var a = ring[triangulation[i]];
             var b = ring[triangulation[i + 1]];
             var c = ring[triangulation[i + 2]];
-            var child = mesh.AddFace([a, b, c], face);
+            mesh.AddFace([a, b, c], face);
             foreach (var edge in new[] { (a, b), (b, c), (c, a) })
                 if (!boundaryEdges.Contains(edge) && mesh.FindEdge(edge.Item1, edge.Item2) is { } internalEdge) internalEdge.IsHidden = true;
         }

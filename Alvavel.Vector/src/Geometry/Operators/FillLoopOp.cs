@@ -11,23 +11,23 @@ internal static class FillLoopOp
         var chain = EditingCommon.OrderChain(edges, out var closed);
         if (chain == null || !closed || chain.Count < 3)
             throw new InvalidOperationException("Select edges that form one closed loop");
-        Float3 continuity = Float3.Zero;
+        Float3 normal = Float3.Zero;
         for (int i = 0; i < chain.Count; i++)
-            continuity += Float3.Cross(chain[i].Point, chain[(i + 1) % chain.Count].Point);
-        if (Float3.LengthSquared(continuity) < 1e-12f) throw new InvalidOperationException("The loop encloses no area");
-        continuity = Float3.Normalize(continuity);
+            normal += Float3.Cross(chain[i].Point, chain[(i + 1) % chain.Count].Point);
+        if (Float3.LengthSquared(normal) < 1e-12f) throw new InvalidOperationException("The loop encloses no area");
+        normal = Float3.Normalize(normal);
         for (int i = 0; i < chain.Count; i++)
         {
             var connected = mesh.FindEdge(chain[i], chain[(i + 1) % chain.Count]);
             if (connected?.Loop == null) continue;
             // The first edge that already has a face decides direction: the chain, and with it the
             // loop normal, is reversed so the new face runs that edge the opposite way.
-            if (connected.Loop.Vert == chain[i]) { chain.Reverse(); continuity = -continuity; }
+            if (connected.Loop.Vert == chain[i]) { chain.Reverse(); normal = -normal; }
             break;
         }
         // The frame lies on the loop normal, so a reflex or collinear first corner cannot turn it
         // against the chain's direction.
-        var frame = new PlaneFrame(continuity, chain[0].Point);
+        var frame = new PlaneFrame(normal, chain[0].Point);
         var points = chain.Select(v => frame.To2D(v.Point)).ToList();
         if (Polygon2D.SignedArea(points) < 0) { chain.Reverse(); points.Reverse(); }
         // Loops flat within 0.0002 get one n-gon; others are split into triangles with hidden

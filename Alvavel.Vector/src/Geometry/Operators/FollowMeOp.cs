@@ -94,7 +94,7 @@ internal static class FollowMeOp
         for (int i = 0; i < segments; i++)
         {
             var delta = points[(i + 1) % count] - points[i];
-            if (Float3.Length(delta) < 1.0e-4f)
+            if (Float3.Length(delta) < EditingCommon.Eps)
                 throw new InvalidOperationException("The path has a zero length edge");
             directions.Add(Float3.Normalize(delta));
         }
@@ -143,28 +143,28 @@ internal static class FollowMeOp
                     // On a closed path, cross section 0 sits at the first point and is reached by
                     // the last segment, so ring 0 takes segment segments-1.
                     int segment = closed ? (ring - 1 + segments) % segments : ring - 1;
-                    var nCut = directions[segment];
+                    var direction = directions[segment];
 
                     // The plane this cross section lies on: square to the mean of the segments
                     // either side of it, or to the last segment at the end of an open path.
-                    Float3 nKeepTarget = (closed || ring < segments)
-                        ? Float3.Normalize(nCut + directions[closed ? ring % segments : ring]) : nCut;
+                    Float3 cutNormal = (closed || ring < segments)
+                        ? Float3.Normalize(direction + directions[closed ? ring % segments : ring]) : direction;
 
-                    var pOff = points[segment] + frames[segment] * away;
-                    float onPath = Float3.Dot(nCut, nKeepTarget);
+                    var carried = points[segment] + frames[segment] * away;
+                    float onPath = Float3.Dot(direction, cutNormal);
                     // onPath is the cosine of half the turn, and it sits in the divisor below.
                     // Below 0.05 the half turn is over about 87°, meaning the path nearly doubles
                     // back, and the cross section would be thrown far away.
                     if (onPath < 0.05f)
                         throw new InvalidOperationException(
                             "The path turns back on itself too sharply to sweep along");
-                    // The point is slid along nCut until it meets the plane through this path
-                    // point whose normal is nKeepTarget. For a 90° turn from (1,0,0) to (0,1,0),
-                    // nKeepTarget is about (0.707,0.707,0) and onPath is about 0.707, so the slide
+                    // The point is slid along the segment until it meets the plane through this path
+                    // point whose normal is cutNormal. For a 90° turn from (1,0,0) to (0,1,0),
+                    // cutNormal is about (0.707,0.707,0) and onPath is about 0.707, so the slide
                     // is the plane distance divided by 0.707.
-                    var vertex = pOff + nCut * ((Float3.Dot(points[ring % count] - pOff, nKeepTarget) / onPath));
+                    var point = carried + direction * (Float3.Dot(points[ring % count] - carried, cutNormal) / onPath);
 
-                    rings[ring][o].Add(mesh.AddVertex(vertex));
+                    rings[ring][o].Add(mesh.AddVertex(point));
                 }
             }
         }

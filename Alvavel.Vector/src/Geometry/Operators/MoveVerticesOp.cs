@@ -133,12 +133,12 @@ internal static class MoveVerticesOp
         {
             var (gx, gy, gz) = CellOf(verts[i].Point);
             for (var dz = -1; dz <= 1; dz++)
-                for (var dyz = -1; dyz <= 1; dyz++)
+                for (var dy = -1; dy <= 1; dy++)
                     for (var dx = -1; dx <= 1; dx++)
                     {
                         // Only vertices that were already inserted are compared, so each pair is
                         // tested once and no vertex meets itself.
-                        if (!grid.TryGetValue((gx + dx, gy + dyz, gz + dz), out var bucket)) continue;
+                        if (!grid.TryGetValue((gx + dx, gy + dy, gz + dz), out var bucket)) continue;
                         foreach (var j in bucket)
                             if (Float3.Length(verts[i].Point - verts[j].Point) <= distance)
                                 parent[Find(i)] = Find(j);

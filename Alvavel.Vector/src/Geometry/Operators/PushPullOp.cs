@@ -4,12 +4,12 @@ internal static class PushPullOp {
     internal static void PushPull(GeometryData mesh, IReadOnlyCollection<GeometryData.Face> region, float distance, bool keepBase) {
         // Distances within 1e-4 of zero and empty regions leave the mesh untouched, so no
         // zero-height walls are created.
-        if (MathF.Abs(distance) <= 1e-4f || region.Count == 0) return;
+        if (MathF.Abs(distance) <= EditingCommon.Eps || region.Count == 0) return;
         var faces = new HashSet<GeometryData.Face>(region);
         var normal = Float3.Normalize(faces.First().Normal());
         var offset = normal * distance;
         var boundary = GeometryData.Boundary(faces);
-        bool open = boundary.All(b => b.Item3.FaceCount == 1);
+        bool open = boundary.All(b => b.Edge.FaceCount == 1);
         // The original faces stay when keepBase is set or when every boundary edge borders only
         // one face; otherwise they are removed and the raised copy replaces them.
         bool sealedRegion = keepBase || open;
@@ -20,12 +20,12 @@ internal static class PushPullOp {
         var perFace = faces.Select(f => (Outer: f.NeighborVertices(), Face: f)).ToList();
         var interior = faces.SelectMany(f => f.NeighborEdges()).Distinct().ToList();
         var hidden = interior.Where(e => e.IsHidden).Select(e => (e.Vert1, e.Vert2)).ToList();
-        var wallEdges = boundary.Select(b => (b.Item1, b.Item2, b.Item4)).ToList();
+        var wallEdges = boundary.Select(b => (b.From, b.To, b.Face)).ToList();
 
         var degree = new Dictionary<GeometryData.Vertex, int>();
         // Counts soft boundary edges per vertex; a vertex with exactly two gets a soft vertical
         // edge to its raised copy, keeping a smooth wall smooth.
-        foreach (var (v1, v2, _, edge) in boundary.Select(x => (x.Item1, x.Item2, x.Item4, x.Item3))) {
+        foreach (var (v1, v2, edge, _) in boundary) {
             if (!edge.IsSoft) continue;
             degree[v1] = degree.GetValueOrDefault(v1) + 1;
             degree[v2] = degree.GetValueOrDefault(v2) + 1;
@@ -66,9 +66,9 @@ internal static class PushPullOp {
             var corner = mesh.FindEdge(source, raised);
             if (corner is not null) corner.IsSoft = true;
         }
-        var dupes = mesh.MergeCoincident(moved.Values);
-        if (dupes.Count > 0)
-            PlaneRebuildOp.Run(mesh, normal, dupes[0].Point, dupes, [], 0);
+        var merged = mesh.MergeCoincident(moved.Values);
+        if (merged.Count > 0)
+            PlaneRebuildOp.Run(mesh, normal, merged[0].Point, merged, [], 0);
 
         var walls = new List<(EditingCommon.PlaneKey Key, List<GeometryData.Vertex> Coincident, List<(GeometryData.Vertex A, GeometryData.Vertex B)> Chain)>();
         foreach (var (b1, b2, _) in wallEdges) {
@@ -81,18 +81,17 @@ internal static class PushPullOp {
             // Walls whose normals agree to within 0.99999 and whose origins lie within 1e-4 of the
             // plane are grouped into one rebuild.
             int i = walls.FindIndex(w => MathF.Abs(Float3.Dot(w.Key.Normal, wallNormal)) > 0.99999f
-                && MathF.Abs(Float3.Dot(b1.Point - w.Key.Origin, w.Key.Normal)) <= 1e-4f);
+                && MathF.Abs(Float3.Dot(b1.Point - w.Key.Origin, w.Key.Normal)) <= EditingCommon.Eps);
             if (i < 0) { walls.Add((new EditingCommon.PlaneKey(wallNormal, b1.Point), [], [])); i = walls.Count - 1; }
             walls[i].Coincident.AddRange([b1, b2]);
             walls[i].Chain.Add((b1, b2));
         }
         foreach (var w in walls) {
-            var keep = w.Coincident;
             var deformable = w.Chain.Select(p => mesh.Vertices.Contains(p.A) && mesh.Vertices.Contains(p.B) ? mesh.FindEdge(p.A, p.B) : null).OfType<GeometryData.Edge>().ToHashSet();
-            PlaneRebuildOp.Run(mesh, w.Key.Normal, w.Key.Origin, keep.Where(v => mesh.Vertices.Contains(v)), [], 0, deformable);
+            PlaneRebuildOp.Run(mesh, w.Key.Normal, w.Key.Origin, w.Coincident.Where(v => mesh.Vertices.Contains(v)), [], 0, deformable);
         }
         // Boundary and merged vertices are dissolved only if they still exist after the rebuilds.
-        foreach (var v in wallEdges.SelectMany(w => new[] { w.Item1, w.Item2 }).Concat(dupes).Distinct().ToList())
+        foreach (var v in wallEdges.SelectMany(w => new[] { w.From, w.To }).Concat(merged).Distinct().ToList())
             if (mesh.Vertices.Contains(v)) mesh.DissolveVertex(v);
         mesh.RemoveUnused();
         mesh.MarkChanged();

@@ -13,7 +13,7 @@ internal static class VertexWeldOp
     /// Welds across every vertex in the mesh; the default threshold is used both as the merge
     /// distance and as the grid cell size.
     /// </summary>
-    internal static int WeldVertices(GeometryData mesh, float threshold = 0.0001f)
+    internal static int WeldVertices(GeometryData mesh, float threshold = GeometryData.CoincidentDistance)
     {
         return Weld(mesh, mesh.Vertices.ToList(), threshold);
     }
