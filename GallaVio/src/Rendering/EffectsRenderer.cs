@@ -383,7 +383,7 @@ public sealed class EffectsRenderer
                 {
                     Color nameCol = player.Id == match.LocalPlayerId
                         ? new Color(255, 194, 58, 255)
-                        : ((int)player.Team == 0
+                        : (player.Team == Team.Home
                             ? new Color(74, 202, 255, 255)
                             : new Color(255, 106, 94, 255));
 

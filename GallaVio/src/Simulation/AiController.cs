@@ -281,10 +281,10 @@ public sealed class AiController
             bool intendsSet = !isServeReception && incomingHitNumber == 2;
             
             // Expect a third touch close to the net
-            bool closeToNetBottom = MathF.Abs(predictedImpact.Z) < 4.2f;
+            bool closeToNet = MathF.Abs(predictedImpact.Z) < 4.2f;
             // Only a third touch landing within 4.2 m of the net triggers the step-back and
             // jump-set logic. Casual bots get it 35% of the time.
-            bool anticipatingShuffled = allowConservativeSets && !isServeReception && closeToNetBottom && incomingHitNumber == 3;
+            bool anticipatingThirdTouch = allowConservativeSets && !isServeReception && closeToNet && incomingHitNumber == 3;
 
             // Clamp the chase spot to our own side of the court
             Vector3 chaseTarget = predictedImpact;
@@ -296,19 +296,19 @@ public sealed class AiController
                 chaseTarget.Z += readOff.Y;
             }
 
-            if (anticipatingShuffled)
+            if (anticipatingThirdTouch)
             {
                 // Step back from the net to make room for the third touch
                 chaseTarget.Z += player.SideSign * 0.42f;
             }
 
-            float bottomNetClaW = 0.74f;
-            float bottomNetCroW = 10.5f;
+            float minNetDistance = 0.74f;
+            float maxNetDistance = 10.5f;
             // Keeps the chase spot on our own half, between 0.74 m and 10.5 m from the net, so a
             // bot never crosses the centre line chasing an overpass.
             chaseTarget.Z = Team.Home == player.Team
-                ? MathUtil.Clamp(chaseTarget.Z, bottomNetClaW, bottomNetCroW)
-                : MathUtil.Clamp(chaseTarget.Z, -bottomNetCroW, -bottomNetClaW);
+                ? MathUtil.Clamp(chaseTarget.Z, minNetDistance, maxNetDistance)
+                : MathUtil.Clamp(chaseTarget.Z, -maxNetDistance, -minNetDistance);
 
             // Bots wait out their reaction delay after an opponent's touch
             bool forceWaitingReaction = state.LastTouchTeam != player.Team && _reactionTimers.TryGetValue(player.Id, out float remWait) && remWait > 0f;
@@ -340,7 +340,7 @@ public sealed class AiController
             }
 
             // JUMP SET JUDGMENT
-            if (anticipatingShuffled && player.IsGrounded && horizDist < 1.35f)
+            if (anticipatingThirdTouch && player.IsGrounded && horizDist < 1.35f)
             {
                 float h = ball.Position.Y;
                 if (h > 2.35f && h < 5.0f && ball.Velocity.Y < 3.0f && landing.TimeToImpact < 0.78f)

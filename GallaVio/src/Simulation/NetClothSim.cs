@@ -133,29 +133,29 @@ public sealed class NetClothSim
                 var isBottom = r == 0;
                 var kZ = isTop ? 135f : isBottom ? 72f : 52f;
                 var kY = isTop ? 160f : isBottom ? 130f : 145f;
-                var c2 = isTop ? 185f : 135f;
-                const float c3 = 125f;
-                var occupied = _dispZ[c, r];
-                var occupiedY = _dispY[c, r];
-                var lapU = _dispZ[c - 1, r] + _dispZ[c + 1, r] - 2f * occupied;
-                var lapVu = _dispY[c - 1, r] + _dispY[c + 1, r] - 2f * occupiedY;
+                var kU = isTop ? 185f : 135f;
+                const float kV = 125f;
+                var dispZ = _dispZ[c, r];
+                var dispY = _dispY[c, r];
+                var lapU = _dispZ[c - 1, r] + _dispZ[c + 1, r] - 2f * dispZ;
+                var lapVu = _dispY[c - 1, r] + _dispY[c + 1, r] - 2f * dispY;
                 float lapV, lapVv;
                 if (r > 0 && r < Rows - 1)
                 {
-                    lapV = _dispZ[c, r - 1] + _dispZ[c, r + 1] - 2f * occupied;
-                    lapVv = _dispY[c, r - 1] + _dispY[c, r + 1] - 2f * occupiedY;
+                    lapV = _dispZ[c, r - 1] + _dispZ[c, r + 1] - 2f * dispZ;
+                    lapVv = _dispY[c, r - 1] + _dispY[c, r + 1] - 2f * dispY;
                 }
                 else if (r == 0)
                 {
                     // The top and bottom rows have only one vertical neighbour, so a one-sided
                     // difference is used.
-                    lapV = _dispZ[c, 1] - occupied;
-                    lapVv = _dispY[c, 1] - occupiedY;
+                    lapV = _dispZ[c, 1] - dispZ;
+                    lapVv = _dispY[c, 1] - dispY;
                 }
                 else
                 {
-                    lapV = _dispZ[c, Rows - 2] - occupied;
-                    lapVv = _dispY[c, Rows - 2] - occupiedY;
+                    lapV = _dispZ[c, Rows - 2] - dispZ;
+                    lapVv = _dispY[c, Rows - 2] - dispY;
                 }
                 // The top tape barely moves in the wind; lower rows sway more.
                 var heightMod = isTop ? 0.16f : isBottom ? 0.92f : 1f - vNorm * 0.45f;
@@ -165,8 +165,8 @@ public sealed class NetClothSim
                 var wind = (((windVelocity.Z + windVelocity.X * 0.28f * MathF.Sin(worldX * 0.7f + _simTime * 1.8f)) * 1.85f)
                     + (ripple * (0.45f + speed * 0.55f))) * edge * heightMod;
                 var damp = isTop ? 7.5f : 5.2f;
-                _accZ[c, r] = -kZ * occupied + c2 * lapU + c3 * lapV + wind - damp * _velZ[c, r];
-                _accY[c, r] = -kY * occupiedY + c2 * 0.5f * lapVu + c3 * 0.5f * lapVv - (damp + 2.5f) * _velY[c, r];
+                _accZ[c, r] = -kZ * dispZ + kU * lapU + kV * lapV + wind - damp * _velZ[c, r];
+                _accY[c, r] = -kY * dispY + kU * 0.5f * lapVu + kV * 0.5f * lapVv - (damp + 2.5f) * _velY[c, r];
             }
         }
 

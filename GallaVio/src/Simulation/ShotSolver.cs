@@ -34,8 +34,8 @@ namespace GallaVio.Simulation
             float flightTime = isJump
                 ? MathUtil.Lerp(1.02f, 0.68f, serveQuality)
                 : MathUtil.Lerp(1.52f, 1.12f, serveQuality);
-            float targetApexY = 2.62f + (isJump ? 0.2f : 0.58f);
-            Vector3 serveVel = MathUtil.SolveBallisticByTime(ball.Position, finalTargetPoint, flightTime, targetApexY);
+            float netClearanceY = 2.62f + (isJump ? 0.2f : 0.58f);
+            Vector3 serveVel = MathUtil.SolveBallisticByTime(ball.Position, finalTargetPoint, flightTime, netClearanceY);
 
             // Forward stick adds to the jump-serve curve. Back stick does not reduce it, because
             // it is clamped at 0.
@@ -81,7 +81,7 @@ namespace GallaVio.Simulation
             bool isSetterReceive = isReceive && (teammate != null || isServeRally);
 
             Vector3 setterTarget;
-            float targetAirtime;
+            float apexY;
 
             if (isSetterReceive)
             {
@@ -90,16 +90,16 @@ namespace GallaVio.Simulation
                     ? MathUtil.Clamp(teammate.Position.X * 0.65f, -2.8f, 2.8f)
                     : MathUtil.Clamp(p.Position.X * 0.45f + input.MoveXZ.X * 1.4f, -2.4f, 2.4f);
                 setterTarget = new Vector3(setterLaneX, 2.15f, p.SideSign * 2.15f);
-                targetAirtime = 4.85f;
+                apexY = 4.85f;
             }
             else
             {
                 Vector2 aimXZ = ComputeAimPoint(p, in input, 5.5f);
                 setterTarget = new Vector3(aimXZ.X, 0.24f, aimXZ.Y);
-                targetAirtime = 5.15f;
+                apexY = 5.15f;
             }
 
-            Vector3 bumpVel = MathUtil.SolveBallisticByApex(ball.Position, setterTarget, targetAirtime);
+            Vector3 bumpVel = MathUtil.SolveBallisticByApex(ball.Position, setterTarget, apexY);
             ball.Launch(bumpVel, new Vector3(p.SideSign * 4.5f, 0, 0), 0.25f);
 
             p.TriggerPose(PlayerAnimPose.Bump, 0.32f);
@@ -123,12 +123,11 @@ namespace GallaVio.Simulation
                 return new ShotResult(HitKind.Tip, SoundEvent.Set, 0.8f, "FEINT TIP!", 0.0f, 0.0f, tipVel.Length() * 4.6f);
             }
 
-            var setHitKind = HitKind.Set;
             // Every branch that runs when touches are fewer than 2 assigns this. On the third
             // touch it stays null and is not used.
             string callout = null!;
             Vector3 setterTarget;
-            float targetAirtime;
+            float apexY;
 
             if (currentTouchesOnSide < 2)
             {
@@ -136,8 +135,8 @@ namespace GallaVio.Simulation
                 {
                     // Partner commands only apply to team 0, and only while the command timer is
                     // running.
-                    bool partnerWantQuick = (int)p.Team == 0 && state != null && state.PartnerCommandTimer > 0f && state.ActivePartnerCommand == TeammateCallout.QuickSet;
-                    bool partnerWantDirect = (int)p.Team == 0 && state != null && state.PartnerCommandTimer > 0f && state.ActivePartnerCommand == TeammateCallout.SetMe;
+                    bool partnerWantQuick = p.Team == Team.Home && state != null && state.PartnerCommandTimer > 0f && state.ActivePartnerCommand == TeammateCallout.QuickSet;
+                    bool partnerWantDirect = p.Team == Team.Home && state != null && state.PartnerCommandTimer > 0f && state.ActivePartnerCommand == TeammateCallout.SetMe;
 
                     // If a command is active, the requested lane replaces the teammate's position.
                     // It falls back to 0 when state is null.
@@ -150,13 +149,13 @@ namespace GallaVio.Simulation
                     {
                         // Pegado a la red, apex bajo de 2.55m -> ataque de primera línea relámpago
                         setterTarget = new Vector3(setterLaneX, 2.55f, p.SideSign * 1.35f);
-                        targetAirtime = 3.95f;
+                        apexY = 3.95f;
                         callout = "QUICK SET!";
                     }
                     else
                     {
                         setterTarget = new Vector3(setterLaneX, 2.75f, p.SideSign * 1.65f);
-                        targetAirtime = 4.95f;
+                        apexY = 4.95f;
                         callout = partnerWantDirect ? "TARGET SET!" : "NICE SET!";
                     }
                 }
@@ -164,7 +163,7 @@ namespace GallaVio.Simulation
                 {
                     float lateral = MathUtil.Clamp(p.Position.X + input.MoveXZ.X * 1.6f, -3.0f, 3.0f);
                     setterTarget = new Vector3(lateral, 2.75f, p.SideSign * 1.7f);
-                    targetAirtime = 5.1f;
+                    apexY = 5.1f;
                     callout = "SELF SET!";
                 }
             }
@@ -173,16 +172,16 @@ namespace GallaVio.Simulation
                 // Third touch: send it over
                 Vector2 aim = ComputeAimPoint(p, in input, 6.4f);
                 setterTarget = new Vector3(aim.X, 0.24f, aim.Y);
-                targetAirtime = 5.2f;
+                apexY = 5.2f;
             }
 
-            Vector3 setVel = MathUtil.SolveBallisticByApex(ball.Position, setterTarget, targetAirtime);
+            Vector3 setVel = MathUtil.SolveBallisticByApex(ball.Position, setterTarget, apexY);
             ball.Launch(setVel, new Vector3(0, 2.0f, 0), 0.35f);
 
             p.TriggerPose(PlayerAnimPose.Set, 0.32f);
             p.SquashStretch = 1.16f;
             // A third-touch send-over carries no callout.
-            return new ShotResult(setHitKind, SoundEvent.Set, 0.85f, currentTouchesOnSide < 2 ? callout : null, 0.0f, 0.0f, setVel.Length() * 4.6f);
+            return new ShotResult(HitKind.Set, SoundEvent.Set, 0.85f, currentTouchesOnSide < 2 ? callout : null, 0.0f, 0.0f, setVel.Length() * 4.6f);
         }
 
         public static ShotResult ExecuteSpike(Player p, Ball ball, in PlayerInput input)
@@ -204,15 +203,15 @@ namespace GallaVio.Simulation
             bool jumpedAtPeak = ball.Position.Y >= 2.32f;
             // A perfect spike needs the ball at or above 2.45 m and quality of at least 0.72. The
             // 2.32 m peak check is implied by the 2.45 m check.
-            bool isBetterPocket = jumpedAtPeak && (attackQuality >= 0.72f && ball.Position.Y >= 2.45f);
-            HitKind spikeHitKind = isBetterPocket ? HitKind.PerfectSpike : HitKind.Spike;
+            bool isPerfectSpike = jumpedAtPeak && (attackQuality >= 0.72f && ball.Position.Y >= 2.45f);
+            HitKind spikeHitKind = isPerfectSpike ? HitKind.PerfectSpike : HitKind.Spike;
 
             float forwardInput = -input.MoveXZ.Y * p.SideSign;
             float sideInput = input.MoveXZ.X;
 
             float targetDepthZ = !jumpedAtPeak
                 ? 5.8f
-                : (isBetterPocket
+                : (isPerfectSpike
                     ? (forwardInput < -0.35f ? 3.2f : 4.2f)
                     : (forwardInput < -0.35f ? 3.8f : 5.2f));
 
@@ -224,20 +223,20 @@ namespace GallaVio.Simulation
             float chargeMultiplier = 1.0f + (p.BufferedShotCharge * 0.24f);
             // Because of operator precedence, chargeMultiplier applies only to the peak branches
             // (perfect or ordinary). A roll shot ignores charge entirely.
-            float horizontalReach = !jumpedAtPeak ? MathUtil.Lerp(11.5f, 13.8f, attackQuality) : (isBetterPocket ? 21.0f : MathUtil.Lerp(14.5f, 18.2f, attackQuality)) * chargeMultiplier;
+            float horizontalReach = !jumpedAtPeak ? MathUtil.Lerp(11.5f, 13.8f, attackQuality) : (isPerfectSpike ? 21.0f : MathUtil.Lerp(14.5f, 18.2f, attackQuality)) * chargeMultiplier;
             // Flight time is horizontal distance divided by reach, clamped to 0.24–0.92 s. For
             // example, 9 m at a reach of 18 gives 0.5 s. A short distance never produces a
             // near-zero time for the ballistic solve.
             float flightTime = MathUtil.Clamp(distToTargetXZ / horizontalReach, 0.24f, 0.92f);
 
-            float targetApexY = jumpedAtPeak ? (2.62f + (isBetterPocket ? 0.14f : 0.22f)) : 2.98f;
-            Vector3 spikeVel = MathUtil.SolveBallisticByTime(ball.Position, finalTargetPoint, flightTime, targetApexY);
+            float netClearanceY = jumpedAtPeak ? (2.62f + (isPerfectSpike ? 0.14f : 0.22f)) : 2.98f;
+            Vector3 spikeVel = MathUtil.SolveBallisticByTime(ball.Position, finalTargetPoint, flightTime, netClearanceY);
 
-            float curveMagnitude = (isBetterPocket ? -28.0f : -19.0f) - (MathF.Max(0f, forwardInput) * 9.0f);
+            float curveMagnitude = (isPerfectSpike ? -28.0f : -19.0f) - (MathF.Max(0f, forwardInput) * 9.0f);
             float magnusX = -sideInput * 24.0f;
             var spikeMagnus = new Vector3(p.SideSign * curveMagnitude, magnusX, 0f);
 
-            ball.Launch(spikeVel, spikeMagnus, powerGlow: (isBetterPocket ? 1.5f : (jumpedAtPeak ? 1.0f : 0.65f)) + chargeBonus);
+            ball.Launch(spikeVel, spikeMagnus, powerGlow: (isPerfectSpike ? 1.5f : (jumpedAtPeak ? 1.0f : 0.65f)) + chargeBonus);
 
             p.ShotCharge = 0f;
             p.BufferedShotCharge = 0f;
@@ -249,11 +248,11 @@ namespace GallaVio.Simulation
             bool hasCut = forwardInput < -0.45f;
             string callout = !jumpedAtPeak
                 ? "ROLL SHOT!"
-                : (isBetterPocket
+                : (isPerfectSpike
                     ? (hasSide ? "CURVE THUNDER!" : "PERFECT SPIKE!")
                     : (hasCut ? "CUT SHOT!" : (hasSide ? "CURVE SPIKE!" : "SPIKE!")));
 
-            if (!isBetterPocket)
+            if (!isPerfectSpike)
             {
                 return new ShotResult(spikeHitKind, SoundEvent.Spike, 0.9f, callout, 0.028f, 0.28f, speedKmh);
             }
@@ -275,16 +274,16 @@ namespace GallaVio.Simulation
             {
                 // This is the opposing side's sign, so the roof block always lands on the
                 // attacker's half.
-                var oppTeam = p.SideSign == 1 ? -1 : 1;
+                var oppSideSign = p.SideSign == 1 ? -1 : 1;
                 var blockLandingX = MathUtil.Clamp(ball.Position.X + ((float)rng.NextDouble() - 0.5f) * 2.2f, -3.7f, 3.7f);
                 // The landing point is 1.8–4.4 m deep on the opponent's side.
-                var blockLandingZ = oppTeam * (1.8f + ((float)rng.NextDouble() * 2.6f));
+                var blockLandingZ = oppSideSign * (1.8f + ((float)rng.NextDouble() * 2.6f));
                 var roofTarget = new Vector3(blockLandingX, 0.24f, blockLandingZ);
                 // The net-hit cooldown is set before launch in both block branches.
                 ball.NetHitCooldown = 0.16f;
 
                 Vector3 blockVel = MathUtil.SolveBallisticByTime(ball.Position, roofTarget, 0.46f, 2.28f);
-                ball.Launch(blockVel, new Vector3(oppTeam * 14.0f, 0, 0), 1.2f);
+                ball.Launch(blockVel, new Vector3(oppSideSign * 14.0f, 0, 0), 1.2f);
                 return new ShotResult(HitKind.Block, SoundEvent.Block, 1.0f, "ROOF BLOCK!", 0.048f, 0.5f, blockVel.Length() * 4.6f);
             }
 

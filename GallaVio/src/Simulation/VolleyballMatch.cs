@@ -118,9 +118,9 @@ namespace GallaVio.Simulation
 
             // Slots 0 and 1 are home and 2 and 3 are away. One-on-one uses slots 0 and 2. Player
             // Ids are given out in order starting at 0, so they aren't the same as slot indices.
-            int[] 参与 = settings.Mode == GameMode.Duel1v1 ? new[] { 0, 2 } : new[] { 0, 1, 2, 3 };
+            int[] activeSlots = settings.Mode == GameMode.Duel1v1 ? new[] { 0, 2 } : new[] { 0, 1, 2, 3 };
             int created = 0;
-            foreach (int slotIdx in 参与)
+            foreach (int slotIdx in activeSlots)
             {
                 ref readonly var info = ref slots[slotIdx];
                 Team team = slotIdx < 2 ? Team.Home : Team.Away;
@@ -384,14 +384,14 @@ namespace GallaVio.Simulation
             {
                 if (res.CrossedUnderNet)
                 {
-                    Team offender64 = MathUtil.Opponent(State.LastTouchTeam);
-                    AwardPoint(offender64, "UNDER NET!", "Ball crossed beneath the net (FIVB Rule 10.1.3)");
+                    Team winner = MathUtil.Opponent(State.LastTouchTeam);
+                    AwardPoint(winner, "UNDER NET!", "Ball crossed beneath the net (FIVB Rule 10.1.3)");
                     return;
                 }
                 if (res.CrossedOutsideAntenna)
                 {
-                    Team offender64 = MathUtil.Opponent(State.LastTouchTeam);
-                    AwardPoint(offender64, "ANTENNA OUT!", "Ball crossed outside the net antenna (FIVB Rule 8.4.3)");
+                    Team winner = MathUtil.Opponent(State.LastTouchTeam);
+                    AwardPoint(winner, "ANTENNA OUT!", "Ball crossed outside the net antenna (FIVB Rule 8.4.3)");
                     return;
                 }
             }
@@ -452,25 +452,25 @@ namespace GallaVio.Simulation
             Player teammate = FindTeammate(p);
             // The same player can't touch the ball twice in a row unless their last touch was a
             // serve. In one-on-one play (no teammate) a player may touch twice in a row.
-            bool isRepeatedToss = (teammate != null && State.LastTouchTeam == p.Team && State.LastTouchPlayerId == p.Id &&
+            bool isDoubleTouch = (teammate != null && State.LastTouchTeam == p.Team && State.LastTouchPlayerId == p.Id &&
                                    State.LastHitKind != HitKind.Serve && State.LastHitKind != HitKind.JumpServe);
-            if (isRepeatedToss) return;
+            if (isDoubleTouch) return;
 
             var handContact = p.Position + new Vector3(0f, 1.15f, 0f);
             float distHand = Vector3.Distance(handContact, Ball.Position);
             float distHoriz = MathUtil.HorizontalDist(p.Position, Ball.Position);
-            bool isOppSideSpike = (State.LastTouchTeam != p.Team);
+            bool isFromOpponent = (State.LastTouchTeam != p.Team);
             // RallyHits == 1 with the last touch by the other side means this is the first touch
             // after the serve.
-            bool isServeReceive = (isOppSideSpike && State.IsServeRally && State.RallyHits == 1);
-            bool isOpponentRepeatFault = (isOppSideSpike && !isServeReceive && State.LastHitKind != HitKind.Serve &&
+            bool isServeReceive = (isFromOpponent && State.IsServeRally && State.RallyHits == 1);
+            bool isOpponentRallyBall = (isFromOpponent && !isServeReceive && State.LastHitKind != HitKind.Serve &&
                                           State.LastHitKind != HitKind.JumpServe);
 
             // Checks run in order block, dive, set, hit, so a jumping player near the net blocks
             // before any other contact is tried. A block only happens against a ball already
             // played by the other side (not a serve), in the air above 2.03, within 1.4 of the
             // net, and moving toward the blocker's side.
-            if (!p.IsGrounded && isOpponentRepeatFault && MathF.Abs(p.Position.Z) <= 1.4f &&
+            if (!p.IsGrounded && isOpponentRallyBall && MathF.Abs(p.Position.Z) <= 1.4f &&
                 p.Position.Y > 0.45f && Ball.Position.Y >= 2.0300002f &&
                 distHand <= 1.5f && Ball.Velocity.Z * p.SideSign > 0.5f)
             {

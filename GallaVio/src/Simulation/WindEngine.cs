@@ -102,13 +102,12 @@ namespace GallaVio.Simulation
         /// </summary>
         public static Vector3 ComputeBallWindAccel(Vector3 ballPos, Vector3 ballVel, Vector3 windVel)
         {
-            var rel = windVel;
             // Near-zero wind returns zero without doing any other work.
-            if (rel.LengthSquared() < 0.0001f) return Vector3.Zero;
+            if (windVel.LengthSquared() < 0.0001f) return Vector3.Zero;
             // Higher balls feel more of the wind; the ball's own velocity damps the push.
             float height = MathUtil.Clamp((ballPos.Y - 0.6f) / 3.2f, 0.25f, 1.15f);
             float damping = 0.08f;
-            return new Vector3(rel.X - ballVel.X * damping, 0f, rel.Z - ballVel.Z * damping) * (0.28f * height);
+            return new Vector3(windVel.X - ballVel.X * damping, 0f, windVel.Z - ballVel.Z * damping) * (0.28f * height);
         }
     }
 }
