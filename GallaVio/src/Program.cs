@@ -35,8 +35,8 @@ internal static class Program
 
         // Instances 1 and 2 use smaller windows placed side by side, so two copies fit on one
         // screen for online play. Those instances also skip fullscreen.
-        int wWidth = instanceNum is 1 or 2 ? 940 : 1440;
-        int wHeight = instanceNum is 1 or 2 ? 760 : 840;
+        int wWidth = instanceNum is 1 or 2 ? 940 : GameConfig.DefaultWidth;
+        int wHeight = instanceNum is 1 or 2 ? 760 : GameConfig.DefaultHeight;
         string windowTitle = instanceNum > 0 ? $"{GameConfig.WindowTitle} [Instance {instanceNum} · {profile.Username}]" : GameConfig.WindowTitle;
         Raylib.InitWindow(wWidth, wHeight, windowTitle);
         ApplyWindowIcon();

@@ -68,7 +68,7 @@ public static class MathUtil
     /// while falling. After 300 steps (5 s) it gives up and returns a non-landing result.
     /// </summary>
     public static BallLandingPrediction PredictLanding(Vector3 pos, Vector3 vel, Vector3 angularVel = default, Vector3 windVel = default,
-        float impactY = 0.24f, float gravity = 11.8f, float drag = 0.055f)
+        float impactY = GameConfig.BallRadius, float gravity = GameConfig.BallGravity, float drag = GameConfig.BallAirDrag)
     {
         // 已落地：直接返回当前落点
         if (pos.Y <= impactY && vel.Y <= 0)
@@ -101,7 +101,7 @@ public static class MathUtil
             // (b) Magnus 升力（每帧增量设上限，防 ω 极端值发散）
             if (hasSpin)
             {
-                var magnus = Vector3.Cross(angularVel, v) * (0.075f * StepDt);
+                var magnus = Vector3.Cross(angularVel, v) * (GameConfig.BallMagnusStrength * StepDt);
                 var magLen = magnus.Length();
                 if (magLen > 3.5f * StepDt)
                 {
@@ -162,7 +162,7 @@ public static class MathUtil
     /// ends, and horizontal speed covers the distance over the up plus down time, padded for drag.
     /// </summary>
     public static Vector3 SolveBallisticByApex(Vector3 start, Vector3 target, float apexY,
-        float gravity = 11.8f, float drag = 0.055f)
+        float gravity = GameConfig.BallGravity, float drag = GameConfig.BallAirDrag)
     {
         var apex = MathF.Max(apexY, MathF.Max(start.Y, target.Y) + 0.35f);
         // Floors the rise at 0.15 so a start at or above the apex still gives upward speed.
@@ -178,7 +178,7 @@ public static class MathUtil
     }
 
     public static Vector3 SolveBallisticByTime(Vector3 start, Vector3 target, float flightTime, float minNetClearanceY,
-        float gravity = 11.8f, float drag = 0.055f)
+        float gravity = GameConfig.BallGravity, float drag = GameConfig.BallAirDrag)
     {
         var time = MathF.Max(0.2f, flightTime);
         var dragScale = 1f + 0.5f * drag * time;
@@ -223,7 +223,7 @@ public static class MathUtil
     public static bool IsPointInCourt(float x, float z)
     {
         var margin = 0.107999995f;
-        return MathF.Abs(x) <= 4.5f + margin && MathF.Abs(z) <= 9f + margin;
+        return MathF.Abs(x) <= GameConfig.CourtHalfWidth + margin && MathF.Abs(z) <= GameConfig.CourtHalfLength + margin;
     }
 
     public static bool IsPointOnBoundaryLine(float x, float z)

@@ -358,7 +358,7 @@ public sealed class AiController
                     input.HitPressed = true;
                 }
             }
-            else if (ballDist < 1.5600001f && ball.Position.Y <= 2.7f && ball.Velocity.Y < 3.5f)
+            else if (ballDist < GameConfig.GroundHitRadius + 0.08f && ball.Position.Y <= 2.7f && ball.Velocity.Y < 3.5f)
             {
                 if (intendsSet)
                 {
@@ -405,7 +405,7 @@ public sealed class AiController
                 {
                     input.JumpPressed = true;
                 }
-                if (!player.IsGrounded && MathF.Abs(ball.Position.Z) < 1.4f)
+                if (!player.IsGrounded && MathF.Abs(ball.Position.Z) < GameConfig.BlockNetDistance)
                 {
                     input.HitPressed = true;
                 }
@@ -450,11 +450,11 @@ public sealed class AiController
             var chaseTarget = landing.Valid ? landing.Point : ball.Position;
             chaseTarget.Y = 0f;
             // Practice chase stays between 0.7 m and 9 m on the Away (-Z) side.
-            chaseTarget.Z = MathUtil.Clamp(chaseTarget.Z, -9f, -0.7f);
+            chaseTarget.Z = MathUtil.Clamp(chaseTarget.Z, -GameConfig.CourtHalfLength, -0.7f);
             MoveTowards(ref input, player.Position, chaseTarget, 0.96f, true);
 
-            if (MathUtil.HorizontalDist(player.Position, ball.Position) < 1.48f &&
-                ball.Position.Y < 2.55f && ball.Velocity.Y < 2.5f)
+            if (MathUtil.HorizontalDist(player.Position, ball.Position) < GameConfig.GroundHitRadius &&
+                ball.Position.Y < GameConfig.GroundHitMaxY && ball.Velocity.Y < 2.5f)
             {
                 input.HitPressed = true;
             }

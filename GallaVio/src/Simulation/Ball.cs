@@ -20,7 +20,7 @@ public sealed class Ball
     /// Fixed ring of recent positions; index 0 is always the newest sample and older ones shift
     /// toward higher indices.
     /// </summary>
-    private readonly TrailSample[] _trail = new TrailSample[28];
+    private readonly TrailSample[] _trail = new TrailSample[MaxTrailSamples];
     private int _trailCount;
     private float _trailEmitAccum;
     private readonly Random _rng = new();
@@ -95,13 +95,13 @@ public sealed class Ball
         var prevZ = Position.Z;
         var prevPos = Position;
 
-        Velocity.Y -= 11.8f * dt;
+        Velocity.Y -= GameConfig.BallGravity * dt;
 
         // Spin only bends the path above 0.5 rad/s. The per-frame Magnus change is capped at
         // 3.5*dt, so heavy spin cannot add more than 3.5 m/s² of curve.
         if (AngularVelocity.LengthSquared() > 0.25f)
         {
-            var magnus = Vector3.Cross(AngularVelocity, Velocity) * (0.075f * dt);
+            var magnus = Vector3.Cross(AngularVelocity, Velocity) * (GameConfig.BallMagnusStrength * dt);
             var ml = magnus.Length();
             if (ml > 3.5f * dt) magnus *= (3.5f * dt) / ml;
             Velocity += magnus;
@@ -112,7 +112,7 @@ public sealed class Ball
 
         // Linear air drag of 5.5% per second; the Max keeps a very large dt from flipping the
         // velocity's sign.
-        Velocity *= MathF.Max(0f, 1f - 0.055f * dt);
+        Velocity *= MathF.Max(0f, 1f - GameConfig.BallAirDrag * dt);
         // Captured after forces but before any collision, so net ripples use the velocity the ball
         // had on arrival.
         preImpactVel = Velocity;
@@ -133,7 +133,7 @@ public sealed class Ball
             cp = cPt;
             impact = imp;
             NetRippleTimer = 0.45f;
-            NetRippleX = MathUtil.Clamp(cPt.X, -4.75f, 4.75f);
+            NetRippleX = MathUtil.Clamp(cPt.X, -GameConfig.NetHalfWidth, GameConfig.NetHalfWidth);
             if (antennaHit) impactAntenna = true;
             if (tapeGraze) netTape = true;
         }
@@ -150,13 +150,13 @@ public sealed class Ball
             var x = MathUtil.Lerp(prevPos.X, Position.X, u);
             var y = MathUtil.Lerp(prevPos.Y, Position.Y, u);
             if (MathF.Abs(x) > 4.584f) impactAntenna = true;
-            if (y < 1.38f) passedUnder = true;
+            if (y < GameConfig.NetBottomY) passedUnder = true;
         }
 
         // 0.24 is the ball radius, so this is the floor contact height for the ball's centre.
-        if (Position.Y <= 0.24f)
+        if (Position.Y <= GameConfig.BallRadius)
         {
-            Position.Y = 0.24f;
+            Position.Y = GameConfig.BallRadius;
             impact = MathF.Abs(Velocity.Y);
             cp = Position;
             // Only a descent faster than 0.55 m/s bounces, with 68% of vertical speed kept. Slower
@@ -164,7 +164,7 @@ public sealed class Ball
             if (Velocity.Y < -0.55f)
             {
                 floorHit = true;
-                Velocity.Y = -Velocity.Y * 0.68f;
+                Velocity.Y = -Velocity.Y * GameConfig.BallBounceRestitution;
                 Velocity.X *= 0.84f;
                 Velocity.Z *= 0.84f;
                 AngularVelocity *= 0.7f;
@@ -208,17 +208,17 @@ public sealed class Ball
         impactSpeed = 0f;
         hitAntenna = false;
         grazedTape = false;
-        var br = 0.24f;
-        const float cableTopY = 2.38f;
+        var br = GameConfig.BallRadius;
+        const float cableTopY = GameConfig.NetTopY;
         const float cableBottomY = cableTopY - 0.08f;
-        const float bottomCableY = 1.38f;
+        const float bottomCableY = GameConfig.NetBottomY;
 
         for (var side = -1; side <= 1; side += 2)
         {
             var antX = side * 4.5f;
             // Antennas stand only above the top cable (y 2.38 to 3.1) and are treated as vertical
             // cylinders 0.035 thick at x = ±4.5, z = 0.
-            if (Position.Y < 2.38f || Position.Y > 3.1f + br) continue;
+            if (Position.Y < cableTopY || Position.Y > 3.1f + br) continue;
             var dx = Position.X - antX;
             var dz = Position.Z;
             var d2 = dx * dx + dz * dz;
@@ -250,10 +250,10 @@ public sealed class Ball
 
         for (var side = -1; side <= 1; side += 2)
         {
-            var postX = side * 4.9f;
+            var postX = side * GameConfig.PostX;
             // Posts at x = ±4.9 count only up to the post top plus the ball radius. Unlike the
             // antenna, a post reports a contact only when the ball is moving into it.
-            if (Position.Y > 2.55f + br) continue;
+            if (Position.Y > GameConfig.PostHeight + br) continue;
             var dx = Position.X - postX;
             var dz = Position.Z;
             var d2 = dx * dx + dz * dz;
@@ -274,13 +274,13 @@ public sealed class Ball
                 Velocity.Z -= (1f + restitutionN) * rel * n.Y + RandomSigned(1.4f);
                 Velocity.Y += 0.35f + RandomSigned(0.75f);
                 AngularVelocity += new Vector3(RandomSigned(8f), RandomSigned(10f), 0f);
-                contactPoint = new Vector3(postX, MathUtil.Clamp(Position.Y, 1.38f, 2.38f), 0f);
+                contactPoint = new Vector3(postX, MathUtil.Clamp(Position.Y, bottomCableY, cableTopY), 0f);
                 return true;
             }
         }
 
         // Beyond the net's half-width plus the ball radius there is no cable or mesh to hit.
-        if (MathF.Abs(Position.X) > 4.75f + br) return false;
+        if (MathF.Abs(Position.X) > GameConfig.NetHalfWidth + br) return false;
         var halfNet = 0.04f + br;
         // Per-frame CCD: when prevZ/Position.Z straddle the net between frames, clamp to the near face.
         if (MathF.Abs(Position.Z) <= halfNet || (MathF.Sign(prevZ) != MathF.Sign(Position.Z) && prevZ != 0f))
@@ -381,7 +381,7 @@ public sealed class Ball
                 Position.Z = zSign * halfNet;
                 impactSpeed = MathF.Max(3f, Velocity.Length());
                 var postDist = MathF.Abs(MathF.Abs(Position.X) - 4.5f);
-                var railDist = MathF.Abs(MathF.Abs(Position.X) - 4.75f);
+                var railDist = MathF.Abs(MathF.Abs(Position.X) - GameConfig.NetHalfWidth);
                 var nearPole = postDist < 0.24f || railDist < 0.26f;
                 var zBounce = nearPole ? 0.46f + (float)_rng.NextDouble() * 0.2f
                                        : 0.34f * (0.78f + (float)_rng.NextDouble() * 0.52f);

@@ -39,9 +39,9 @@ public sealed class NetClothSim
 
     public void ApplyBallImpact(Vector3 contactPoint, Vector3 preImpactVelocity, float impactSpeed, bool hitTopTape)
     {
-        const float netHalfWidth = 4.75f;
-        const float netBottom = 1.38f;
-        const float netTop = 2.38f;
+        const float netHalfWidth = GameConfig.NetHalfWidth;
+        const float netBottom = GameConfig.NetBottomY;
+        const float netTop = GameConfig.NetTopY;
         var belowBottom = contactPoint.Y <= netBottom + 0.22f;
 
         // The top tape, the bottom area and hits near the ends deform a wider, stronger patch.
@@ -95,9 +95,9 @@ public sealed class NetClothSim
     {
         _simTime += dt;
 
-        const float netHalfWidth = 4.75f;
-        const float netBottom = 1.38f;
-        const float netTop = 2.38f;
+        const float netHalfWidth = GameConfig.NetHalfWidth;
+        const float netBottom = GameConfig.NetBottomY;
+        const float netTop = GameConfig.NetTopY;
 
         if (ball.IsLive && MathF.Abs(ball.Position.Z) < 0.72f
                         && ball.Position.Y >= netBottom - 0.25f
@@ -197,9 +197,9 @@ public sealed class NetClothSim
 
     private void ApplyWakeImpulse(Vector3 worldPos, Vector3 wakeAccel, float radius, float dt)
     {
-        const float halfWidth = 4.75f;
-        const float netBottom = 1.38f;
-        const float netTop = 2.38f;
+        const float halfWidth = GameConfig.NetHalfWidth;
+        const float netBottom = GameConfig.NetBottomY;
+        const float netTop = GameConfig.NetTopY;
         for (var c = 1; c < Cols - 1; c++)
         {
             var u = c / (float)(Cols - 1);
@@ -228,9 +228,9 @@ public sealed class NetClothSim
     /// </summary>
     public Vector3 SampleDeformedPoint(float worldX, float worldY)
     {
-        const float halfWidth = 4.75f;
-        const float netBottom = 1.38f;
-        const float netTop = 2.38f;
+        const float halfWidth = GameConfig.NetHalfWidth;
+        const float netBottom = GameConfig.NetBottomY;
+        const float netTop = GameConfig.NetTopY;
         var cf = MathUtil.Clamp((worldX + halfWidth) / (2f * halfWidth), 0f, 1f) * (Cols - 1);
         var rf = MathUtil.Clamp((worldY - netBottom) / (netTop - netBottom), 0f, 1f) * (Rows - 1);
         var c0 = Math.Clamp((int)MathF.Floor(cf), 0, Cols - 1);

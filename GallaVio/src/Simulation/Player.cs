@@ -128,7 +128,7 @@ public sealed class Player
         }
 
         // ---- input buffering
-        if (input.HitPressed) { HitBufferTimer = 0.18f; BufferedShotCharge = MathF.Max(BufferedShotCharge, 0.20f); }
+        if (input.HitPressed) { HitBufferTimer = GameConfig.HitBufferTime; BufferedShotCharge = MathF.Max(BufferedShotCharge, 0.20f); }
         if (input.HitHeld)
         {
             // Charge fills at 1.85 per second, so it takes about 0.54 s to reach full.
@@ -142,15 +142,15 @@ public sealed class Player
         {
             // Releasing after charging past 0.12 re-arms the hit with the exact charge held, so
             // the shot fires on release, not only on press.
-            if (_wasHitHeld && ShotCharge > 0.12f) { HitBufferTimer = 0.18f; BufferedShotCharge = ShotCharge; }
+            if (_wasHitHeld && ShotCharge > 0.12f) { HitBufferTimer = GameConfig.HitBufferTime; BufferedShotCharge = ShotCharge; }
             ShotCharge = MathUtil.Damp(ShotCharge, 0f, 16f, dt);
             // The buffered charge is dropped only once the hit window has expired, so a pending
             // release shot keeps its strength.
             if (HitBufferTimer <= 0f) BufferedShotCharge = 0f;
         }
         _wasHitHeld = input.HitHeld;
-        if (input.SetPressed) SetBufferTimer = 0.18f;
-        if (input.JumpPressed) JumpBufferTimer = 0.24f;
+        if (input.SetPressed) SetBufferTimer = GameConfig.HitBufferTime;
+        if (input.JumpPressed) JumpBufferTimer = GameConfig.JumpBufferTime;
         else if (input.JumpHeld && !IsGrounded && Velocity.Y < 0f && Position.Y < 0.48f)
             JumpBufferTimer = MathF.Max(JumpBufferTimer, 0.10f);
 
@@ -186,11 +186,11 @@ public sealed class Player
             if (dir.LengthSquared() < 0.04f) dir = new Vector3(0f, 0f, -SideSign); else dir = Vector3.Normalize(dir);
 
             IsDiving = true;
-            DiveTimer = 0.36f;
-            DiveCooldownTimer = 0.90f;
+            DiveTimer = GameConfig.DiveDuration;
+            DiveCooldownTimer = GameConfig.DiveCooldown;
             DiveDirection = dir;
-            Velocity.X = dir.X * 11.4f;
-            Velocity.Z = dir.Z * 11.4f;
+            Velocity.X = dir.X * GameConfig.DiveSpeed;
+            Velocity.Z = dir.Z * GameConfig.DiveSpeed;
             Velocity.Y = 1.6f;
             IsGrounded = false;
             // Yaw uses Atan2(-x, -z), the same convention as the stick facing below, so a yaw of 0
@@ -208,7 +208,7 @@ public sealed class Player
             Velocity.X *= decay; Velocity.Z *= decay;
             // Each dive ends in 0.14 s of recovery, during which horizontal speed is damped and
             // movement input is ignored.
-            if (DiveTimer <= 0f) { IsDiving = false; DiveRecoveryTimer = 0.14f; }
+            if (DiveTimer <= 0f) { IsDiving = false; DiveRecoveryTimer = GameConfig.DiveRecovery; }
         }
         else if (DiveRecoveryTimer > 0f)
         {
@@ -225,14 +225,14 @@ public sealed class Player
             // Sprint needs real stick input and a little stamina and only works on the ground; it
             // drains 0.34/s and refills 0.32/s, so a full bar lasts about 2.9 s.
             bool sprinting = input.Sprint && mag > 0.15f && Stamina > 0.05f && IsGrounded;
-            float speed = sprinting ? 9.6f : 7.4f;
-            if (sprinting) Stamina = MathF.Max(0f, Stamina - 0.34f * dt);
-            else Stamina = MathF.Min(1f, Stamina + 0.32f * dt);
+            float speed = sprinting ? GameConfig.PlayerSprintSpeed : GameConfig.PlayerMoveSpeed;
+            if (sprinting) Stamina = MathF.Max(0f, Stamina - GameConfig.StaminaDrainPerSec * dt);
+            else Stamina = MathF.Min(1f, Stamina + GameConfig.StaminaRegenPerSec * dt);
 
             Vector3 target = new(m.X * speed, 0f, m.Y * speed);
             // Acceleration is capped per frame; 36 on the ground versus 14 in the air, e.g. 0 to
             // 7.4 takes about 0.21 s grounded.
-            float accel = IsGrounded ? 36f : 14f;
+            float accel = IsGrounded ? GameConfig.PlayerAccel : GameConfig.PlayerAirAccel;
             Vector3 horiz = new(Velocity.X, 0f, Velocity.Z);
             Vector3 diff = target - horiz;
             float maxChange = accel * dt;
@@ -243,7 +243,7 @@ public sealed class Player
 
             if (JumpBufferTimer > 0f && CoyoteTimer > 0f)
             {
-                Velocity.Y = 8f;
+                Velocity.Y = GameConfig.PlayerJumpVel;
                 IsGrounded = false;
                 CoyoteTimer = 0f;
                 JumpBufferTimer = 0f;
@@ -276,13 +276,13 @@ public sealed class Player
         {
             Velocity.X = MathUtil.Damp(Velocity.X, 0f, 10f, dt);
             Velocity.Z = MathUtil.Damp(Velocity.Z, 0f, 10f, dt);
-            Stamina = MathF.Min(1f, Stamina + 0.32f * dt);
+            Stamina = MathF.Min(1f, Stamina + GameConfig.StaminaRegenPerSec * dt);
         }
 
         // Gravity also applies while grounded if the player is moving upward, so the jump velocity
         // set this frame is integrated.
         if (!IsGrounded || Velocity.Y > 0f)
-            Velocity.Y -= 20.5f * dt;
+            Velocity.Y -= GameConfig.PlayerGravity * dt;
 
         Position += Velocity * dt;
         if (Position.Y <= 0f)
@@ -321,7 +321,7 @@ public sealed class Player
         // ---- animation blends
         float horizSpeed = MathF.Sqrt(Velocity.X * Velocity.X + Velocity.Z * Velocity.Z);
         // Run blend may exceed 1, up to 1.2, when sprinting, e.g. 9.6/7.4 ≈ 1.3 is clamped to 1.2.
-        float targetRun = IsGrounded && !IsDiving ? MathUtil.Clamp(horizSpeed / 7.4f, 0f, 1.2f) : 0f;
+        float targetRun = IsGrounded && !IsDiving ? MathUtil.Clamp(horizSpeed / GameConfig.PlayerMoveSpeed, 0f, 1.2f) : 0f;
         RunBlend = MathUtil.Damp(RunBlend, targetRun, 14f, dt);
         DiveBlend = MathUtil.Damp(DiveBlend, IsDiving ? 1f : 0f, 18f, dt);
         // A minimum rate of 1.8 keeps the legs cycling while the blend fades out at low speed.

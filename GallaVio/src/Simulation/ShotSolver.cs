@@ -28,7 +28,7 @@ namespace GallaVio.Simulation
             float targetDepthZ = isJump ? (forwardInput < -0.35f ? 4.4f : 6.6f) : (forwardInput < -0.35f ? 4.2f : 5.6f);
 
             Vector2 serveAimXZ = ComputeAimPoint(server, in input, targetDepthZ);
-            var finalTargetPoint = new Vector3(serveAimXZ.X, 0.24f, serveAimXZ.Y);
+            var finalTargetPoint = new Vector3(serveAimXZ.X, GameConfig.BallRadius, serveAimXZ.Y);
 
             // Higher quality shortens flight time, which gives a faster serve.
             float flightTime = isJump
@@ -46,7 +46,7 @@ namespace GallaVio.Simulation
             var hitKind = isJump ? HitKind.JumpServe : HitKind.Serve;
             ball.Launch(serveVel, serveMagnus, powerGlow: (isJump ? 1.15f : 0.45f) + chargeBonus);
 
-            server.HitCooldownTimer = 0.24f;
+            server.HitCooldownTimer = GameConfig.PlayerHitCooldown;
             // Both the live charge and the buffered charge are cleared after use. Without this,
             // the next shot would inherit the bonus.
             server.ShotCharge = 0f;
@@ -95,7 +95,7 @@ namespace GallaVio.Simulation
             else
             {
                 Vector2 aimXZ = ComputeAimPoint(p, in input, 5.5f);
-                setterTarget = new Vector3(aimXZ.X, 0.24f, aimXZ.Y);
+                setterTarget = new Vector3(aimXZ.X, GameConfig.BallRadius, aimXZ.Y);
                 apexY = 5.15f;
             }
 
@@ -116,7 +116,7 @@ namespace GallaVio.Simulation
                 Vector2 tAim = ComputeAimPoint(p, in input, 2.4f);
                 // The target is forced onto the opponent's side at 1.4–3.8 m from the net,
                 // whatever the aim depth.
-                var tapTarget = new Vector3(tAim.X, 0.24f, -p.SideSign * MathUtil.Clamp(MathF.Abs(tAim.Y), 1.4f, 3.8f));
+                var tapTarget = new Vector3(tAim.X, GameConfig.BallRadius, -p.SideSign * MathUtil.Clamp(MathF.Abs(tAim.Y), 1.4f, 3.8f));
                 Vector3 tipVel = MathUtil.SolveBallisticByTime(ball.Position, tapTarget, 0.78f, 2.87f);
                 ball.Launch(tipVel, new Vector3(0, 3.0f, 0), 0.35f);
                 p.TriggerPose(PlayerAnimPose.Set, 0.32f);
@@ -171,7 +171,7 @@ namespace GallaVio.Simulation
             {
                 // Third touch: send it over
                 Vector2 aim = ComputeAimPoint(p, in input, 6.4f);
-                setterTarget = new Vector3(aim.X, 0.24f, aim.Y);
+                setterTarget = new Vector3(aim.X, GameConfig.BallRadius, aim.Y);
                 apexY = 5.2f;
             }
 
@@ -192,7 +192,7 @@ namespace GallaVio.Simulation
             // Timing is best when vertical speed is near zero, that is, at the top of the jump. It
             // reaches 0 at 6.5 m/s either way.
             float timingScore = 1.0f - MathUtil.Clamp(MathF.Abs(p.Velocity.Y) / 6.5f, 0f, 1f);
-            float positionScore = 1.0f - MathUtil.Clamp(distToBall / 1.62f, 0f, 1f);
+            float positionScore = 1.0f - MathUtil.Clamp(distToBall / GameConfig.AirHitRadius, 0f, 1f);
 
             float chargeBonus = p.BufferedShotCharge * 0.22f;
             // Weights are 0.42 height, 0.28 timing and 0.22 position, plus charge, clamped to
@@ -216,7 +216,7 @@ namespace GallaVio.Simulation
                     : (forwardInput < -0.35f ? 3.8f : 5.2f));
 
             Vector2 spikeAimXZ = ComputeAimPoint(p, in input, targetDepthZ);
-            var finalTargetPoint = new Vector3(spikeAimXZ.X, 0.24f, spikeAimXZ.Y);
+            var finalTargetPoint = new Vector3(spikeAimXZ.X, GameConfig.BallRadius, spikeAimXZ.Y);
             float distToTargetXZ = MathUtil.HorizontalDist(ball.Position, finalTargetPoint);
 
             // Charge scales the launch speed of a peak spike
@@ -261,7 +261,7 @@ namespace GallaVio.Simulation
 
         public static ShotResult ExecuteBlock(Player p, Ball ball, Random rng)
         {
-            p.HitCooldownTimer = 0.24f;
+            p.HitCooldownTimer = GameConfig.PlayerHitCooldown;
             p.TriggerPose(PlayerAnimPose.Block, 0.42f);
 
             // Any one condition makes a roof block: height of at least 0.72, not yet falling
@@ -278,7 +278,7 @@ namespace GallaVio.Simulation
                 var blockLandingX = MathUtil.Clamp(ball.Position.X + ((float)rng.NextDouble() - 0.5f) * 2.2f, -3.7f, 3.7f);
                 // The landing point is 1.8–4.4 m deep on the opponent's side.
                 var blockLandingZ = oppSideSign * (1.8f + ((float)rng.NextDouble() * 2.6f));
-                var roofTarget = new Vector3(blockLandingX, 0.24f, blockLandingZ);
+                var roofTarget = new Vector3(blockLandingX, GameConfig.BallRadius, blockLandingZ);
                 // The net-hit cooldown is set before launch in both block branches.
                 ball.NetHitCooldown = 0.16f;
 
@@ -305,13 +305,13 @@ namespace GallaVio.Simulation
             Vector3 diveTarget;
             // The dig is aimed at the teammate only while a touch remains. Otherwise the ball goes
             // straight over, 4.5 m deep.
-            if (teammate != null && nextTouchesOnSide < 3)
+            if (teammate != null && nextTouchesOnSide < GameConfig.MaxTouchesPerSide)
             {
                 diveTarget = new Vector3(MathUtil.Clamp(teammate.Position.X, -2.5f, 2.5f), 2.0f, p.SideSign * 3.0f);
             }
             else
             {
-                diveTarget = new Vector3(0f, 0.24f, -p.SideSign * 4.5f);
+                diveTarget = new Vector3(0f, GameConfig.BallRadius, -p.SideSign * 4.5f);
             }
 
             Vector3 diveVel = MathUtil.SolveBallisticByApex(ball.Position, diveTarget, 5.1f);

@@ -158,7 +158,7 @@ namespace GallaVio.Simulation
             Vector3 contact = new Vector3(MathUtil.Clamp(human.Position.X * 0.4f, -2.5f, 2.5f), 1.5f, 4.2f);
             Vector3 target = new Vector3(MathUtil.Clamp(human.Position.X, -3.2f, 3.2f), 2.8f, 1.85f);
             Ball.Reset(contact);
-            Vector3 sp = MathUtil.SolveBallisticByApex(contact, target, 4.9f, 11.8f, 0.055f);
+            Vector3 sp = MathUtil.SolveBallisticByApex(contact, target, 4.9f, GameConfig.BallGravity, GameConfig.BallAirDrag);
             Ball.Launch(sp, new Vector3(3.0f, 0f, 0f), 0.25f);
             EmitEvent(SoundEvent.Set, contact, 0.8f, "SPIKE SET!");
         }
@@ -176,9 +176,9 @@ namespace GallaVio.Simulation
             // The drill serve starts at a random X within ±2.5 deep on the away side. It lands at
             // X within ±3.0 and Z between 5.2 and 7.7 on the home side.
             Vector3 from = new Vector3(((float)_rng.NextDouble() * 2f - 1f) * 2.5f, 2.5f, -8.5f);
-            Vector3 to = new Vector3(((float)_rng.NextDouble() * 2f - 1f) * 3.0f, 0.24f, 5.2f + (float)_rng.NextDouble() * 2.5f);
+            Vector3 to = new Vector3(((float)_rng.NextDouble() * 2f - 1f) * 3.0f, GameConfig.BallRadius, 5.2f + (float)_rng.NextDouble() * 2.5f);
             Ball.Reset(from);
-            Vector3 sp = MathUtil.SolveBallisticByTime(from, to, 1.35f, 3.0300002f, 11.8f, 0.055f);
+            Vector3 sp = MathUtil.SolveBallisticByTime(from, to, 1.35f, GameConfig.NetTopY + 0.65f, GameConfig.BallGravity, GameConfig.BallAirDrag);
             Ball.Launch(sp, new Vector3(-8.0f, 0f, 0f), 0.5f);
             EmitEvent(SoundEvent.Spike, from, 0.8f, "INCOMING!");
         }
@@ -281,7 +281,7 @@ namespace GallaVio.Simulation
             // When the ball is dead, the prediction is pinned at the ball's own position and
             // marked for the serving team, so the landing marker stays where the ball is.
             CurrentLanding = Ball.IsLive
-                ? MathUtil.PredictLanding(Ball.Position, Ball.Velocity, Ball.AngularVelocity, Wind.CurrentWind, 0.24f, 11.8f, 0.055f)
+                ? MathUtil.PredictLanding(Ball.Position, Ball.Velocity, Ball.AngularVelocity, Wind.CurrentWind, GameConfig.BallRadius, GameConfig.BallGravity, GameConfig.BallAirDrag)
                 : new BallLandingPrediction(false, Ball.Position, 0.0f, true, State.ServingTeam);
 
             // The server is fetched once per frame. If AwardPoint changes ServingTeam later in
@@ -411,7 +411,7 @@ namespace GallaVio.Simulation
                 EmitEvent(SoundEvent.Bounce, res.ContactPoint, MathUtil.Clamp(res.ImpactSpeed / 10.0f, 0.35f, 1.0f));
                 ResolveFloorBounce(res.ContactPoint);
             }
-            else if (State.Phase == MatchPhase.PointScored && State.PhaseTimer >= 1.75f)
+            else if (State.Phase == MatchPhase.PointScored && State.PhaseTimer >= GameConfig.PointCelebrationDuration)
             {
                 if (State.Winner.HasValue)
                 {
@@ -433,7 +433,7 @@ namespace GallaVio.Simulation
             // The toss speed is chosen to reach a peak of 3.25 under gravity 11.8, using v =
             // sqrt(2·g·h). From a hand height of 1.25 this is sqrt(2·11.8·2.0) ≈ 6.87. If the ball
             // starts at 3.25 or above, the root is of zero or less, which gives zero or NaN.
-            float tossSpeed = MathF.Sqrt(2f * 11.8f * (3.25f - Ball.Position.Y));
+            float tossSpeed = MathF.Sqrt(2f * GameConfig.BallGravity * (GameConfig.ServeTossApex - Ball.Position.Y));
             Ball.Launch(new Vector3(0, tossSpeed, -server.SideSign * 0.55f), new Vector3(-server.SideSign * 5.0f, 0f, 0f), 0.15f);
             server.TriggerPose(PlayerAnimPose.Set, 0.25f);
             EmitEvent(SoundEvent.Set, Ball.Position, 0.55f);
@@ -470,9 +470,9 @@ namespace GallaVio.Simulation
             // before any other contact is tried. A block only happens against a ball already
             // played by the other side (not a serve), in the air above 2.03, within 1.4 of the
             // net, and moving toward the blocker's side.
-            if (!p.IsGrounded && isOpponentRallyBall && MathF.Abs(p.Position.Z) <= 1.4f &&
-                p.Position.Y > 0.45f && Ball.Position.Y >= 2.0300002f &&
-                distHand <= 1.5f && Ball.Velocity.Z * p.SideSign > 0.5f)
+            if (!p.IsGrounded && isOpponentRallyBall && MathF.Abs(p.Position.Z) <= GameConfig.BlockNetDistance &&
+                p.Position.Y > 0.45f && Ball.Position.Y >= GameConfig.NetTopY - 0.35f &&
+                distHand <= GameConfig.BlockReachRadius && Ball.Velocity.Z * p.SideSign > 0.5f)
             {
                 ShotResult blockRes = ShotSolver.ExecuteBlock(p, Ball, _rng);
                 Ball.ContactCooldown = 0.16f;
@@ -496,7 +496,7 @@ namespace GallaVio.Simulation
 
             // The dive save is registered first so the four-touch check sees this touch. If it is
             // a fault, no shot is run.
-            if (p.IsDiving && distHoriz <= 1.95f && Ball.Position.Y <= 2.25f)
+            if (p.IsDiving && distHoriz <= GameConfig.DiveHitRadius && Ball.Position.Y <= 2.25f)
             {
                 RegisterTouch(p, HitKind.DiveSave);
                 if (CheckFourTouchFault(p)) return;
@@ -536,7 +536,7 @@ namespace GallaVio.Simulation
                 // ball above 2.38. Any other airborne contact becomes a spike.
                 bool canBump = isServeReceive && MathF.Abs(p.Position.Z) < 3.0f && Ball.Position.Y >= 2.38f;
 
-                if (!p.IsGrounded && p.Position.Y > 0.28f && distHand <= 1.62f && Ball.Position.Y >= 1.55f)
+                if (!p.IsGrounded && p.Position.Y > 0.28f && distHand <= GameConfig.AirHitRadius && Ball.Position.Y >= 1.55f)
                 {
                     p.HitBufferTimer = 0f; // can only strike once, even if the bump/spike connects
                     if (canBump)
@@ -556,7 +556,7 @@ namespace GallaVio.Simulation
                     else State.Stats.AwaySpikes++;
                     ApplyShotResult(spikeRes);
                 }
-                else if ((p.IsGrounded || p.Position.Y <= 0.35f) && distHoriz <= 1.48f && Ball.Position.Y <= 2.55f)
+                else if ((p.IsGrounded || p.Position.Y <= 0.35f) && distHoriz <= GameConfig.GroundHitRadius && Ball.Position.Y <= GameConfig.GroundHitMaxY)
                 {
                     p.HitBufferTimer = 0f; // now a deliberate floor dig; a later airborne close call can't bump this same swing
                     // The kind is saved before RegisterTouch overwrites it, so a dig is only
@@ -609,14 +609,14 @@ namespace GallaVio.Simulation
             if (State.RallyHits > 1) State.IsServeRally = false;
             if (State.RallyHits > State.Stats.LongestRally) State.Stats.LongestRally = State.RallyHits;
 
-            p.HitCooldownTimer = 0.24f;
+            p.HitCooldownTimer = GameConfig.PlayerHitCooldown;
             Ball.ContactCooldown = 0.14f;
         }
 
         private bool CheckFourTouchFault(Player p)
         {
             // The touch just registered is counted, so the fourth touch on a side is the fault.
-            if (State.TouchesOnSide > 3)
+            if (State.TouchesOnSide > GameConfig.MaxTouchesPerSide)
             {
                 AwardPoint(MathUtil.Opponent(p.Team), "4 TOUCHES!", $"{p.Team} exceeded 3 touches");
                 return true;
@@ -761,10 +761,10 @@ namespace GallaVio.Simulation
             foreach (var pScored in Players)
             {
                 if (pScored.Team == winner)
-                    pScored.TriggerPose(PlayerAnimPose.Celebrate, 1.75f);
+                    pScored.TriggerPose(PlayerAnimPose.Celebrate, GameConfig.PointCelebrationDuration);
             }
 
-            State.ShowCallout(title, sub, winner, 1.75f);
+            State.ShowCallout(title, sub, winner, GameConfig.PointCelebrationDuration);
             State.Phase = MatchPhase.PointScored;
             State.PhaseTimer = 0.0f;
         }
@@ -844,7 +844,7 @@ namespace GallaVio.Simulation
             if (Ball.IsLive)
             {
                 Ball.Step(dt, Wind.CurrentWind);
-                CurrentLanding = MathUtil.PredictLanding(Ball.Position, Ball.Velocity, Ball.AngularVelocity, Wind.CurrentWind, 0.24f, 11.8f, 0.055f);
+                CurrentLanding = MathUtil.PredictLanding(Ball.Position, Ball.Velocity, Ball.AngularVelocity, Wind.CurrentWind, GameConfig.BallRadius, GameConfig.BallGravity, GameConfig.BallAirDrag);
             }
             else
             {
@@ -863,7 +863,7 @@ namespace GallaVio.Simulation
                 }
 
                 float speed = MathF.Sqrt(p.Velocity.X * p.Velocity.X + p.Velocity.Z * p.Velocity.Z);
-                float targetRun = (p.IsGrounded && !p.IsDiving) ? MathUtil.Clamp(speed / 7.4f, 0f, 1.2f) : 0f;
+                float targetRun = (p.IsGrounded && !p.IsDiving) ? MathUtil.Clamp(speed / GameConfig.PlayerMoveSpeed, 0f, 1.2f) : 0f;
                 p.RunBlend = MathUtil.Damp(p.RunBlend, targetRun, 14f, dt);
                 p.DiveBlend = MathUtil.Damp(p.DiveBlend, p.IsDiving ? 1.0f : 0f, 18f, dt);
                 p.SquashStretch = MathUtil.Damp(p.SquashStretch, 1f, 14f, dt);

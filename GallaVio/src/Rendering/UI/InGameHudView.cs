@@ -223,7 +223,7 @@ public sealed class InGameHudView
                     // The bar shows recovery and fills as the timer drops. A 0.45 s remaining
                     // cooldown gives 1 - 0.5 = 0.5, so the bar is 56 px wide. Cooldowns longer
                     // than 0.9 s show as empty.
-                    float recover = 1f - MathUtil.Clamp(human.DiveCooldownTimer / 0.9f, 0f, 1f);
+                    float recover = 1f - MathUtil.Clamp(human.DiveCooldownTimer / GameConfig.DiveCooldown, 0f, 1f);
                     using (ui.Box("DiveTrack").Width(112).Height(4).Rounded(2).BackgroundColor(PaperStyle.GlassPanel).Enter())
                         ui.Box("Fill").Width(112 * recover).Height(4).Rounded(2).BackgroundColor(PaperStyle.Gold);
                 }
