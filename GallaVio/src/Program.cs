@@ -82,7 +82,7 @@ internal static class Program
         bool lockerOpen = false;
         bool onlineLobbyOpen = false;
 
-        // A match starts before the loop with the third argument set to true. The same pattern is
+        // A match starts before the loop with attractMode, its second argument, set to true. The same pattern is
         // used whenever the code returns to the menu, and the camera below is told when the screen
         // is the main menu.
         match.StartNewMatch(settings, true, profile);

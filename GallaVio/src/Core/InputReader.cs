@@ -47,11 +47,11 @@ public static class InputReader
         bool strafe = controls.IsActionDown(HotkeyAction.Strafe)
                       || (hasPad && Raylib.IsGamepadButtonDown(0, GamepadButton.LeftTrigger2));
 
-        bool jumpP = controls.IsActionPressed(HotkeyAction.Jump) || (hasPad && Raylib.IsGamepadButtonPressed(0, GamepadButton.RightFaceDown));
-        bool jumpH = controls.IsActionDown(HotkeyAction.Jump) || (hasPad && Raylib.IsGamepadButtonDown(0, GamepadButton.RightFaceDown));
-        bool attackP = controls.IsActionPressed(HotkeyAction.Hit)
+        bool jumpPressed = controls.IsActionPressed(HotkeyAction.Jump) || (hasPad && Raylib.IsGamepadButtonPressed(0, GamepadButton.RightFaceDown));
+        bool jumpHeld = controls.IsActionDown(HotkeyAction.Jump) || (hasPad && Raylib.IsGamepadButtonDown(0, GamepadButton.RightFaceDown));
+        bool hitPressed = controls.IsActionPressed(HotkeyAction.Hit)
                        || (hasPad && (Raylib.IsGamepadButtonPressed(0, GamepadButton.RightFaceLeft) || Raylib.IsGamepadButtonPressed(0, GamepadButton.RightTrigger1)));
-        bool attackH = controls.IsActionDown(HotkeyAction.Hit)
+        bool hitHeld = controls.IsActionDown(HotkeyAction.Hit)
                        || (hasPad && (Raylib.IsGamepadButtonDown(0, GamepadButton.RightFaceLeft) || Raylib.IsGamepadButtonDown(0, GamepadButton.RightTrigger1)));
 
         bool setPressed = controls.IsActionPressed(HotkeyAction.Set) || (hasPad && Raylib.IsGamepadButtonPressed(0, GamepadButton.RightFaceUp));
@@ -75,24 +75,24 @@ public static class InputReader
         if (controls.IsActionPressed(HotkeyAction.RecenterAim))
             camRig.RecenterMouseAim(localTeam);
 
-        // AimTargetXZ still receives maim when hasAim is false, so readers must check
+        // AimTargetXZ still receives mouseAim when hasAim is false, so readers must check
         // HasExplicitAim.
-        bool hasAim = camRig.TryGetMouseCourtAim(Raylib.GetMousePosition(), out var maim, localTeam);
-        aimXZ = hasAim ? maim : null;
+        bool hasAim = camRig.TryGetMouseCourtAim(Raylib.GetMousePosition(), out var mouseAim, localTeam);
+        aimXZ = hasAim ? mouseAim : null;
 
         return new PlayerInput
         {
             MoveXZ = move,
             Sprint = sprint,
             Strafe = strafe,
-            JumpPressed = jumpP,
-            JumpHeld = jumpH,
-            HitPressed = attackP,
-            HitHeld = attackH,
+            JumpPressed = jumpPressed,
+            JumpHeld = jumpHeld,
+            HitPressed = hitPressed,
+            HitHeld = hitHeld,
             SetPressed = setPressed,
             DivePressed = divePressed,
             CalloutPressed = callout,
-            AimTargetXZ = maim,
+            AimTargetXZ = mouseAim,
             HasExplicitAim = hasAim,
         };
     }

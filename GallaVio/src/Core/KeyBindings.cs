@@ -291,12 +291,12 @@ public sealed record KeyBindings
         }
 
         // Any other key pressed this frame; 0 means none. Escape is excluded.
-        int key_code = Raylib.GetKeyPressed();
+        int keyCode = Raylib.GetKeyPressed();
         // GetKeyPressed returns 0 when no key is pressed. Escape is rejected here too, so it can
         // never become a bind through the fallback path.
-        if (key_code > 0 && key_code != (int)KeyboardKey.Escape)
+        if (keyCode > 0 && keyCode != (int)KeyboardKey.Escape)
         {
-            captured = InputBind.Key((KeyboardKey)key_code);
+            captured = InputBind.Key((KeyboardKey)keyCode);
             return true;
         }
 

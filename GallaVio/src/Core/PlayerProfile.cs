@@ -38,8 +38,8 @@ public sealed class PlayerProfile
     /// Every level costs a flat 250 XP, so 0 XP is level 1, and 620 XP is level 3 with 120 XP into
     /// it.
     /// </summary>
-    public int Level => 1 + (Xp / 250);
-    public int XpIntoLevel => Xp % 250;
+    public int Level => 1 + (Xp / XpForNextLevel);
+    public int XpIntoLevel => Xp % XpForNextLevel;
     public int XpForNextLevel => 250;
 
     /// <summary>

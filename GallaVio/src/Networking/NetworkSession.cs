@@ -141,7 +141,7 @@ namespace GallaVio.Networking
         public void UpdateProfileInLobby(PlayerProfile profile)
         {
             if (!IsActive) return;
-            string generatedName = NetProtocol.SanitizeName(profile.Username);
+            string sanitizedName = NetProtocol.SanitizeName(profile.Username);
 
             if (IsHost)
             {
@@ -149,7 +149,7 @@ namespace GallaVio.Networking
                 {
                     if (Slots[i].IsHumanOccupied && Slots[i].PeerId == LocalPeerId)
                     {
-                        Slots[i].Username = generatedName;
+                        Slots[i].Username = sanitizedName;
                         Slots[i].SkinId = profile.EquippedSkin;
                         Slots[i].HatId = profile.EquippedHat;
                     }
@@ -158,7 +158,7 @@ namespace GallaVio.Networking
             else if (IsConnected)
             {
                 int currentSlot = GetLocalSlotIndex();
-                byte[] pkt = NetProtocol.WriteSlotRequest(LocalPeerId, currentSlot, generatedName, profile.EquippedSkin, profile.EquippedHat);
+                byte[] pkt = NetProtocol.WriteSlotRequest(LocalPeerId, currentSlot, sanitizedName, profile.EquippedSkin, profile.EquippedHat);
                 SendToHost(pkt);
             }
         }
@@ -384,7 +384,7 @@ namespace GallaVio.Networking
             using var br = new BinaryReader(ms);
 
             uint magic = br.ReadUInt32();
-            if (magic != 1397446998u) return;
+            if (magic != NetProtocol.MagicHeader) return;
 
             var type = (NetPacketType)br.ReadByte();
 

@@ -38,7 +38,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(128);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)1); // CMD = Join Hello
+        bw.Write((byte)NetPacketType.HelloJoin); // CMD = Join Hello
         bw.Write(clientPeerId);
         // BinaryWriter strings carry a 7-bit-encoded length prefix, so null is written as empty to
         // keep the reader aligned.
@@ -56,7 +56,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(96);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)2); // CMD = Host Welcome response
+        bw.Write((byte)NetPacketType.HostWelcome); // CMD = Host Welcome response
         bw.Write(hostPeerId);
         bw.Write(targetClientPeerId);
         bw.Write(joinCode ?? string.Empty);
@@ -70,7 +70,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(32);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)3); // CMD = UDP Punch packet
+        bw.Write((byte)NetPacketType.HolePunch); // CMD = UDP Punch packet
         bw.Write(senderPeerId);
         bw.Write(joinCode ?? string.Empty);
         bw.Write(sentTicks);
@@ -82,7 +82,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(256);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)4); // CMD = Lobby State broadcast
+        bw.Write((byte)NetPacketType.LobbyState); // CMD = Lobby State broadcast
         bw.Write(joinCode ?? string.Empty);
         bw.Write((byte)settings.Mode);
         bw.Write((byte)settings.Difficulty);
@@ -102,7 +102,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(64);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)5); // CMD = Request Slot Swap/Claim
+        bw.Write((byte)NetPacketType.SlotRequest); // CMD = Request Slot Swap/Claim
         bw.Write(peerId);
         bw.Write(requestedSlotIndex);
         bw.Write(SanitizeName(username));
@@ -116,7 +116,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(192);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)6); // CMD = Start Match
+        bw.Write((byte)NetPacketType.StartMatch); // CMD = Start Match
         bw.Write((byte)settings.Mode);
         bw.Write((byte)settings.Difficulty);
         bw.Write(settings.PointsToWin);
@@ -142,7 +142,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(64);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)7);
+        bw.Write((byte)NetPacketType.ClientInput);
         bw.Write(peerId);
         bw.Write(seq);
         bw.Write(clientTimestampTicks);
@@ -205,7 +205,7 @@ public static class NetProtocol
         using MemoryStream ms = new MemoryStream(512);
         using BinaryWriter bw = new BinaryWriter(ms);
         bw.Write(MagicHeader);
-        bw.Write((byte)8); // CMD = World Snapshot
+        bw.Write((byte)NetPacketType.WorldSnapshot); // CMD = World Snapshot
         bw.Write(seq);
 
         MatchState s = match.State;
