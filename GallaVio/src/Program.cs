@@ -82,9 +82,9 @@ internal static class Program
         bool lockerOpen = false;
         bool onlineLobbyOpen = false;
 
-        // A match starts before the loop with attractMode, its second argument, set to true. The same pattern is
-        // used whenever the code returns to the menu, and the camera below is told when the screen
-        // is the main menu.
+        // A match starts before the loop with attractMode, its second argument, set to true. The
+        // same pattern is used whenever the code returns to the menu, and the camera below is told
+        // when the screen is the main menu.
         match.StartNewMatch(settings, true, profile);
 
         float accumulator = 0f;

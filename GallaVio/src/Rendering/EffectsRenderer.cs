@@ -305,9 +305,8 @@ public sealed class EffectsRenderer
         }
 
         // ─ shock rings ─────────────────────────────────────────────────────
-        foreach (var ring in _rings)
+        foreach (var r in _rings)
         {
-            var r  = ring;
             float a = MathUtil.Clamp(r.Life / r.MaxLife, 0f, 1f);
             var col = new Color(r.Color.R, r.Color.G, r.Color.B, (byte)(r.Color.A * a));
             // Rotating the circle 90° about X lays it flat in the XZ plane. A second circle at 88%
@@ -317,9 +316,8 @@ public sealed class EffectsRenderer
         }
 
         // ─ particles ───────────────────────────────────────────────────────
-        foreach (var pt in _particles)
+        foreach (var p in _particles)
         {
-            var p = pt;
             float a = MathUtil.Clamp(p.Life / p.MaxLife, 0f, 1f);
             var col = new Color(p.Color.R, p.Color.G, p.Color.B, (byte)(p.Color.A * a));
             Raylib.DrawSphere(p.Position, p.Size * a, col);
@@ -757,7 +755,7 @@ public sealed class EffectsRenderer
         // Clamping W after normalising keeps Acos from returning NaN when rounding pushes W just
         // past ±1.
         float w = MathUtil.Clamp(q.W, -1f, 1f);
-        float A = 2f * MathF.Acos(w);
+        float angleRad = 2f * MathF.Acos(w);
         float s = MathF.Sqrt(MathF.Max(0f, 1f - w * w));
         // When the rotation is near zero, s goes to 0 and the axis is undefined. An arbitrary unit
         // axis with a 0° angle avoids dividing by zero.
@@ -768,6 +766,6 @@ public sealed class EffectsRenderer
             return;
         }
         axis = new Vector3(q.X / s, q.Y / s, q.Z / s);
-        angleDeg = A * (180f / MathF.PI);
+        angleDeg = angleRad * (180f / MathF.PI);
     }
 }

@@ -19,7 +19,7 @@ public sealed class LightingShader : IDisposable
     private readonly int _locGroundCol;
     private readonly int _locFogCol;
     private readonly int _locFogParams;
-    private readonly int _locUvScale;
+    private readonly int _locUvTransform;
     private readonly int _locQualityTier;
     private readonly int _locMaterialMode;
 
@@ -427,7 +427,7 @@ void main()
         _locGroundCol = Raylib.GetShaderLocation(Shader, "groundColor");
         _locFogCol = Raylib.GetShaderLocation(Shader, "fogColor");
         _locFogParams = Raylib.GetShaderLocation(Shader, "fogParams");
-        _locUvScale = Raylib.GetShaderLocation(Shader, "uvTransform");
+        _locUvTransform = Raylib.GetShaderLocation(Shader, "uvTransform");
         _locQualityTier = Raylib.GetShaderLocation(Shader, "qualityTier");
         _locMaterialMode = Raylib.GetShaderLocation(Shader, "materialMode");
         // GetShaderLocation returns -1 for a uniform the GLSL compiler optimized out, and setting
@@ -456,7 +456,7 @@ void main()
         // Raylib batches vertices and draws them with whatever uniforms are current at flush time,
         // so pending geometry must be flushed before the uniform changes or it would be shaded
         // with the new mode.
-        global::Raylib_cs.Rlgl.DrawRenderBatchActive();
+        Rlgl.DrawRenderBatchActive();
         Raylib.SetShaderValue(Shader, _locMaterialMode, mode, ShaderUniformDataType.Int);
     }
 
@@ -471,7 +471,7 @@ void main()
 
         _lastQuality = q;
         // Flush before changing the tier so queued geometry keeps the tier it was drawn under.
-        global::Raylib_cs.Rlgl.DrawRenderBatchActive();
+        Rlgl.DrawRenderBatchActive();
         Raylib.SetShaderValue(Shader, _locQualityTier, q, ShaderUniformDataType.Int);
     }
 
@@ -536,15 +536,15 @@ void main()
 
         _lastUvTransform = value;
         // Flush first so geometry already batched keeps its old UV transform.
-        global::Raylib_cs.Rlgl.DrawRenderBatchActive();
-        Raylib.SetShaderValue(Shader, _locUvScale, value, ShaderUniformDataType.Vec4);
+        Rlgl.DrawRenderBatchActive();
+        Raylib.SetShaderValue(Shader, _locUvTransform, value, ShaderUniformDataType.Vec4);
     }
 
     public void ResetModelMatrix()
     {
         // The flush comes before the matrix and tint reset so batched geometry is drawn with the
         // model matrix it was queued under.
-        global::Raylib_cs.Rlgl.DrawRenderBatchActive();
+        Rlgl.DrawRenderBatchActive();
         Raylib.SetShaderValueMatrix(Shader, _locMatModel, Matrix4x4.Identity);
         // Resets the tint to opaque white; the fragment shader multiplies texel by colDiffuse, so
         // a leftover tint would color every later draw.
@@ -555,7 +555,7 @@ void main()
         if (_lastUvTransform != identity)
         {
             _lastUvTransform = identity;
-            Raylib.SetShaderValue(Shader, _locUvScale, identity, ShaderUniformDataType.Vec4);
+            Raylib.SetShaderValue(Shader, _locUvTransform, identity, ShaderUniformDataType.Vec4);
         }
     }
 

@@ -115,28 +115,28 @@ public static unsafe class AeroMeshBuilder
                 float along = i / (float)w;
                 // Rows beyond 1.24 rad take a flat cap colour. Within 0.028 rad of that line a
                 // pale seam ring is drawn.
-                bool bottomPole = equ > 1.24f;
-                bool equator = MathF.Abs(equ - 1.24f) < 0.028f;
+                bool polarCap = equ > 1.24f;
+                bool capSeam = MathF.Abs(equ - 1.24f) < 0.028f;
                 // Splits the width into six coloured panels. The pale grooves sit within 0.022 of
                 // each panel edge.
                 float u = along * 6f % 6f;
                 int seg = (int)u % 6;
                 float localT = u - MathF.Floor(u);
                 float groove = MathF.Min(localT, 1f - localT);
-                bool stripe = !bottomPole && groove < 0.022f;
+                bool stripe = !polarCap && groove < 0.022f;
                 // Each panel is brightest at its centre, about 1.02, and falls to 0.88 at its
                 // edges. The clamp below stops bright channels from exceeding 255.
                 float shade = 0.88f + 0.14f * MathF.Sin(localT * MathF.PI);
                 float r;
                 float g;
                 float b;
-                if (bottomPole)
+                if (polarCap)
                 {
                     r = 250;
                     g = 253;
                     b = 255;
                 }
-                else if (equator || stripe)
+                else if (capSeam || stripe)
                 {
                     r = 215;
                     g = 240;

@@ -146,13 +146,13 @@ public sealed class CharacterRenderer
         {
             // Eyes sit just inside the head surface (0.88 of radius) and 0.088 either side, scaled
             // with the same squash as the head.
-            Vector3 localEyePos = headWorldPos + (fwd * (headRadius * 0.88f * width)) + (right * (side * 0.088f * width)) + (up * (0.025f * stretch));
-            assets.DrawAeroSphere(localEyePos, new Vector3(0.046f, 0.092f * stretch, 0.035f), eyeColor, up, eyeYawDeg);
+            Vector3 eyePos = headWorldPos + (fwd * (headRadius * 0.88f * width)) + (right * (side * 0.088f * width)) + (up * (0.025f * stretch));
+            assets.DrawAeroSphere(eyePos, new Vector3(0.046f, 0.092f * stretch, 0.035f), eyeColor, up, eyeYawDeg);
 
             // Highlight is nudged forward, up and toward the face centre so it reads as a
             // catch-light on each eye.
-            Vector3 palmPos = localEyePos + (fwd * 0.024f) - (right * (side * 0.012f)) + (up * 0.032f);
-            assets.DrawAeroSphere(palmPos, new Vector3(0.016f, 0.022f, 0.016f), Color.White, up, 0f);
+            Vector3 highlightPos = eyePos + (fwd * 0.024f) - (right * (side * 0.012f)) + (up * 0.032f);
+            assets.DrawAeroSphere(highlightPos, new Vector3(0.016f, 0.022f, 0.016f), Color.White, up, 0f);
         }
 
         // Draw Headwear depending on selected cosmetic hat
@@ -241,8 +241,8 @@ public sealed class CharacterRenderer
         {
             // Each leaf takes the full wind bend while the stalk takes half, so leaves lean
             // further than the stem.
-            Vector3 leafLeafPos = upperSprout + (right * (side * 0.17f + flutter)) + (up * 0.045f) + (fwd * 0.02f) + windBend;
-            assets.DrawAeroLimb(upperSprout, leafLeafPos, 0.044f, leafCol);
+            Vector3 leafTipPos = upperSprout + (right * (side * 0.17f + flutter)) + (up * 0.045f) + (fwd * 0.02f) + windBend;
+            assets.DrawAeroLimb(upperSprout, leafTipPos, 0.044f, leafCol);
         }
     }
 }

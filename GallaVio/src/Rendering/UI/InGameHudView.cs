@@ -133,8 +133,8 @@ public sealed class InGameHudView
             // Special states
             if (match.Settings.Mode != GameMode.Practice && s.IsDeuce(match.Settings.PointsToWin))
                 ui.Box("Deuce").Height(16).Text("Deuce", host.FontBold).FontSize(13.5f).TextColor(PaperStyle.Gold).Alignment(TextAlignment.Center);
-            else if (match.Settings.Mode != GameMode.Practice && s.IsMatchPoint(match.Settings.PointsToWin, out Team mp))
-                ui.Box("MP").Height(16).Text("Match Point", host.FontBold).FontSize(13.5f).TextColor(mp == Team.Home ? PaperStyle.Cyan : PaperStyle.Coral).Alignment(TextAlignment.Center);
+            else if (match.Settings.Mode != GameMode.Practice && s.IsMatchPoint(match.Settings.PointsToWin, out Team matchPointTeam))
+                ui.Box("MP").Height(16).Text("Match Point", host.FontBold).FontSize(13.5f).TextColor(matchPointTeam == Team.Home ? PaperStyle.Cyan : PaperStyle.Coral).Alignment(TextAlignment.Center);
             else if (s.RallyHits >= 5 && s.Phase == MatchPhase.Rally)
                 ui.Box("Rally").Height(16).Text($"Rally ×{s.RallyHits}", host.FontBold).FontSize(13.5f).TextColor(PaperStyle.Gold).Alignment(TextAlignment.Center);
 
@@ -255,10 +255,10 @@ public sealed class InGameHudView
         else
         {
             string keys = controls.ControlsHint.FormatLabel();
-            string hout = match.Settings.Mode != GameMode.Practice
+            string hintText = match.Settings.Mode != GameMode.Practice
                 ? $"{keys} Controls · {controls.Stats.FormatLabel()} Stats"
                 : $"{controls.PracticeSet.FormatLabel()} Set · {controls.PracticeServe.FormatLabel()} Serve · {keys} Controls";
-            ui.Box("HintText").PositionType(PositionType.Absolute).Left(18).Bottom(14).Width(PUnit.Auto).Height(20).Text(hout, host.FontRegular).FontSize(13).TextColor(PaperStyle.Rgba(240, 245, 255, 145)).IsNotInteractable();
+            ui.Box("HintText").PositionType(PositionType.Absolute).Left(18).Bottom(14).Width(PUnit.Auto).Height(20).Text(hintText, host.FontRegular).FontSize(13).TextColor(PaperStyle.Rgba(240, 245, 255, 145)).IsNotInteractable();
         }
 
         // The stats card shows only while the stats key is held, so it vanishes on release with no
@@ -271,12 +271,12 @@ public sealed class InGameHudView
             using (PaperStyle.ApplyGlassPanel(ui.Column("StatsCard").Width(350).Height(PUnit.Auto).Padding(22, 18).Gap(6), 16, 18).Enter())
             {
                 ui.Box("Title").Height(26).Margin(0, 0, 0, 4).Text("Match Stats", host.FontBold).FontSize(18).TextColor(PaperStyle.TextLight).Alignment(TextAlignment.Center);
-                var ms = match.State.Stats;
-                PaperStyle.StatRow(host, "ms0", "Spikes", ms.HomeSpikes.ToString(), ms.AwaySpikes.ToString());
-                PaperStyle.StatRow(host, "ms1", "Blocks", ms.HomeBlocks.ToString(), ms.AwayBlocks.ToString());
-                PaperStyle.StatRow(host, "ms2", "Aces", ms.HomeAces.ToString(), ms.AwayAces.ToString());
-                PaperStyle.StatRow(host, "ms3", "Digs", ms.HomeDigs.ToString(), ms.AwayDigs.ToString());
-                ui.Box("Foot").Height(20).Margin(0, 0, 4, 0).Text($"Best Rally {ms.LongestRally}  ·  Top {ms.FastestShotKmh:0} km/h", host.FontRegular).FontSize(13).TextColor(PaperStyle.TextMuted).Alignment(TextAlignment.Center);
+                var stats = match.State.Stats;
+                PaperStyle.StatRow(host, "ms0", "Spikes", stats.HomeSpikes.ToString(), stats.AwaySpikes.ToString());
+                PaperStyle.StatRow(host, "ms1", "Blocks", stats.HomeBlocks.ToString(), stats.AwayBlocks.ToString());
+                PaperStyle.StatRow(host, "ms2", "Aces", stats.HomeAces.ToString(), stats.AwayAces.ToString());
+                PaperStyle.StatRow(host, "ms3", "Digs", stats.HomeDigs.ToString(), stats.AwayDigs.ToString());
+                ui.Box("Foot").Height(20).Margin(0, 0, 4, 0).Text($"Best Rally {stats.LongestRally}  ·  Top {stats.FastestShotKmh:0} km/h", host.FontRegular).FontSize(13).TextColor(PaperStyle.TextMuted).Alignment(TextAlignment.Center);
             }
         }
     }

@@ -41,7 +41,7 @@ public sealed class MainMenuView
 		if (Raylib.IsKeyPressed(KeyboardKey.Enter) || Raylib.IsKeyPressed(KeyboardKey.Space)) res.StartMatch = true;
 
 		// The scrim is not interactable, so clicks on it reach whatever lies beneath.
-		using (p.Box("MainScrim", 0, 45)
+		using (p.Box("MainScrim")
 			.Width(UnitValue.Percentage(44f)).Height(UnitValue.Percentage(100f))
 			.BackgroundLinearGradient(0f, 0f, 1f, 0f,
 				PaperStyle.Rgba(6, 12, 22, 148), PaperStyle.Rgba(6, 12, 22, 0))
@@ -51,7 +51,7 @@ public sealed class MainMenuView
 		// the update bar is shown.
 		float panelH = updateShown ? 508f : 462f;
 
-		using (p.Column("MainDock", 0, 54)
+		using (p.Column("MainDock")
 			.PositionType(PositionType.ParentDirected)
 			.Left(UnitValue.Pixels(MathF.Max(32f, p.Width * 0.045f)))
 			.Top(UnitValue.Pixels(MathF.Max(20f, (p.Height - panelH) * 0.5f)))
@@ -62,7 +62,7 @@ public sealed class MainMenuView
 			.Enter())
 		{
 			// Brand logo row ------------------------------------------------
-			using (p.Row("BrandRow", 0, 66)
+			using (p.Row("BrandRow")
 				.Height(UnitValue.Pixels(50))
 				.Gap(14)
 				.AlignItems(LayoutAlignment.Center)
@@ -70,24 +70,24 @@ public sealed class MainMenuView
 			{
 				if (host.LogoTextureObj != null)
 				{
-					p.Box("LogoImg", 0, 74)
+					p.Box("LogoImg")
 						.Size(UnitValue.Pixels(48))
 						.Image(host.LogoTextureObj, default, 0f, default, ImageScaleMode.Fit);
 				}
 
-				using (p.Column("BrandText", 0, 79)
+				using (p.Column("BrandText")
 					.Width(UnitValue.Stretch(1f)).Height(UnitValue.Auto)
 					.Gap(2f)
 					.Enter())
 				{
-					p.Box("Title", 0, 85)
+					p.Box("Title")
 						.Height(UnitValue.Pixels(30))
 						.Text("volli", host.FontBold)
 						.FontSize(34)
 						.TextColor(PaperStyle.TextLight)
 						.Alignment(TextAlignment.MiddleLeft);
 
-					p.Box("Sub", 0, 92)
+					p.Box("Sub")
 						.Height(UnitValue.Pixels(16))
 						.Text($"beach volleyball · v{GameConfig.AppVersion}", host.FontRegular)
 						.FontSize(13.5f)
@@ -97,13 +97,13 @@ public sealed class MainMenuView
 			}
 
 			// Profile badge row: username + level, right-aligned coin balance.
-			using (p.Row("ProfileRow", 0, 102)
+			using (p.Row("ProfileRow")
 				.Height(UnitValue.Pixels(24))
 				.Padding(2, 0)
 				.AlignItems(LayoutAlignment.Center)
 				.Enter())
 			{
-				p.Box("NameLv", 0, 108)
+				p.Box("NameLv")
 					.Width(UnitValue.Stretch(1f))
 					.Height(UnitValue.Pixels(24))
 					.Text($"{profile.Username} · Lv.{profile.Level}", host.FontBold)
@@ -111,7 +111,7 @@ public sealed class MainMenuView
 					.TextColor(PaperStyle.Cyan)
 					.Alignment(TextAlignment.MiddleLeft);
 
-				p.Box("Coins", 0, 116)
+				p.Box("Coins")
 					.Width(UnitValue.Auto)
 					.Height(UnitValue.Pixels(24))
 					.Text($"{profile.AeroCoins} Coins", host.FontBold)
@@ -137,7 +137,7 @@ public sealed class MainMenuView
 				height: 36f);
 
 			// Difficulty + points selector rows ------------------------------
-			using (p.Column("ConfigRows", 0, 133)
+			using (p.Column("ConfigRows")
 				.Height(UnitValue.Auto)
 				.Gap(8f)
 				.Enter())
@@ -178,17 +178,17 @@ public sealed class MainMenuView
 				drawIcon: PaperStyle.DrawGlobeIcon);
 
 			// Footer secondary row --------------------------------------------
-			using (p.Row("FooterBtns", 0, 173)
+			using (p.Row("FooterBtns")
 				.Height(UnitValue.Pixels(34))
 				.Gap(8f).Enter())
 			{
-				using (p.Box("LockerWrap", 0, 178).Width(UnitValue.Stretch(1f)).Enter())
+				using (p.Box("LockerWrap").Width(UnitValue.Stretch(1f)).Enter())
 					PaperStyle.SecondaryButton(host, "LockerBtn", "Locker",
 						() => res.OpenLocker = true, height: 34f, fontSize: 14f);
-				using (p.Box("SettingsWrap", 0, 180).Width(UnitValue.Stretch(1f)).Enter())
+				using (p.Box("SettingsWrap").Width(UnitValue.Stretch(1f)).Enter())
 					PaperStyle.SecondaryButton(host, "SettingsBtn", "Settings",
 						() => res.OpenSettings = true, height: 34f, fontSize: 14f);
-				using (p.Box("QuitWrap", 0, 182).Width(UnitValue.Stretch(1f)).Enter())
+				using (p.Box("QuitWrap").Width(UnitValue.Stretch(1f)).Enter())
 					PaperStyle.SecondaryButton(host, "QuitBtn", "Quit",
 						() => res.QuitApp = true, height: 34f, fontSize: 14f);
 			}

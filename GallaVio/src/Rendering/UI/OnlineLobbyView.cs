@@ -112,7 +112,7 @@ public sealed class OnlineLobbyView
                                 profile.Save();
                                 net.UpdateProfileInLobby(profile);
                             }
-                        }, 91);
+                        });
 
                     using (ui.Box("ModeBtn").Width(UnitValue.Stretch()).Enter())
                     {
@@ -221,7 +221,7 @@ public sealed class OnlineLobbyView
                               .Cursor(PaperCursor.Text)
                               .FontSize(16f)
                               .Focused.BorderColor(PaperStyle.Gold).BackgroundColor(PaperStyle.Rgba(255, 255, 255, 22)).End()
-                              .TextField(_joinCodeInput, codeSettings, newCode => _joinCodeInput = CleanCodeInput(newCode), 229);
+                              .TextField(_joinCodeInput, codeSettings, newCode => _joinCodeInput = CleanCodeInput(newCode));
 
                             using (ui.Box("PasteWrap").Width(UnitValue.Pixels(64)).Enter())
                             {

@@ -107,10 +107,10 @@ public static class OverlaysView
                     {
                         PaperStyle.SelectorRow(host, "FpsRow", "FPS Limit", res.UpdatedGraphics.FpsLabel, d => res.UpdatedGraphics = res.UpdatedGraphics.CycleFps(d));
                         PaperStyle.SelectorRow(host, "VSyncRow", "VSync", res.UpdatedGraphics.VSync ? "On" : "Off", _ => res.UpdatedGraphics = res.UpdatedGraphics with { VSync = !res.UpdatedGraphics.VSync });
-                        string[] qn = { "Low", "Medium", "High" };
+                        string[] qualityNames = { "Low", "Medium", "High" };
                         // Indexes the name table by the Quality enum value, so Quality must stay
                         // within 0 to 2 or this throws.
-                        PaperStyle.SelectorRow(host, "QualRow", "Quality", qn[(int)res.UpdatedGraphics.Quality], d => res.UpdatedGraphics = res.UpdatedGraphics.CycleQuality(d));
+                        PaperStyle.SelectorRow(host, "QualRow", "Quality", qualityNames[(int)res.UpdatedGraphics.Quality], d => res.UpdatedGraphics = res.UpdatedGraphics.CycleQuality(d));
                         PaperStyle.SelectorRow(host, "FullRow", "Fullscreen", res.UpdatedGraphics.Fullscreen ? "On" : "Off", _ => res.UpdatedGraphics = res.UpdatedGraphics with { Fullscreen = !res.UpdatedGraphics.Fullscreen });
                         PaperStyle.SelectorRow(host, "CounterRow", "FPS Counter", res.UpdatedGraphics.ShowFps ? "On" : "Off", _ => res.UpdatedGraphics = res.UpdatedGraphics with { ShowFps = !res.UpdatedGraphics.ShowFps });
                         PaperStyle.SelectorRow(host, "AudioRow", "Audio", res.UpdatedGraphics.Muted ? "Off" : "On", _ => res.UpdatedGraphics = res.UpdatedGraphics with { Muted = !res.UpdatedGraphics.Muted });
@@ -164,7 +164,7 @@ public static class OverlaysView
             {
                 // One wheel notch moves one row height (42). A positive delta scrolls up, and the
                 // result stays in [0, maxScroll].
-                viewport.OnScroll((ScrollEvent e) => _controlsScrollTarget = Math.Clamp(_controlsScrollTarget - e.Delta * 42f, 0, maxScroll));
+                viewport.OnScroll((ScrollEvent e) => _controlsScrollTarget = Math.Clamp(_controlsScrollTarget - e.Delta * rowH, 0, maxScroll));
             }
             
             using (viewport.Enter())

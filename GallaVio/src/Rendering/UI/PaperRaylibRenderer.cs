@@ -470,17 +470,17 @@ void main()
 
             // Matrix/context uniforms
             draw.GetBrushTransform(scale, ref brushMat, ref brushPos);
-            Rl.SetShaderValue(_shader, _locBrushMat, new Vector4((float)brushMat.X, (float)brushMat.Y, (float)brushMat.Z, (float)brushMat.W), ShaderUniformDataType.Vec4);
-            Rl.SetShaderValue(_shader, _locBrushPos, new Vector2((float)brushPos.X, (float)brushPos.Y), ShaderUniformDataType.Vec2);
+            Rl.SetShaderValue(_shader, _locBrushMat, new Vector4(brushMat.X, brushMat.Y, brushMat.Z, brushMat.W), ShaderUniformDataType.Vec4);
+            Rl.SetShaderValue(_shader, _locBrushPos, new Vector2(brushPos.X, brushPos.Y), ShaderUniformDataType.Vec2);
 
             draw.GetTextureTransform(scale, ref texMat, ref texPos);
-            Rl.SetShaderValue(_shader, _locTexMat, new Vector4((float)texMat.X, (float)texMat.Y, (float)texMat.Z, (float)texMat.W), ShaderUniformDataType.Vec4);
-            Rl.SetShaderValue(_shader, _locTexPos, new Vector2((float)texPos.X, (float)texPos.Y), ShaderUniformDataType.Vec2);
+            Rl.SetShaderValue(_shader, _locTexMat, new Vector4(texMat.X, texMat.Y, texMat.Z, texMat.W), ShaderUniformDataType.Vec4);
+            Rl.SetShaderValue(_shader, _locTexPos, new Vector2(texPos.X, texPos.Y), ShaderUniformDataType.Vec2);
 
             draw.GetScissor(scale, ref scissorMat, ref scissorPos, ref scissorExt);
-            Rl.SetShaderValue(_shader, _locScissorMat, new Vector4((float)scissorMat.X, (float)scissorMat.Y, (float)scissorMat.Z, (float)scissorMat.W), ShaderUniformDataType.Vec4);
-            Rl.SetShaderValue(_shader, _locScissorPos, new Vector2((float)scissorPos.X, (float)scissorPos.Y), ShaderUniformDataType.Vec2);
-            Rl.SetShaderValue(_shader, _locScissorExt, new Vector2((float)scissorExt.X, (float)scissorExt.Y), ShaderUniformDataType.Vec2);
+            Rl.SetShaderValue(_shader, _locScissorMat, new Vector4(scissorMat.X, scissorMat.Y, scissorMat.Z, scissorMat.W), ShaderUniformDataType.Vec4);
+            Rl.SetShaderValue(_shader, _locScissorPos, new Vector2(scissorPos.X, scissorPos.Y), ShaderUniformDataType.Vec2);
+            Rl.SetShaderValue(_shader, _locScissorExt, new Vector2(scissorExt.X, scissorExt.Y), ShaderUniformDataType.Vec2);
 
             Raylib_cs.Rlgl.DrawVertexArrayElements(runningOffset, draw.ElementCount, null);
             runningOffset += draw.ElementCount;

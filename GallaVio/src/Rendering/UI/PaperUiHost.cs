@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using Alvavel.PaperUI;
 using Alvavel.Quill;
 using Raylib_cs;
-using RayT = Raylib_cs.Texture2D;
-using RayRV = Raylib_cs.Raylib;
 using UIFont = global::Alvavel.Scribe.FontFile;
 using GallaVio.Rendering;
 
@@ -25,7 +23,7 @@ public sealed class PaperUiHost : IDisposable
     public object? LogoTextureObj { get; }
 
     private readonly PaperRaylibRenderer _renderer;
-    private readonly RayT _logoTex;
+    private readonly Texture2D _logoTex;
     private readonly bool _hasLogoTex;
     private int _lastWidth;
     private int _lastHeight;
@@ -34,8 +32,8 @@ public sealed class PaperUiHost : IDisposable
     public PaperUiHost()
     {
         _renderer = new PaperRaylibRenderer();
-        _lastWidth = Math.Max(1, RayRV.GetScreenWidth());
-        _lastHeight = Math.Max(1, RayRV.GetScreenHeight());
+        _lastWidth = Math.Max(1, Raylib.GetScreenWidth());
+        _lastHeight = Math.Max(1, Raylib.GetScreenHeight());
 
         FontAtlasSettings atlasSettings = new FontAtlasSettings
         {
@@ -72,12 +70,12 @@ public sealed class PaperUiHost : IDisposable
     /// input are only forwarded while <paramref name="forwardTextAndPointerInput"/>
     /// is true.
     /// </summary>
-    public void BeginFrame(float dt, RayT? sceneBackdrop, bool forwardTextAndPointerInput)
+    public void BeginFrame(float dt, Texture2D? sceneBackdrop, bool forwardTextAndPointerInput)
     {
         // The width and height are clamped to at least 1 so SetResolution never receives a
         // zero-sized surface, such as when the window is minimized.
-        int w = Math.Max(1, RayRV.GetScreenWidth());
-        int h = Math.Max(1, RayRV.GetScreenHeight());
+        int w = Math.Max(1, Raylib.GetScreenWidth());
+        int h = Math.Max(1, Raylib.GetScreenHeight());
         if (w != _lastWidth || h != _lastHeight)
         {
             _lastWidth = w;
@@ -91,24 +89,24 @@ public sealed class PaperUiHost : IDisposable
 
         if (forwardTextAndPointerInput)
         {
-            System.Numerics.Vector2 mp = RayRV.GetMousePosition();
+            System.Numerics.Vector2 mp = Raylib.GetMousePosition();
             UI.SetPointerPosition(mp.X, mp.Y);
             // Press takes priority over release within one frame, so a click that is pressed and
             // released in the same frame forwards only the press.
-            if (RayRV.IsMouseButtonPressed(MouseButton.Left))
+            if (Raylib.IsMouseButtonPressed(MouseButton.Left))
                 UI.SetPointerState(PaperMouseBtn.Left, mp.X, mp.Y, true, false);
-            else if (RayRV.IsMouseButtonReleased(MouseButton.Left))
+            else if (Raylib.IsMouseButtonReleased(MouseButton.Left))
                 UI.SetPointerState(PaperMouseBtn.Left, mp.X, mp.Y, false, false);
-            if (RayRV.IsMouseButtonPressed(MouseButton.Right))
+            if (Raylib.IsMouseButtonPressed(MouseButton.Right))
                 UI.SetPointerState(PaperMouseBtn.Right, mp.X, mp.Y, true, false);
-            else if (RayRV.IsMouseButtonReleased(MouseButton.Right))
+            else if (Raylib.IsMouseButtonReleased(MouseButton.Right))
                 UI.SetPointerState(PaperMouseBtn.Right, mp.X, mp.Y, false, false);
-            if (RayRV.IsMouseButtonPressed(MouseButton.Middle))
+            if (Raylib.IsMouseButtonPressed(MouseButton.Middle))
                 UI.SetPointerState(PaperMouseBtn.Middle, mp.X, mp.Y, true, false);
-            else if (RayRV.IsMouseButtonReleased(MouseButton.Middle))
+            else if (Raylib.IsMouseButtonReleased(MouseButton.Middle))
                 UI.SetPointerState(PaperMouseBtn.Middle, mp.X, mp.Y, false, false);
 
-            float wheel = RayRV.GetMouseWheelMove();
+            float wheel = Raylib.GetMouseWheelMove();
             // A zero wheel value is not forwarded. The threshold lets a frame with no scroll skip
             // SetPointerWheel entirely.
             if (MathF.Abs(wheel) > 0.001f)
@@ -117,13 +115,13 @@ public sealed class PaperUiHost : IDisposable
             // GetCharPressed returns 0 once the queue is empty, so this loop drains every
             // character typed since the last frame in order. The cast to char keeps only one
             // UTF-16 unit, so a code point above 0xFFFF is truncated.
-            for (int ch = RayRV.GetCharPressed(); ch > 0; ch = RayRV.GetCharPressed())
+            for (int ch = Raylib.GetCharPressed(); ch > 0; ch = Raylib.GetCharPressed())
                 UI.PushInputText((char)ch);
 
             // Key states are sampled as held-down levels every frame, not as edges. Only the keys
             // listed in KeyMap ever reach the UI.
             foreach (var kv in KeyMap)
-                UI.SetKeyState(kv.paper, RayRV.IsKeyDown(kv.ray));
+                UI.SetKeyState(kv.paper, Raylib.IsKeyDown(kv.ray));
         }
         else
         {
@@ -150,7 +148,7 @@ public sealed class PaperUiHost : IDisposable
         if (desired != _lastCursor)
         {
             _lastCursor = desired;
-            MouseCursor rc = desired switch
+            MouseCursor cursor = desired switch
             {
                 PaperCursor.Hand => MouseCursor.PointingHand,
                 PaperCursor.IBeam => MouseCursor.IBeam,
@@ -158,7 +156,7 @@ public sealed class PaperUiHost : IDisposable
                 PaperCursor.ResizeV => MouseCursor.ResizeNs,
                 _ => MouseCursor.Default
             };
-            RayRV.SetMouseCursor(rc);
+            Raylib.SetMouseCursor(cursor);
         }
     }
 
@@ -185,7 +183,7 @@ public sealed class PaperUiHost : IDisposable
     }
 
     /// <summary>Pre-mip + trilinear so downscaling the logo doesn't alias.</summary>
-    private static RayT LoadEmbeddedLogo(out bool loaded)
+    private static Texture2D LoadEmbeddedLogo(out bool loaded)
     {
         try
         {
@@ -194,20 +192,20 @@ public sealed class PaperUiHost : IDisposable
             {
                 var buf = new byte[s.Length];
                 s.ReadExactly(buf);
-                Image img = RayRV.LoadImageFromMemory(".png", buf);
+                Image img = Raylib.LoadImageFromMemory(".png", buf);
                 // A zero width means the PNG failed to decode.
                 if (img.Width > 0)
                 {
-                    RayT tex = RayRV.LoadTextureFromImage(img);
+                    Texture2D tex = Raylib.LoadTextureFromImage(img);
                     // The CPU image is freed as soon as it is uploaded, whether or not the texture
                     // upload succeeded.
-                    RayRV.UnloadImage(img);
+                    Raylib.UnloadImage(img);
                     // A texture id of 0 means the GPU upload failed. In that case `loaded` stays
                     // false and a default texture is returned.
                     if (tex.Id != 0)
                     {
-                        RayRV.GenTextureMipmaps(ref tex);
-                        RayRV.SetTextureFilter(tex, TextureFilter.Trilinear);
+                        Raylib.GenTextureMipmaps(ref tex);
+                        Raylib.SetTextureFilter(tex, TextureFilter.Trilinear);
                         loaded = true;
                         return tex;
                     }
@@ -226,7 +224,7 @@ public sealed class PaperUiHost : IDisposable
         // Only the texture this host loaded is unloaded here. Renderer resources are released
         // afterwards.
         if (_hasLogoTex && _logoTex.Id != 0)
-            RayRV.UnloadTexture(_logoTex);
+            Raylib.UnloadTexture(_logoTex);
         _renderer.Dispose();
     }
 

@@ -26,37 +26,37 @@ public sealed class ProfileShopView
     {
         var ui = host.UI;
 
-        using (ui.Box("LockerBackdrop", 0, 20).Size(UnitValue.Percentage(100), UnitValue.Percentage(100))
+        using (ui.Box("LockerBackdrop").Size(UnitValue.Percentage(100), UnitValue.Percentage(100))
                    .BackgroundColor(PaperStyle.Scrim).AlignItems(LayoutAlignment.Center).JustifyContent(LayoutJustification.Center).Enter())
-        using (ui.Column("LockerModal", 0, 27).Width(UnitValue.Pixels(710)).Height(UnitValue.Pixels(526))
+        using (ui.Column("LockerModal").Width(UnitValue.Pixels(710)).Height(UnitValue.Pixels(526))
                    .Padding(UnitValue.Pixels(26), UnitValue.Pixels(22)).Gap(14)
                    .ApplyGlassPanel(18, 20).Enter())
         {
             // ---- Header: title, profile summary and the coin purse ----
-            using (ui.Row("Header", 0, 36).Height(UnitValue.Pixels(46)).AlignItems(LayoutAlignment.Center).Enter())
+            using (ui.Row("Header").Height(UnitValue.Pixels(46)).AlignItems(LayoutAlignment.Center).Enter())
             {
-                using (ui.Column("TitleCol", 0, 41).Width(UnitValue.Stretch()).Height(UnitValue.Auto).Gap(4).Enter())
+                using (ui.Column("TitleCol").Width(UnitValue.Stretch()).Height(UnitValue.Auto).Gap(4).Enter())
                 {
-                    ui.Box("Title", 0, 47).Height(UnitValue.Pixels(24)).Text("Locker", host.FontBold)
+                    ui.Box("Title").Height(UnitValue.Pixels(24)).Text("Locker", host.FontBold)
                         .FontSize(24).TextColor(PaperStyle.TextLight).Alignment(TextAlignment.Left);
-                    ui.Box("Sub", 0, 54).Height(UnitValue.Pixels(16))
+                    ui.Box("Sub").Height(UnitValue.Pixels(16))
                         .Text($"Lv.{profile.Level} {profile.PlayerTitle} · {profile.XpIntoLevel}/{profile.XpForNextLevel} XP", host.FontRegular)
                         .FontSize(13).TextColor(PaperStyle.TextMuted).Alignment(TextAlignment.Left);
                 }
 
-                ui.Box("CoinsPill", 0, 63).Width(UnitValue.Auto).Height(UnitValue.Pixels(32))
+                ui.Box("CoinsPill").Width(UnitValue.Auto).Height(UnitValue.Pixels(32))
                     .Padding(UnitValue.Pixels(14), UnitValue.Pixels(0)).Rounded(16)
                     .BackgroundColor(PaperStyle.Rgba(255, 192, 54, 28)).BorderWidth(1).BorderColor(PaperStyle.Rgba(255, 192, 54, 95))
                     .Text($"{profile.AeroCoins} Coins", host.FontBold).FontSize(14.5f).TextColor(PaperStyle.Gold).Alignment(TextAlignment.Center);
             }
 
             // ---- Tab switcher ----
-            using (ui.Box("TabWrap", 0, 78).Width(UnitValue.Pixels(330)).Height(UnitValue.Pixels(36)).Enter())
+            using (ui.Box("TabWrap").Width(UnitValue.Pixels(330)).Height(UnitValue.Pixels(36)).Enter())
                 PaperStyle.SegmentedTabs(host, "ShopTabs", new[] { "Style & Gear", $"Career ({profile.UnlockedAchievements.Count}/{PlayerProfile.AllAchievements.Length})" },
                     _activeTab, idx => { _activeTab = idx; audio.Play(SoundEvent.UiClick, 0.7f); }, 36);
 
             // ---- Scrollable-free body: the active tab ----
-            using (ui.Column("Body", 0, 92).Height(UnitValue.Stretch()).Gap(12).Enter())
+            using (ui.Column("Body").Height(UnitValue.Stretch()).Gap(12).Enter())
             {
                 // Only the active tab is built, so the other tab's elements do not exist in that
                 // frame.
@@ -67,8 +67,8 @@ public sealed class ProfileShopView
             }
 
             // ---- Footer: Done ----
-            using (ui.Row("Footer", 0, 104).Height(UnitValue.Pixels(38)).JustifyContent(LayoutJustification.End).Enter())
-            using (ui.Box("DoneWrap", 0, 109).Width(UnitValue.Pixels(130)).Height(UnitValue.Pixels(38)).Enter())
+            using (ui.Row("Footer").Height(UnitValue.Pixels(38)).JustifyContent(LayoutJustification.End).Enter())
+            using (ui.Box("DoneWrap").Width(UnitValue.Pixels(130)).Height(UnitValue.Pixels(38)).Enter())
                 PaperStyle.PrimaryButton(host, "DoneBtn", "Done", () => res.CloseModal = true, height: 38, fontSize: 15);
         }
     }
@@ -78,11 +78,11 @@ public sealed class ProfileShopView
         var ui = host.UI;
 
         // ---- Skins ----
-        ui.Box("SecSkins", 0, 120).Height(UnitValue.Pixels(16)).Text("Skins", host.FontBold)
+        ui.Box("SecSkins").Height(UnitValue.Pixels(16)).Text("Skins", host.FontBold)
             .FontSize(13.5f).TextColor(PaperStyle.TextMuted);
         // Four columns here and for trails, three for headwear; the grid height is Auto, and the
         // body has no scrolling, so long item lists can overflow the fixed 526 px modal.
-        using (ui.Grid("SkinsGrid", 0, 121).Columns(4).Height(UnitValue.Auto).Gap(10).LineGap(10).Enter())
+        using (ui.Grid("SkinsGrid").Columns(4).Height(UnitValue.Auto).Gap(10).LineGap(10).Enter())
         {
             for (var i = 0; i < PlayerProfile.Skins.Length; i++)
             {
@@ -107,9 +107,9 @@ public sealed class ProfileShopView
         }
 
         // ---- Headwear ----
-        ui.Box("SecHats", 0, 139).Height(UnitValue.Pixels(16)).Text("Headwear", host.FontBold)
+        ui.Box("SecHats").Height(UnitValue.Pixels(16)).Text("Headwear", host.FontBold)
             .FontSize(13.5f).TextColor(PaperStyle.TextMuted);
-        using (ui.Grid("HatsGrid", 0, 140).Columns(3).Height(UnitValue.Auto).Gap(10).LineGap(10).Enter())
+        using (ui.Grid("HatsGrid").Columns(3).Height(UnitValue.Auto).Gap(10).LineGap(10).Enter())
         {
             for (var i = 0; i < PlayerProfile.Hats.Length; i++)
             {
@@ -126,9 +126,9 @@ public sealed class ProfileShopView
         }
 
         // ---- Ball trail ----
-        ui.Box("SecBalls", 0, 158).Height(UnitValue.Pixels(16)).Text("Ball Trail", host.FontBold)
+        ui.Box("SecBalls").Height(UnitValue.Pixels(16)).Text("Ball Trail", host.FontBold)
             .FontSize(13.5f).TextColor(PaperStyle.TextMuted);
-        using (ui.Grid("BallsGrid", 0, 159).Columns(4).Height(UnitValue.Auto).Gap(10).LineGap(10).Enter())
+        using (ui.Grid("BallsGrid").Columns(4).Height(UnitValue.Auto).Gap(10).LineGap(10).Enter())
         {
             for (var i = 0; i < PlayerProfile.Balls.Length; i++)
             {
@@ -159,10 +159,10 @@ public sealed class ProfileShopView
         var chip = equipped ? "Equipped" : unlocked ? "Owned" : $"{cost} Coins";
         var chipColor = equipped ? PaperStyle.Cyan : unlocked ? PaperStyle.Mint : PaperStyle.Gold;
 
-        // Every card is built with the same numeric id arguments, so the string id ("skin_3",
-        // "hat_0", "ball_1") is what tells sibling cards apart. Keep those strings distinct per
+        // Every card is built by the same call, so the string id ("skin_3", "hat_0", "ball_1") is
+        // what tells sibling cards apart. Keep those strings distinct per
         // grid, or hover transitions and clicks may land on the wrong tile.
-        using (ui.Row(id, 0, 194).Height(UnitValue.Pixels(48)).Padding(UnitValue.Pixels(10), UnitValue.Pixels(0)).Gap(9).AlignItems(LayoutAlignment.Center)
+        using (ui.Row(id).Height(UnitValue.Pixels(48)).Padding(UnitValue.Pixels(10), UnitValue.Pixels(0)).Gap(9).AlignItems(LayoutAlignment.Center)
                    .Rounded(10).BackgroundColor(bg).BorderWidth(equipped ? 1.5f : 1).BorderColor(border).Cursor(PaperCursor.Pointer)
                    .Transition(GuiProp.BackgroundColor, 0.14f, PaperStyle.EaseOutCubic)
                    .Transition(GuiProp.ScaleX, 0.12f, PaperStyle.EaseOutCubic)
@@ -174,18 +174,18 @@ public sealed class ProfileShopView
             // Headwear passes null and gets no swatch, so the Info column stretches into the freed
             // width.
             if (swatchColor.HasValue)
-                ui.Box("Swatch", 0, 216).Size(UnitValue.Pixels(20))
+                ui.Box("Swatch").Size(UnitValue.Pixels(20))
                     .Rounded(10).BackgroundColor(swatchColor.Value).BorderWidth(1).BorderColor(PaperStyle.Rgba(255, 255, 255, 110))
                     .HookToParent().IsNotInteractable();
 
             // The swatch and text are marked non-interactable so hovers and clicks fall through to
             // the card row, which owns the OnClick and the hover scale.
-            using (ui.Column("Info", 0, 226).Width(UnitValue.Stretch()).Height(UnitValue.Auto).Gap(2)
+            using (ui.Column("Info").Width(UnitValue.Stretch()).Height(UnitValue.Auto).Gap(2)
                        .HookToParent().IsNotInteractable().Enter())
             {
-                ui.Box("Name", 0, 234).Height(UnitValue.Pixels(16)).Text(name, host.FontBold)
+                ui.Box("Name").Height(UnitValue.Pixels(16)).Text(name, host.FontBold)
                     .FontSize(13.5f).TextColor(PaperStyle.TextLight).TextTruncate(true).Alignment(TextAlignment.Left).HookToParent();
-                ui.Box("Status", 0, 243).Height(UnitValue.Pixels(14)).Text(chip, host.FontBold)
+                ui.Box("Status").Height(UnitValue.Pixels(14)).Text(chip, host.FontBold)
                     .FontSize(12).TextColor(chipColor).Alignment(TextAlignment.Left).HookToParent();
             }
         }
@@ -199,11 +199,11 @@ public sealed class ProfileShopView
         var stats = $"Wins {profile.MatchesWon}/{profile.MatchesPlayed}   ·   Cups {profile.CupsWon}   ·   " +
                     $"Spikes {profile.TotalSpikes}   ·   Blocks {profile.TotalBlocks}   ·   " +
                     $"Aces {profile.TotalAces}   ·   Best {profile.FastestShotKmh:0} km/h";
-        ui.Box("CareerStrip", 0, 263).Height(UnitValue.Pixels(36)).Rounded(10).BackgroundColor(PaperStyle.CardBg)
+        ui.Box("CareerStrip").Height(UnitValue.Pixels(36)).Rounded(10).BackgroundColor(PaperStyle.CardBg)
             .Text(stats, host.FontBold).FontSize(13.5f).TextColor(PaperStyle.TextLight).Alignment(TextAlignment.Center);
 
         // ---- Achievement grid (2 columns) ----
-        using (ui.Grid("AchGrid", 0, 272).Columns(2).Height(UnitValue.Auto).Gap(10).LineGap(8).Enter())
+        using (ui.Grid("AchGrid").Columns(2).Height(UnitValue.Auto).Gap(10).LineGap(8).Enter())
         {
             for (var i = 0; i < PlayerProfile.AllAchievements.Length; i++)
             {
@@ -214,20 +214,20 @@ public sealed class ProfileShopView
                 var bg = unlocked ? PaperStyle.Rgba(255, 192, 54, 22) : PaperStyle.CardBg;
                 var border = unlocked ? PaperStyle.Rgba(255, 192, 54, 130) : PaperStyle.Rgba(255, 255, 255, 18);
 
-                using (ui.Row($"ach_{i}", 0, 281).Height(UnitValue.Pixels(48))
+                using (ui.Row($"ach_{i}").Height(UnitValue.Pixels(48))
                            .Padding(UnitValue.Pixels(12), UnitValue.Pixels(0)).Gap(10).AlignItems(LayoutAlignment.Center)
                            .Rounded(10).BackgroundColor(bg).BorderWidth(1).BorderColor(border).Enter())
                 {
-                    ui.Box("Dot", 0, 292).Size(UnitValue.Pixels(10)).Rounded(5)
+                    ui.Box("Dot").Size(UnitValue.Pixels(10)).Rounded(5)
                         .BackgroundColor(unlocked ? PaperStyle.Gold : PaperStyle.Rgba(255, 255, 255, 36));
-                    using (ui.Column("TextCol", 0, 297).Width(UnitValue.Stretch()).Height(UnitValue.Auto).Gap(2).Enter())
+                    using (ui.Column("TextCol").Width(UnitValue.Stretch()).Height(UnitValue.Auto).Gap(2).Enter())
                     {
-                        ui.Box("T", 0, 299).Height(UnitValue.Pixels(16)).Text(a.Title, host.FontBold)
+                        ui.Box("T").Height(UnitValue.Pixels(16)).Text(a.Title, host.FontBold)
                             .FontSize(14).TextColor(unlocked ? PaperStyle.Gold : PaperStyle.TextLight).Alignment(TextAlignment.Left);
-                        ui.Box("D", 0, 301).Height(UnitValue.Pixels(14)).Text(a.Description, host.FontRegular)
+                        ui.Box("D").Height(UnitValue.Pixels(14)).Text(a.Description, host.FontRegular)
                             .FontSize(12).TextColor(PaperStyle.TextMuted).TextTruncate(true).Alignment(TextAlignment.Left);
                     }
-                    ui.Box("Rew", 0, 305).Width(UnitValue.Auto).Height(UnitValue.Pixels(18))
+                    ui.Box("Rew").Width(UnitValue.Auto).Height(UnitValue.Pixels(18))
                         .Text(unlocked ? "Done" : $"+{a.CoinReward}", host.FontBold).FontSize(12.5f)
                         .TextColor(unlocked ? PaperStyle.Mint : PaperStyle.Gold).Alignment(TextAlignment.Right);
                 }

@@ -15,7 +15,7 @@ public sealed class UiFonts : IDisposable
     /// Glyphs are rasterised once at this size and scaled at draw time; 64 px keeps the 28 px
     /// popups sharp when scaled down with bilinear filtering.
     /// </summary>
-    private const int AtlasSize = 64;
+    private const int BaseFontSize = 64;
 
     private readonly Font _regular;
     private readonly Font _bold;
@@ -86,7 +86,7 @@ public sealed class UiFonts : IDisposable
             string full = Path.Combine(fontsDir, cand);
             if (!File.Exists(full)) continue;
 
-            Font loaded = Raylib.LoadFontEx(full, AtlasSize, codepoints, codepoints.Length);
+            Font loaded = Raylib.LoadFontEx(full, BaseFontSize, codepoints, codepoints.Length);
             // Raylib hands back its default font when a file can't be read.
             if (!Raylib.IsFontValid(loaded) || loaded.Texture.Id == defaultTexId) continue;
 
