@@ -53,6 +53,7 @@ public class NetworkTests
         var clientProfile = new PlayerProfile { Username = "  CLIENTINA  ", EquippedSkin = AeroSkinId.CyberViolet, EquippedHat = AeroHatId.TwinAntennae };
         using var host = new NetworkSession();
         using var client = new NetworkSession();
+        var clientClock = Stopwatch.StartNew(); // never ahead of the client session's own clock
         var hostMatch = new VolleyballMatch();
         var clientMatch = new VolleyballMatch();
 
@@ -101,6 +102,8 @@ public class NetworkTests
 
         clientInput = new PlayerInput { MoveXZ = new Vector2(1f, 0f), JumpPressed = true };
         hostInput = new PlayerInput { CalloutPressed = TeammateCallout.Mine };
+        // The client sends its input once 1/30 s has passed on its session's clock.
+        SpinWait.SpinUntil(() => clientClock.Elapsed.TotalSeconds >= 1.0 / 30.0);
         Frame();
         Assert.Equal(TeammateCallout.None, hostInput.CalloutPressed); // used by the first step
         Assert.False(clientInput.JumpPressed);                        // sent once
